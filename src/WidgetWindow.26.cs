@@ -1,0 +1,263 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Interop;
+using System.Windows.Shapes;
+using FormsClipboard = System.Windows.Forms.Clipboard;
+using Forms = System.Windows.Forms;
+using DataObject = System.Windows.DataObject;
+using DataFormats = System.Windows.DataFormats;
+using Point = System.Windows.Point;
+using Color = System.Windows.Media.Color;
+using Button = System.Windows.Controls.Button;
+using Brushes = System.Windows.Media.Brushes;
+using Path = System.IO.Path;
+using MouseButtons = System.Windows.Forms.MouseButtons;
+
+namespace UsageWidget
+{
+    public partial class WidgetWindow : LocalizedWindow
+    {
+        private async void ConnectCodex(string feedback, Action updateState, Func<bool> installed, Action<string, bool> setPath, Action clearRecovery, Action updateActions, Button login, Button cancel, Button check, Button browse, TextBox path, EnvironmentRunner environment, Action rememberResult)
+        {
+            if (!RequireServiceConnection("codex", feedback)) return;
+            if (demo) { Feedback(feedback, "미리보기", "실제 로그인 페이지는 열지 않습니다.", false); return; }
+            if (IsServiceConnectionPending("codex")) { Feedback(feedback, "조회 진행 중", "현재 조회 또는 로그인이 끝난 뒤 다시 눌러 주세요.", false); return; }
+            string previousPath = path.Text.Trim(); string previousEnvironment = environment.Distribution;
+            if (!installed()) { updateState(); return; }
+            // A path is only checked when no WSL distribution is chosen; an empty path means
+            // automatic search, and anything else must be an existing .exe.
+            if (previousEnvironment.Length == 0 && previousPath.Length > 0 && (!File.Exists(previousPath) || !string.Equals(Path.GetExtension(previousPath), ".exe", StringComparison.OrdinalIgnoreCase)))
+            { Feedback(feedback, "실행 파일을 확인해 주세요", "존재하는 codex.exe를 선택하거나 경로를 비워 자동 검색하세요.", true); return; }
+            IDisposable connectionReservation;
+            // A failed reservation returns silently, leaving the caller's controls unchanged,
+            // since nothing was disabled yet.
+            if (!TryReserveServiceConnection("codex", out connectionReservation)) return;
+            // Linked to the shared connections token so disconnecting all services also aborts
+            // this login, while the cancel button can cancel only this operation.
+            CancellationTokenSource operation = CancellationTokenSource.CreateLinkedTokenSource(ServiceConnectionsToken);
+            codexLoginOperation = operation; operationFeedback = true;
+            clearCodexBrowserRecovery = clearRecovery;
+            login.IsEnabled = false; check.IsEnabled = false; path.IsEnabled = false; browse.IsEnabled = false; environment.SetEnabled(false); loginPending = true; cancel.Visibility = System.Windows.Visibility.Visible;
+            Feedback(feedback, "로그인 준비 중", "Codex를 실행하고 로그인 주소를 준비합니다. 브라우저가 열릴 때까지 잠시 기다려 주세요.", false);
+            UpdateFooter();
+            bool persisted = false;
+            string oldPath = null; string oldDistribution = null;
+            try
+            {
+                await WaitForServiceRefreshAsync("codex", operation.Token);
+                // The connection may have been disconnected or reassigned while waiting for a
+                // running refresh; re-checking here keeps a stale login from writing settings.
+                ThrowIfServiceConnectionChanged("codex", connectionReservation);
+                UsageSnapshot loginSnapshot = await codex.LoginAsync(previousPath, previousEnvironment, status => SetCodexProgress(feedback, status, operation), operation.Token);
+                // A cancelled or closing login returns without touching settings; the finally
+                // block still restores the controls.
+                if (operation.IsCancellationRequested || exiting) return;
+                // Checked again after the login call because the login can take minutes, long
+                // enough for the service selection to change underneath it.
+                ThrowIfServiceConnectionChanged("codex", connectionReservation);
+                oldPath = settings.CodexPath; oldDistribution = settings.CodexWslDistribution;
+                settings.CodexPath = previousPath; settings.CodexWslDistribution = previousEnvironment;
+                // Set before the save so a save failure is reported as "usage read but settings
+                // not saved" rather than as a login error.
+                persisted = true;
+                // The settings object is mutated before the save so the saved file holds the new
+                // path; on failure the old values are restored so memory never disagrees with
+                // disk, and the exception still reaches the outer handler.
+                try { SettingsStore.Save(settings); }
+                catch
+                {
+                    settings.CodexPath = oldPath;
+                    settings.CodexWslDistribution = oldDistribution;
+                    throw;
+                }
+                CommitVerifiedServiceSelection("codex");
+                codexView.Snapshot = loginSnapshot;
+                codexView.LastSuccess = DateTimeOffset.Now; codexView.Error = null; codexView.Issue = null; RefreshSucceeded(codexView); ForgetUsageService("codex"); ObserveUsage(codexView, CodexUsageSource());
+                Feedback(feedback, "로그인 완료", "Codex 사용량을 확인했습니다. 이후에는 자동 갱신됩니다.", false);
+            }
+            catch (OperationCanceledException)
+            {
+                if (!exiting) Feedback(feedback, "로그인 취소됨", "새 로그인 대기를 종료했습니다. 기존 위젯 설정과 이력은 유지됩니다.", false);
+            }
+            catch (Exception ex)
+            {
+                if (!exiting)
+                {
+                    if (persisted) Feedback(feedback, "조회 성공 · 설정 저장 실패", "위젯을 다시 실행한 뒤 연결을 확인해 주세요.", true);
+                    else if (ex is TimeoutException) Feedback(feedback, "로그인 대기 시간 초과", ex.Message, true);
+                    else FeedbackIssue(feedback, "codex", ex);
+                }
+            }
+            finally
+            {
+                clearRecovery();
+                // Fields are cleared only if they still point at this call's objects, so a newer
+                // login started afterwards keeps its own cancel and recovery hooks.
+                if (ReferenceEquals(clearCodexBrowserRecovery, clearRecovery)) clearCodexBrowserRecovery = null;
+                if (ReferenceEquals(codexLoginOperation, operation)) codexLoginOperation = null;
+                // The token source is disposed only after the field referring to it is cleared, so
+                // the cancel button cannot reach a disposed source.
+                rememberResult(); operation.Dispose();
+                connectionReservation.Dispose(); loginPending = false;
+                login.IsEnabled = true; check.IsEnabled = true; path.IsEnabled = true; browse.IsEnabled = true; environment.SetEnabled(true); cancel.Visibility = System.Windows.Visibility.Collapsed;
+                // MinValue forces the next scheduled refresh to run immediately with whatever
+                // settings ended up saved.
+                updateActions(); nextRefresh = DateTimeOffset.MinValue; if (!exiting) { Render(codexView, true); UpdateServiceVisibility(); UpdateFooter(); }
+            }
+        }
+
+        private async void TestCodex(string feedback, Action updateState, Func<bool> installed, Action<string, bool> setPath, Action updateActions, Button check, Button login, Button browse, TextBox path, EnvironmentRunner environment, Action rememberResult)
+        {
+            if (!RequireServiceConnection("codex", feedback)) return;
+            if (IsServiceConnectionPending("codex")) { Feedback(feedback, "조회 진행 중", "현재 조회 또는 로그인이 끝난 뒤 다시 눌러 주세요.", false); return; }
+            if (demo) { Feedback(feedback, "미리보기", "실제 연결과 설정은 변경하지 않았습니다.", false); return; }
+            string previousPath = path.Text.Trim(); string previousEnvironment = environment.Distribution;
+            if (!installed()) { updateState(); return; }
+            if (previousEnvironment.Length == 0 && previousPath.Length > 0 && (!File.Exists(previousPath) || !string.Equals(Path.GetExtension(previousPath), ".exe", StringComparison.OrdinalIgnoreCase)))
+            { Feedback(feedback, "실행 파일을 확인해 주세요", "‘고급 설정’에서 존재하는 codex.exe를 선택하거나 경로를 비워 자동 검색하세요.", true); return; }
+            IDisposable connectionReservation;
+            if (!TryReserveServiceConnection("codex", out connectionReservation)) return;
+            operationFeedback = true;
+            check.IsEnabled = false; login.IsEnabled = false; path.IsEnabled = false; browse.IsEnabled = false; environment.SetEnabled(false); Feedback(feedback, "연결 확인 중…", "Codex 로그인과 사용량을 확인합니다.", false);
+            bool persisted = false;
+            try
+            {
+                await WaitForServiceRefreshAsync("codex", ServiceConnectionsToken);
+                ThrowIfServiceConnectionChanged("codex", connectionReservation);
+                // No cancellation token is passed, so this read runs to completion even if
+                // connections are cancelled; exiting is checked afterwards instead.
+                UsageSnapshot verifiedSnapshot = await codex.ReadAsync(previousPath, previousEnvironment);
+                if (exiting) return;
+                ThrowIfServiceConnectionChanged("codex", connectionReservation);
+                string oldPath = settings.CodexPath; string oldDistribution = settings.CodexWslDistribution;
+                settings.CodexPath = previousPath; settings.CodexWslDistribution = previousEnvironment;
+                persisted = true;
+                try { SettingsStore.Save(settings); }
+                catch
+                {
+                    settings.CodexPath = oldPath;
+                    settings.CodexWslDistribution = oldDistribution;
+                    throw;
+                }
+                CommitVerifiedServiceSelection("codex");
+                codexView.Snapshot = verifiedSnapshot;
+                codexView.LastSuccess = DateTimeOffset.Now; codexView.Error = null; codexView.Issue = null; RefreshSucceeded(codexView); ForgetUsageService("codex"); ObserveUsage(codexView, CodexUsageSource());
+                Feedback(feedback, "연결 완료", "사용량을 확인했습니다. 이후에는 위젯에서 자동 갱신합니다.", false);
+            }
+            catch (Exception ex)
+            {
+                if (exiting) return;
+                if (persisted) Feedback(feedback, "조회 성공 · 설정 저장 실패", "위젯을 다시 실행한 뒤 연결을 확인해 주세요.", true);
+                else
+                {
+                    FeedbackIssue(feedback, "codex", ex);
+                    // The view is marked failed only when the tested path and distribution are the
+                    // saved ones; a failed test of an unsaved choice must not mark the working
+                    // connection as broken.
+                    if (previousPath == settings.CodexPath && previousEnvironment == settings.CodexWslDistribution)
+                    {
+                        RefreshFailed(codexView, ex); codexView.Issue = ConnectionDiagnostics.For("codex", ex); codexView.Error = codexView.Issue.Title;
+                    }
+                }
+            }
+            finally { rememberResult(); connectionReservation.Dispose(); check.IsEnabled = true; login.IsEnabled = true; path.IsEnabled = true; browse.IsEnabled = true; environment.SetEnabled(true); updateActions(); if (!exiting) { Render(codexView, true); UpdateFooter(); } }
+        }
+
+        /// <summary>
+        /// Polls every 50 ms until the service's own refresh is no longer busy, so a manual login
+        /// or test never runs alongside an automatic read. The caller must hold the reservation
+        /// first, otherwise a new refresh could start between polls.
+        /// </summary>
+        private async Task WaitForServiceRefreshAsync(string id, System.Threading.CancellationToken cancellationToken)
+        {
+            if (!IsServiceConnectionPending(id)) throw new InvalidOperationException("Service connection must be reserved before waiting.");
+            using (CancellationTokenSource wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, ServiceConnectionsToken))
+            {
+                while (true)
+                {
+                    wait.Token.ThrowIfCancellationRequested();
+                    if (exiting) throw new OperationCanceledException();
+                    ProviderView view = ViewFor(id);
+                    // A missing view counts as idle, so an unknown id does not wait forever.
+                    if (view == null || !view.Busy) return;
+                    await Task.Delay(50, wait.Token);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Manual checks always re-probe the disk; automatic checks reuse the last result for five
+        /// minutes to avoid scanning for the executable on every refresh.
+        /// </summary>
+        private async Task<bool> IsCodexAvailableAsync(bool manual)
+        {
+            if (HasCodexConnection()) return true;
+            if (!manual && HasCurrentCodexCandidate(DateTimeOffset.UtcNow)) return codexCandidateAvailable;
+            string path = settings.CodexPath; string distribution = settings.CodexWslDistribution;
+            bool available = await Task.Run(() =>
+            {
+                try { return !string.IsNullOrEmpty(CodexService.FindExecutable(path)); }
+                catch (ConnectionException) { return false; }
+            });
+            // The candidate records the path and distribution it was checked with, so a result for
+            // old settings can be told apart from one for the current settings.
+            codexCandidatePath = path; codexCandidateDistribution = distribution; codexCandidateAvailable = available;
+            codexCandidateExpires = DateTimeOffset.UtcNow.AddMinutes(5);
+            return available;
+        }
+
+        private async Task<UsageSnapshot> ReadUsageAsync(string id)
+        {
+            if (id == "codex") return await codex.ReadAsync(settings.CodexPath, settings.CodexWslDistribution);
+            if (id == "eleven") return await eleven.ReadAsync(secret);
+            if (id == "openai") return await openAi.ReadAsync(openAiKey, extras.OpenAiMonthlyBudgetUsd);
+            if (id == "higgsfield")
+            {
+                if (!higgsfieldSettings.WebConnected) return null;
+                return await higgsfield.ReadWebAsync(higgsfieldSettings.CliPath, higgsfieldSettings.WorkspaceId, higgsfieldLifetime.Token);
+            }
+            // Manual API balance counts only when both the amount and its observation time are
+            // present.
+            if (id == "higgsfield-api") return higgsfieldSettings.ApiBalanceUsd.HasValue && higgsfieldSettings.ApiObservedAt.HasValue ? HiggsfieldUsageService.ReadApiManual(higgsfieldSettings) : null;
+            if (id == "claude" && IsSavedClaudeConfigured())
+            {
+                try
+                {
+                    ClaudeUsageResult latest = ClaudeUsageService.ReadLatest(settings.ClaudeWslDistribution, settings.ClaudeWindowsConfigDirectory);
+                    // Local Claude records are used only if they hold quota data, no window has
+                    // expired, they are at most 30 minutes old, and at least one row has a
+                    // percentage; otherwise the manual entry is used.
+                    if (latest.HasQuotaData && !latest.HasExpiredWindows && DateTimeOffset.Now - latest.ObservedAt <= TimeSpan.FromMinutes(30) && latest.Snapshot.Rows.Any(row => row.RemainingPercent.HasValue))
+                        return latest.Snapshot;
+                }
+                catch { }
+            }
+            ManualUsageRecord record = GetManual(id);
+            // Without both a time and a percentage the manual entry is treated as absent and null
+            // is returned.
+            if (!record.ObservedAt.HasValue || !record.RemainingPercent.HasValue) return null;
+            return new UsageSnapshot
+            {
+                Plan = "수동",
+                Rows = new List<UsageRow> { new UsageRow { Label = record.Label, RemainingPercent = record.RemainingPercent, ResetsAt = record.ResetsAt } }
+            };
+        }
+
+    }
+}
