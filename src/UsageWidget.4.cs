@@ -298,10 +298,12 @@ namespace UsageWidget
         /// <summary>
         /// Rejects paths rooted only at the current drive ("\tools\x.exe", root "\") and
         /// drive-relative ones ("C:x.exe", root "C:"); "C:\x.exe" (root "C:\") and UNC paths pass.
+        /// Where "/" is the separator (Unix), its one-character root "/" is the full root and passes.
         /// </summary>
         internal static bool FullyQualifiedPath(string value)
         {
             if (!Path.IsPathRooted(value)) return false;
+            if (Path.DirectorySeparatorChar == '/') return true;
             string root = Path.GetPathRoot(value);
             return root.Length > 1 && !root.EndsWith(":", StringComparison.Ordinal);
         }
