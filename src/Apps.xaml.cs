@@ -44,6 +44,17 @@ namespace UsageWidget {
             public Func<bool, Task> connect;
             public WidgetWindow owner;
             /// <summary>
+            /// The delegate fields run this panel's own methods.
+            /// </summary>
+            public HiggsfieldSetup() {
+                rememberResult = CaptureOperationState;
+                copyCommand = CopyCliCommand;
+                updateWorkspaceAction = UpdateWorkspaceAction;
+                showWorkspaces = ShowWorkspaces;
+                operationBusy = SetOperationBusy;
+                connect = ConnectHiggsfieldCore;
+            }
+            /// <summary>
             /// Records the view state an operation produced, so ShowCurrentFeedback can tell
             /// whether a later refresh has replaced it.
             /// </summary>

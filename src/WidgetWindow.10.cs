@@ -96,7 +96,7 @@ public partial class WidgetWindow : LocalizedWindow {
     claudeUnavailableAt = null;claudeUnavailableSource = null;claudeUnavailableJournal = null;
     claudeView.Source = result.IsDirectQuery ? "cli" : "code";
     claudeView.Snapshot = result.Snapshot;claudeView.LastSuccess = result.ObservedAt;claudeView.Error = null; claudeView.Issue = null;ApplyClaudeQueryError();
-    claudeView.ReceiptState = result.HasExpiredWindows ? ProviderReceiptState.ExpiredWindow : ProviderReceiptState.Fresh;
+    claudeView.ReceiptState = result.HasExpiredWindows ? ProviderReceiptState.ResetWaiting : ProviderReceiptState.Received;
     claudeView.ReceiptObservedAt = result.ObservedAt;claudeView.ReceiptMessage = null;
     // Usage is recorded only for a live connection with no pending query error, so stale or failed
     // data never enters the usage history.
@@ -205,80 +205,26 @@ public partial class WidgetWindow : LocalizedWindow {
     var editors = new Dictionary<string, StackPanel>();
     var orderPanels = new Dictionary<string, Expander>();
     LocalizedComboBox compactSelector = null;
-    Action adaptLayout = null;
-    // Runs later, after compactSelector has been assigned, so reading it inside this delegate is
-    // valid. A selection with no item gives an empty id.
-    refreshServiceNavigation = delegate {
-      ListBoxItem currentItem = (ListBoxItem)selector.SelectedItem;
-      string currentId = currentItem == null ? "" : (string)currentItem.Tag;
-      string[] displayNames = { "Codex", "ElevenLabs", "OpenAI API", "Claude", "Gemini API", "Cursor", "Higgsfield 웹", "Higgsfield API" };
-      for (int index = 0; index < ids.Length; index++) {
-        bool active = IsServiceActive(ids[index]);
-        statuses[ids[index]].Text = active ? ServiceConnectionMode(ids[index]) : "연결 안 함 · " + ServiceConnectionMode(ids[index]);
-        details[ids[index]].Text = displayNames[index] + " — " + (active ? ServiceConnectionMode(ids[index]) + " · " + ServiceConnectionStatus(ids[index]) : "위젯에 표시하지 않음 · " + ServiceConnectionMode(ids[index]));
-        ServiceChoice choice = compactSelector.Items.Cast<ServiceChoice>().First(item => (string)item.Value == ids[index]);
-        choice.Status = active ? ServiceConnectionMode(ids[index]) : "연결 안 함 · " + ServiceConnectionMode(ids[index]);choice.Description = displayNames[index] + " — " + choice.Status;
-      }
-      selectedTitle.Text = displayNames[Array.IndexOf(ids, currentId)];
-      selectedMode.Text = IsServiceActive(currentId) ? "연결 상태 · " + ServiceConnectionStatus(currentId) : "위젯에 표시하지 않음 · " + ServiceConnectionMode(currentId);
-      contextHeader.Text = (IsServiceActive(currentId) ? "위젯 표시 중" : "위젯에 표시하지 않음")
-          + (selectedWidgetIds.Count == 1 ? " · 이 서비스 안의 항목만 골라 숨길 수 있습니다" : " · 여러 항목을 숨긴 상태입니다");
-      // Claude always shows "connection settings" because its connection is a status-line install,
-      // not a stored key.
-      connectButton.Content = currentId == "claude" || !IsServiceActive(currentId) || !ServiceHasSavedConnection(currentId) ? "연결 설정" : "연결 변경";
-      widgetSetting.IsChecked = selectedWidgetIds.Count != 0;
-      openConsoleButton.Visibility = currentId == "eleven" ? Visibility.Collapsed : Visibility.Visible;
-      deleteButton.Visibility = IsServiceActive(currentId) ? Visibility.Visible : Visibility.Collapsed;
-      deleteButton.Content = currentId == "claude" || !ServiceHasSavedConnection(currentId)
-        ? (IsServiceActive(currentId) ? "위젯에 표시 안 함" : "위젯에 표시하기")
-        : "연결 해제";
-    };
-    selector.SelectionChanged += delegate {
-      // settings can be null while the dialog is still being built; the editor is refreshed only
-      // once settings exist.
-      if (settings != null) RefreshConnectionEditor(ids[selector.SelectedIndex]);
-    };
+    // The dialog's controls go into one ServicesDialogState, whose handlers build or reuse the
+    // selected service's editor (SelectionChanged), keep the list and the compact choice in step,
+    // adapt the layout and detach the editors when the dialog closes.
+    var state = new ServicesDialogState { ids = ids, dialog = window, root = root, columns = columns, selector = selector, names = names, statuses = statuses, details = details, detailRoot = detail, selectedTitle = selectedTitle, selectedMode = selectedMode, body = body, editorScroll = editorScroll, editors = editors, orderPanels = orderPanels, owner = this };
+    state.adaptLayout = state.AdaptLayout;
+    refreshServiceNavigation = state.RefreshStatuses;
+    selector.SelectionChanged += state.SelectionChanged;
     selector.SelectedIndex = Math.Max(0, Array.IndexOf(ids, initialId));
-    // adaptLayout is assigned below, but the lambda reads the variable when it runs, so it picks
-    // up the assigned delegate.
-    selector.SizeChanged += (_, __) => adaptLayout();
-    adaptLayout = delegate {
-      // Below 760 pixels the list column collapses and the combo box takes over. A width of 0 (not
-      // yet laid out) counts as wide.
-      bool compact = root.ActualWidth > 0 && root.ActualWidth < 760;
-      if (compact) {
-        // Switching to the compact layout copies the list selection to the combo box; switching
-        // back copies the combo box selection to the list, so the chosen service survives either
-        // switch.
-        compactSelector.SelectedIndex = selector.SelectedIndex;
-      } else if (selector.SelectedIndex != compactSelector.SelectedIndex) selector.SelectedIndex = compactSelector.SelectedIndex;
-      columns.ColumnDefinitions[0].Width = compact ? new GridLength(0) : new GridLength(206);
-      Grid.SetColumn(detail, compact ? 0 : 1);
-      selector.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
-      compactSelector.Visibility = compact ? Visibility.Visible : Visibility.Collapsed;
-      detail.Margin = compact ? new Thickness() : new Thickness(20, 0, 0, 0);
-    };
+    selector.SizeChanged += state.SelectorSizeChanged;
     compactSelector = new LocalizedComboBox { FontSize = 14, MinHeight = 38, Margin = new Thickness(0, 0, 0, 12), ItemTemplate = ServiceIcons.ChoiceTemplate(), Visibility = Visibility.Collapsed };
     foreach (string id in ids) compactSelector.Items.Add(new ServiceChoice(id, names[Array.IndexOf(ids, id)]));
     compactSelector.SelectedIndex = selector.SelectedIndex;
     AutomationProperties.SetName(compactSelector, "관리할 AI 서비스");
     selectedHeader.Children.Insert(0, compactSelector);
-    compactSelector.SelectionChanged += delegate {
-      // Each selector forwards its choice only in its own layout mode, which stops the two
-      // SelectionChanged handlers from bouncing changes back and forth.
-      if (root.ActualWidth < 760 && selector.SelectedIndex != compactSelector.SelectedIndex) selector.SelectedIndex = compactSelector.SelectedIndex;
-    };
-    selector.SelectionChanged += delegate {
-      if (root.ActualWidth >= 760 && compactSelector.SelectedIndex != selector.SelectedIndex) compactSelector.SelectedIndex = selector.SelectedIndex;
-    };
-    root.SizeChanged += delegate { adaptLayout(); };
-    window.Closed += delegate {
-      // Only clears shared references if they still belong to this window, so a newer dialog is
-      // not detached when an older one closes.
-      if (ReferenceEquals(servicesWindow, window)) {
-        servicesWindow = null; servicesSelector = null; refreshServiceNavigation = null;
-      }
-    }; window.Show();
+    state.compactSelector = compactSelector;
+    compactSelector.SelectionChanged += state.CompactSelectionChanged;
+    selector.SelectionChanged += state.SelectorSelectionChanged;
+    root.SizeChanged += state.RootSizeChanged;
+    window.Closed += state.DialogClosed;
+    window.Show();
   }
 
   private bool ServiceHasSavedConnection(string id) {

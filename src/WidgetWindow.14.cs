@@ -131,58 +131,6 @@ namespace UsageWidget
             return true;
         }
 
-        private async Task WaitForServiceRefreshAsync(string id,
-            CancellationToken cancellationToken)
-        {
-            var started = false;
-            var previousWork = new TaskCompletionSource<bool>(
-                TaskCreationOptions.RunContinuationsAsynchronously);
-            var refreshWaiter = new TaskCompletionSource<bool>(
-                TaskCreationOptions.RunContinuationsAsynchronously);
-            // The handlers are registered before StartRefresh so a Changed or Started event raised
-            // during that call is not missed; weak registration keeps the view from holding this
-            // window alive if removal never runs.
-            WeakEventManager<ProviderView, ProviderViewChangedEventArgs>.AddHandler(
-                ViewFor(id), "Changed", OnChanged);
-            WeakEventManager<ProviderView, ProviderViewStartedEventArgs>.AddHandler(
-                ViewFor(id), "Started", OnStarted);
-            try
-            {
-                StartRefresh(true);
-                // Each wait is bounded: up to 60 seconds for the new refresh, then up to 20
-                // seconds for earlier work, so a view that never raises its events cannot stall
-                // the caller.
-                await Task.WhenAny(refreshWaiter.Task, Task.Delay(
-                    TimeSpan.FromSeconds(60), cancellationToken));
-                await Task.WhenAny(previousWork.Task, Task.Delay(
-                    TimeSpan.FromSeconds(20), cancellationToken));
-            }
-            finally
-            {
-                WeakEventManager<ProviderView, ProviderViewChangedEventArgs>.RemoveHandler(
-                    ViewFor(id), "Changed", OnChanged);
-                WeakEventManager<ProviderView, ProviderViewStartedEventArgs>.RemoveHandler(
-                    ViewFor(id), "Started", OnStarted);
-            }
-            // Task.Delay with a cancelled token ends WhenAny without throwing, so cancellation is
-            // surfaced here, after the handlers are removed.
-            cancellationToken.ThrowIfCancellationRequested();
-
-            // A Changed event before a manual Started event belongs to work already running and
-            // releases the second wait; one after it completes the refresh this method asked for.
-            void OnChanged(object sender, ProviderViewChangedEventArgs args)
-            {
-                if (sender != ViewFor(id)) return;
-                if (!started) previousWork.TrySetResult(true);
-                else refreshWaiter.TrySetResult(true);
-            }
-
-            void OnStarted(object sender, ProviderViewStartedEventArgs args)
-            {
-                if (sender == ViewFor(id) && args.Manual) started = true;
-            }
-        }
-
         private void ThrowIfServiceConnectionChanged(string id, IDisposable lease)
         {
             var reservation = lease as ServiceConnectionLease;
@@ -267,34 +215,6 @@ namespace UsageWidget
                     StringComparison.Ordinal);
         }
 
-        /// <summary>
-        /// A read is skipped only when there is no known connection, the call is automatic, and a
-        /// cached candidate check for the same path and distribution is still valid and found
-        /// nothing.
-        /// </summary>
-        private bool ShouldAttemptCodexRead(DateTimeOffset now, bool manual)
-        {
-            return HasCodexConnection() || manual || !HasCurrentCodexCandidate(now) ||
-                codexCandidateAvailable;
-        }
-
-        /// <summary>
-        /// The availability result is cached for 10 minutes against the current path and WSL
-        /// distribution; changing either setting invalidates it through HasCurrentCodexCandidate.
-        /// </summary>
-        private async Task<bool> CanReadCodexCandidateAsync(bool manual)
-        {
-            var now = DateTimeOffset.Now;
-            if (!ShouldAttemptCodexRead(now, manual)) return false;
-            var candidate = new CodexService(settings.CodexPath, settings.CodexWslDistribution);
-            var candidateAvailable = await candidate.IsAvailableAsync(CancellationToken.None);
-            codexCandidatePath = settings.CodexPath;
-            codexCandidateDistribution = settings.CodexWslDistribution;
-            codexCandidateExpires = DateTimeOffset.Now.AddMinutes(10);
-            codexCandidateAvailable = candidateAvailable;
-            return candidateAvailable || HasCodexConnection();
-        }
-
         private void InitializeServicePlan()
         {
             var configured = new List<string>();
@@ -354,25 +274,6 @@ namespace UsageWidget
             if (refreshPlanControls != null) refreshPlanControls();
             RefreshConnectionEditor(id);
             nextRefresh = DateTimeOffset.MinValue;
-        }
-
-        /// <summary>
-        /// First lets any running refresh settle, then starts a manual refresh and returns the
-        /// snapshot it produced; the linked token stops both waits when the service connection
-        /// lifetime is cancelled.
-        /// </summary>
-        private async Task<UsageSnapshot> VerifyServiceForSelection(string id)
-        {
-            using (var refreshCancellation = CancellationTokenSource.CreateLinkedTokenSource(
-                ServiceConnectionsToken))
-            {
-                await WaitForServiceRefreshAsync(id, refreshCancellation.Token);
-                refreshCancellation.Token.ThrowIfCancellationRequested();
-                StartRefresh(true);
-                await WaitForManualReadAsync(ViewFor(id), refreshCancellation.Token);
-                refreshCancellation.Token.ThrowIfCancellationRequested();
-                return ViewFor(id).Snapshot;
-            }
         }
 
         private void BuildServicePlanControls(StackPanel top, Func<string> selected)

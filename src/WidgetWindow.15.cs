@@ -333,23 +333,7 @@ namespace UsageWidget
                 : "이 PC에서 확인한 값을 기록합니다. 과거 사용량을 소급해서 가져오지는 않습니다.", out var footer);
             var clear = ManagementAction("기록 지우기", null, false);
             clear.Margin = new Thickness(0, 0, 16, 0);
-            clear.Click += (s, e) =>
-            {
-                bool clearedNotices = false;
-                // The journal is cleared in the background first; the UI clean-up runs afterwards,
-                // and only if the history window is still open.
-                MainActivity.onBackground(
-                    delegate { usageJournal.ClearHistoryBestEffort(); clearedNotices = true; },
-                    delegate
-                    {
-                        if (historyWindow == null) return false;
-                        ClearUsageHistory();
-                        // Notices are saved only when the background clear finished without
-                        // throwing.
-                        if (clearedNotices) notices.Save();
-                        return false;
-                    });
-            };
+            clear.Click += (s, e) => ClearUsageHistory();
             footer.Children.Add(clear);
             var close = ManagementAction("닫기", () => dialog.Close(), false);
             close.IsCancel = true;
@@ -371,17 +355,7 @@ namespace UsageWidget
             var clearNotices = ManagementAction("알림 기록 지우기", null, false);
             clearNotices.HorizontalAlignment = HorizontalAlignment.Left;
             clearNotices.Margin = new Thickness(0, 8, 0, 0);
-            clearNotices.Click += (s, e) =>
-            {
-                var observation = new SessionObservation(SessionOriginRole);
-                MainActivity.runAction("MainActivity.runDataReset",
-                    delegate
-                    {
-                        usageJournal.ClearHistoryBestEffort();
-                        notices.ClearRecent();
-                    },
-                    () => historyWindow == dialog && observation.IsCurrent());
-            };
+            clearNotices.Click += (s, e) => { usageJournal.ClearNotices(); RefreshUsageHistoryIfOpen(); };
             noticeBody.Children.Add(clearNotices);
             recentNoticesExpander = new LocalizedExpander { Header = recentNoticeCount, Content = noticeBody };
             noticeSection.Children.Add(recentNoticesExpander);

@@ -110,57 +110,8 @@ namespace UsageWidget {
             test.Children.Add(testButton);
             var status = HistoryText(demo ? "미리보기 모드의 설정은 PC에 저장하지 않습니다." : "", 11, "#647070", FontWeights.Normal, new Thickness(0, 12, 0, 0));
             body.Children.Add(status);
-            testButton.Click += (s, e) => {
-                try {
-                    // The test notice goes through TestUsageNotices with its own options that have
-                    // only LowEnabled set. It never touches usageJournal, so the sample does not
-                    // reach stored history.
-                    bool canNotify = TestUsageNotices(new[] { new UsageNotice {
-                        ServiceId = "codex",
-                        Kind = "low",
-                        Level = 4,
-                        Day = DateTimeOffset.Now.ToString("yyyyMMdd")
-                    } }, new UsageTrackingOptions { LowEnabled = true });
-                    status.Text = canNotify ? "테스트 알림을 보냈습니다. 예시 숫자이며 저장 기록에는 추가하지 않았습니다. Windows에서 표시하지 않으면 트레이와 Windows 알림 설정을 확인하세요."
-                                           : "알림 권한 또는 방해 금지 설정 때문에 Windows에서 표시하지 않았습니다.";
-                    status.Foreground = BrushFromHex(canNotify ? "#0F6E56" : "#843126");
-                }
-                catch {
-                    status.Text = "알림을 표시하지 못했습니다. 위젯이 실행 중인지 확인해 주세요.";
-                    status.Foreground = BrushFromHex("#843126");
-                }
-            };
-            save.Click += (s, e) => {
-                try {
-                    bool creditsEnabled = creditEnabled.IsChecked == true, usdEnabled2 = usdEnabled.IsChecked == true;
-                    // Parsing happens before any option is changed, so an invalid number throws
-                    // into the outer catch with nothing applied.
-                    double? credits = creditsEnabled ? ParseAbsoluteThreshold(creditThreshold.Text, "크레딧") : (double?)null;
-                    double? usd = usdEnabled2 ? ParseAbsoluteThreshold(usdThreshold.Text, "USD") : (double?)null;
-                    var next = new UsageTrackingOptions { LowEnabled = lowBox.IsChecked == true, LowThresholdPercent = (int)((ComboBoxItem)thresholdCombo.SelectedItem).Tag,
-                        CriticalThresholdPercent = (int)((ComboBoxItem)criticalCombo.SelectedItem).Tag,
-                        ResetEnabled = resetBox.IsChecked == true, HistoryEnabled = historyBox.IsChecked == true,
-                        ForecastEnabled = historyBox.IsChecked == true && forecastBox.IsChecked == true,
-                        HiggsfieldCreditsThreshold = credits, HiggsfieldApiUsdThreshold = usd
-                    };
-                    var previous = usageJournal.Options;
-                    usageJournal.Options = next;
-                    try {
-                        // When the active journal is an in-memory fallback, the persistent journal
-                        // gets the same options too. A failure here rolls the active journal back
-                        // before rethrowing, so neither journal keeps a half-applied change.
-                        if (persistentUsageJournal != null && !ReferenceEquals(usageJournal, persistentUsageJournal)) persistentUsageJournal.Options = next;
-                    }
-                    catch { usageJournal.Options = previous; throw; }
-                    // Options are swapped in before saving so Save writes the new values; if Save
-                    // throws, the previous options are restored, so memory never holds settings
-                    // that failed to persist. The exception then reaches the outer catch and the
-                    // dialog stays open with the message.
-                    try { usageJournal.Save(); } catch { usageJournal.Options = previous; throw; }
-                    dlg.Close();
-                    UpdateFooter();
-                } catch (Exception ex) { status.Text = ex.Message; status.Foreground = BrushFromHex("#843126"); }
-            };
+            testButton.Click += (s, e) => { status.Text = TestUsageNotification(); };
+            save.Click += (s, e) => SaveUsageAlertSettings(dlg, save, status, thresholdCombo, criticalCombo, lowBox, resetBox, historyBox, forecastBox, creditEnabled, creditThreshold, usdEnabled, usdThreshold);
             dlg.Closed += (s, e) => notificationWindow = null;
             return dlg;
         }
@@ -189,41 +140,6 @@ namespace UsageWidget {
                 double.IsNaN(value) || double.IsInfinity(value) || value < 0 || value > 1000000000)
                 throw new ArgumentException(label + " 기준은 0부터 1,000,000,000 사이의 숫자로 입력해 주세요. 소수점은 마침표(.)를 사용합니다.");
             return value;
-        }
-
-        async Task<bool> TryFlushUsageTrackingForExitAsync() {
-            // Keeps looping while the user picks Retry. Returning true allows the exit; false
-            // means the exit is cancelled.
-            while (true) {
-                try {
-                    await FlushUsageTrackingAsync().ConfigureAwait(true);
-                    return true;
-                } catch {
-                    switch (ShowUsageSaveRecovery(true)) {
-                        case UsageRecoveryChoice.Retry:
-                            continue;
-                        case UsageRecoveryChoice.Backup: {
-                            var save = new Microsoft.Win32.SaveFileDialog {
-                            Title = "위젯 기록 백업 저장",
-                            Filter = "JSON 백업|*.json|모든 파일|*.*",
-                            FileName = "evvatra-backup-" + DateTimeOffset.Now.ToString("yyyyMMdd-HHmm") + ".json"
-                        };
-                            if (save.ShowDialog() == true) {
-                                try {
-                                    // The persistent journal is checkpointed first so the exported
-                                    // backup includes history still pending in memory.
-                                    if (persistentUsageJournal != null) CheckpointPersistentJournal();
-                                    SettingsStore.ExportWidgetBackup(settings, save.FileName);
-                                    return true;
-                                } catch { usageTrackingError = "백업 파일을 저장하지 못했습니다."; RefreshDashboardIfOpen(); }
-                            }
-                            break;
-                        }
-                    case UsageRecoveryChoice.Discard: return true;
-                        default: return false;
-                    }
-                }
-            }
         }
 
         UsageRecoveryChoice ShowUsageSaveRecovery(bool canRetry) {
@@ -376,16 +292,10 @@ namespace UsageWidget {
             RefreshDashboardIfOpen();
         }
 
-        IEnumerable<string> ActiveUsageServices() {
-            yield return "codex";
-            if (ProFeaturesAvailable || timings.Exists(t => t.Id == "higgsfield"))
-                yield return "higgsfield";
-        }
-
         void CheckUsageResetReminders() {
             if (!ProFeaturesAvailable || demo || exiting || usageJournal == null) return;
             try {
-                var notices = usageJournal.CheckResetReminders(DateTimeOffset.Now, ActiveUsageServices());
+                var notices = usageJournal.CheckResetReminders(DateTimeOffset.Now, ActiveServiceIds());
                 QueueUsageNotices(notices);
                 if (notices.Count > 0) RefreshUsageHistoryIfOpen();
             } catch { usageTrackingError = "알림 상태를 저장하지 못했습니다. 저장 공간과 폴더 쓰기 권한을 확인해 주세요."; }
@@ -393,7 +303,7 @@ namespace UsageWidget {
 
         void QueueUsageNotices(IEnumerable<UsageNotice> notices) {
             if (!ProFeaturesAvailable || demo || exiting) return;
-            var active = new HashSet<string>(ActiveUsageServices());
+            var active = new HashSet<string>(ActiveServiceIds());
             foreach (var notice in notices) {
                 // The queue holds at most 100 notices; any extra ones are dropped instead of
                 // growing the queue.
@@ -405,7 +315,7 @@ namespace UsageWidget {
 
         void FlushUsageNotices() {
             noticeTimer.Stop();
-            var active = new HashSet<string>(ActiveUsageServices());
+            var active = new HashSet<string>(ActiveServiceIds());
             // The queue is cleared before the guard checks, so notices that fail a check are
             // discarded rather than kept for later.
             var notices = pendingUsageNotices.Where(n => active.Contains(n.ServiceId)).ToList(); pendingUsageNotices.Clear();

@@ -88,9 +88,8 @@ namespace UsageWidget {
                 Orientation = Orientation.Horizontal,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            compactRefreshButton = ToolButton("\uE72C", "새로고침", async delegate {
-                await StartRefreshAsync(false);
-            });
+            compactRefreshButton = ToolButton("\uE72C", "새로고침", null);
+            compactRefreshButton.Click += OnCompactRefreshClick;
             AttachKeyboardStatusTooltip(compactRefreshButton);
             ToolTipService.SetShowOnDisabled(compactRefreshButton, true);
             compactRestoreButton = ToolButton("\uE740", "일반 보기로 전환", delegate {

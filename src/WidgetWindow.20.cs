@@ -23,37 +23,7 @@ namespace UsageWidget {
                 TextWrapping = TextWrapping.NoWrap, VerticalAlignment = VerticalAlignment.Center,
                 Focusable = true, Cursor = Cursors.Hand
             };
-            // The theme and window-close subscriptions are added on Loaded and removed on Unloaded
-            // or owner Closed; the flag keeps a label that is loaded again from subscribing twice
-            // and a second unsubscribe from running twice.
-            bool listening = false;
-            // RefreshStaticText rereads the label's text and colours whenever the theme changes
-            // while the label is in the tree.
-            EventHandler themeChanged = delegate { RefreshStaticText(label); };
-            // Declared before assignment so the unsubscribe delegate can capture it and remove the
-            // same instance that Loaded adds.
-            EventHandler ownerClosed = null;
-            Action unsubscribe = delegate {
-                if (listening) {
-                    WidgetTextSettings.ThemeChanged -= themeChanged;
-                    Closed -= ownerClosed;
-                    listening = false;
-                }
-            };
-            // Closing the window unsubscribes too, because a label that is never unloaded would
-            // otherwise keep the static ThemeChanged event holding this window alive.
-            ownerClosed = delegate { unsubscribe(); };
-            label.Loaded += delegate {
-                if (!listening) {
-                    WidgetTextSettings.ThemeChanged += themeChanged;
-                    Closed += ownerClosed;
-                    listening = true;
-                    // Refreshed immediately on load so a theme change missed while the label was
-                    // out of the tree is applied.
-                    RefreshStaticText(label);
-                }
-            };
-            label.Unloaded += delegate { unsubscribe(); };
+            TrackPlanLabel(label);
             label.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e) {
                 OpenPlan();
                 e.Handled = true;
@@ -244,7 +214,7 @@ namespace UsageWidget {
             scroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
             scroll.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
             content.Children.Add(scroll);
-            Button refresh = new LocalizedButton {
+            LocalizedButton refresh = new LocalizedButton {
                 Content = "새로고침",
                 ContentTemplate = ActionTextTemplate(), FontFamily = FontFamily,
                 FontSize = 14, MinHeight = 38, Margin = new Thickness(0, 10, 0, 0),
@@ -262,26 +232,7 @@ namespace UsageWidget {
                 }
             };
             content.Children.Add(refresh);
-            refresh.Click += delegate {
-                popup.IsOpen = false;
-                BeginRefresh(true);
-            };
-            // Return or Space anywhere in the popup content starts a manual refresh, just like the
-            // button.
-            content.KeyDown += delegate(object s, KeyEventArgs e) {
-                if (e.Key != Key.Return && e.Key != Key.Space) return;
-                popup.IsOpen = false;
-                BeginRefresh(true);
-                e.Handled = true;
-            };
-            // Focus moves into the content so the key handler receives Return and Space.
-            popup.Opened += delegate { content.Focus(); };
-            EventHandler closed = null;
-            // The popup is closed along with the window; the handler is removed when the popup
-            // closes so closed popups do not keep window subscriptions alive.
-            closed = delegate { popup.IsOpen = false; };
-            Closed += closed;
-            popup.Closed += delegate { Closed -= closed; };
+            WireRefreshDetailsPopup(popup, anchor, refresh);
             return popup;
         }
 
@@ -299,7 +250,14 @@ namespace UsageWidget {
         }
 
         private static void AttachKeyboardStatusTooltip(FrameworkElement element) {
-            ToolTipService.SetShowsToolTipOnKeyboardFocus(element, true);
+            // Keyboard focus opens the tooltip, so keyboard users see what hovering shows.
+            element.GotKeyboardFocus += delegate(object s, KeyboardFocusChangedEventArgs e) {
+                ToolTip tip = element.ToolTip as ToolTip;
+                if (tip != null) {
+                    tip.PlacementTarget = element;
+                    tip.IsOpen = true;
+                }
+            };
             // Escape, Return and Space close an open tooltip. Only Escape is marked handled, so
             // Return and Space still reach the element's own activation.
             element.PreviewKeyDown += delegate(object s, KeyEventArgs e) {
@@ -391,13 +349,13 @@ namespace UsageWidget {
                 Content = "새 버전 확인",
                 ContentTemplate = ActionTextTemplate(), FontSize = 14, MinHeight = 38, Margin = new Thickness(0, 0, 8, 8)
             };
-            updateCheckButton.Click += async delegate { await CheckForUpdate(); };
+            updateCheckButton.Click += CheckForUpdate;
             updateButtons.Children.Add(updateCheckButton);
             updateInstallButton = new LocalizedButton {
                 Content = "지금 설치하고 다시 시작",
                 ContentTemplate = ActionTextTemplate(), FontSize = 14, MinHeight = 38, Margin = new Thickness(0, 0, 8, 8)
             };
-            updateInstallButton.Click += async delegate { await InstallAvailableUpdate(); };
+            updateInstallButton.Click += Install;
             updateButtons.Children.Add(updateInstallButton);
             updateSection.Children.Add(updateButtons);
             updateSection.Children.Add(SmallAction("다운로드 페이지 ↗", delegate { OpenOfficialPage("https://evvatra.example/#download"); }));

@@ -68,7 +68,7 @@ namespace UsageWidget {
                 if (!exiting) RenderOpenAi();
             }
         }
-        sealed partial class DiscoveryRun {
+        sealed partial class EnvironmentPickerContext {
             /// <summary>
             /// Runs discovery at most once; DiscoverAgain bypasses the guard and passes true.
             /// </summary>
@@ -299,7 +299,7 @@ namespace UsageWidget {
                         Visibility = owner.demo ? Visibility.Visible : Visibility.Collapsed
                     };
                     editor.Children.Add(toggle.shown);
-                    toggle.toggleError = ConnectionText("", 11, "#91501F", FontWeights.Normal, null);
+                    toggle.toggleError = owner.ConnectionText("", 11, "#91501F", FontWeights.Normal, null);
                     editor.Children.Add(toggle.toggleError);
                     toggle.shown.Click += toggle.ShownClicked;
                     if (selection.id == "openai") owner.BuildOpenAiSettings(editor);

@@ -15,6 +15,28 @@ namespace UsageWidget
     {
         private sealed partial class dw
         {
+            public WidgetWindow owner;
+
+            public string id;
+
+            public bool isEleven;
+
+            public ProviderView view;
+
+            public PasswordBox key;
+
+            public Func<string> savedKey;
+
+            public TextBox budget;
+
+            public Button save;
+
+            public Button remove;
+
+            public TextBlock hint;
+
+            public ConnectionFeedback feedback;
+
             public void ayn()
             {
                 // Feedback is only refreshed while no save is in flight; the save button is
@@ -23,39 +45,39 @@ namespace UsageWidget
                 {
                     return;
                 }
-                if (!this.ayj.RequireActiveService(this.id, this.feedback))
+                if (!this.owner.RequireActiveService(this.id, this.feedback))
                 {
                     return;
                 }
-                this.ayj.Feedback(this.feedback, this.view.LastSuccess.HasValue ? "연결됨" : "연결 준비", this.view.LastSuccess.HasValue ? "저장된 키로 사용량을 확인했습니다." : "연결에 성공한 키만 이 PC에 암호화 저장합니다.", false);
+                this.owner.Feedback(this.feedback, this.view.LastSuccess.HasValue ? "연결됨" : "연결 준비", this.view.LastSuccess.HasValue ? "저장된 키로 사용량을 확인했습니다." : "연결에 성공한 키만 이 PC에 암호화 저장합니다.", false);
                 if (this.view.Issue != null)
                 {
-                    this.ayj.FeedbackIssue(this.feedback, this.id, new ConnectionException(this.view.Issue));
+                    this.owner.FeedbackIssue(this.feedback, this.id, new ConnectionException(this.view.Issue));
                 }
                 else if (!string.IsNullOrEmpty(this.view.Error))
                 {
-                    this.ayj.Feedback(this.feedback, "연결을 확인해 주세요", this.view.Error, true);
+                    this.owner.Feedback(this.feedback, "연결을 확인해 주세요", this.view.Error, true);
                 }
             }
 
             public async void ayo(object s, RoutedEventArgs e)
             {
-                if (!this.ayj.RequireServiceConnection(this.id, this.feedback))
+                if (!this.owner.RequireServiceConnection(this.id, this.feedback))
                 {
                     return;
                 }
                 // Rejects a second press while a check or login is running instead of queueing it.
-                bool pending = this.ayj.IsServiceConnectionPending(this.id);
+                bool pending = this.owner.IsServiceConnectionPending(this.id);
                 if (pending)
                 {
-                    this.ayj.Feedback(this.feedback, "조회 진행 중", "현재 조회 또는 로그인이 끝난 뒤 다시 눌러 주세요.", false);
+                    this.owner.Feedback(this.feedback, "조회 진행 중", "현재 조회 또는 로그인이 끝난 뒤 다시 눌러 주세요.", false);
                     return;
                 }
                 // An empty field falls back to the saved key, so pressing save with a blank field
                 // re-checks the stored key. The error is shown only when neither is present.
                 if (this.key.Password.Length == 0 && string.IsNullOrEmpty(this.savedKey()))
                 {
-                    this.ayj.Feedback(this.feedback, "API 키가 필요합니다", "위의 발급 페이지에서 키를 만든 뒤 입력란에 붙여 넣어 주세요.", true);
+                    this.owner.Feedback(this.feedback, "API 키가 필요합니다", "위의 발급 페이지에서 키를 만든 뒤 입력란에 붙여 넣어 주세요.", true);
                     this.key.Focus();
                 }
                 else
@@ -70,7 +92,7 @@ namespace UsageWidget
                         bool invalid = !double.TryParse(this.budget.Text.Trim(), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out value) || value < 0.01 || value > 1000000000.0;
                         if (invalid)
                         {
-                            this.ayj.Feedback(this.feedback, "월 예산을 확인해 주세요", "0.01 USD 이상의 금액을 입력하거나 비워 두세요. 예: 20.00", true);
+                            this.owner.Feedback(this.feedback, "월 예산을 확인해 주세요", "0.01 USD 이상의 금액을 입력하거나 비워 두세요. 예: 20.00", true);
                             return;
                         }
                         amount = new double?(value);
@@ -84,7 +106,7 @@ namespace UsageWidget
                     // gives false.
                     if (!(newValue.Trim() != this.savedKey()))
                     {
-                        changed = !this.isEleven && !(this.ayj.extras.OpenAiMonthlyBudgetUsd == amount);
+                        changed = !this.isEleven && !(this.owner.extras.OpenAiMonthlyBudgetUsd == amount);
                     }
                     else
                     {
@@ -97,7 +119,7 @@ namespace UsageWidget
                     // A lease is only handed out when no other connect or login for this service
                     // is running; every exit path below disposes it in finally, so it is never
                     // held past this handler.
-                    bool notReserved = !this.ayj.TryReserveServiceConnection(this.id, out lease);
+                    bool notReserved = !this.owner.TryReserveServiceConnection(this.id, out lease);
                     if (!notReserved)
                     {
                         this.save.IsEnabled = false;
@@ -107,31 +129,31 @@ namespace UsageWidget
                         {
                             this.budget.IsEnabled = false;
                         }
-                        this.ayj.Feedback(this.feedback, "연결 확인 중…", "사용량 조회에 성공하면 키를 저장합니다.", false);
+                        this.owner.Feedback(this.feedback, "연결 확인 중…", "사용량 조회에 성공하면 키를 저장합니다.", false);
                         try
                         {
-                            if (this.ayj.demo)
+                            if (this.owner.demo)
                             {
-                                this.ayj.Feedback(this.feedback, "미리보기", "실제 API를 호출하거나 키를 저장하지 않았습니다.", false);
+                                this.owner.Feedback(this.feedback, "미리보기", "실제 API를 호출하거나 키를 저장하지 않았습니다.", false);
                             }
                             else
                             {
                                 // Waits out any refresh already running for this service, then
                                 // confirms the lease is still current, so the check does not race
                                 // a refresh that would write the same view.
-                                await this.ayj.WaitForServiceRefreshAsync(this.id, this.ayj.ServiceConnectionsToken);
-                                this.ayj.ThrowIfServiceConnectionChanged(this.id, lease);
+                                await this.owner.WaitForServiceRefreshAsync(this.id, this.owner.ServiceConnectionsToken);
+                                this.owner.ThrowIfServiceConnectionChanged(this.id, lease);
                                 string text = newValue;
                                 // The probe reads usage with the candidate key; for the OpenAI
                                 // path the candidate budget travels with it, so a bad budget fails
                                 // the check before anything is stored.
-                                Func<string, Task<UsageSnapshot>> snapshot = (string value) => this.isEleven ? this.ayj.eleven.ReadAsync(value) : this.ayj.openAi.ReadAsync(value, amount);
+                                Func<string, Task<UsageSnapshot>> snapshot = (string value) => this.isEleven ? this.owner.eleven.ReadAsync(value) : this.owner.openAi.ReadAsync(value, amount);
                                 // Runs only after the usage read succeeds. It rechecks the lease
                                 // first so a service switch or removal made during the await
                                 // cannot be overwritten by this stale key.
                                 Action<string> save = delegate(string value)
                                 {
-                                    this.ayj.ThrowIfServiceConnectionChanged(this.id, lease);
+                                    this.owner.ThrowIfServiceConnectionChanged(this.id, lease);
                                     // Set before any write so the outer catch can tell a failed
                                     // save apart from a failed usage check and show the matching
                                     // message.
@@ -139,24 +161,24 @@ namespace UsageWidget
                                     if (this.isEleven)
                                     {
                                         SettingsStore.SaveApiKey(value);
-                                        this.ayj.secret = value;
+                                        this.owner.secret = value;
                                     }
                                     else
                                     {
-                                        string previousKey = this.ayj.openAiKey;
-                                        double? previousBudget = this.ayj.extras.OpenAiMonthlyBudgetUsd;
+                                        string previousKey = this.owner.openAiKey;
+                                        double? previousBudget = this.owner.extras.OpenAiMonthlyBudgetUsd;
                                         // The budget is applied in memory before saving because
                                         // ExtraSettingsStore.Save persists the whole extras
                                         // object; on failure the catch puts the old budget back.
-                                        this.ayj.extras.OpenAiMonthlyBudgetUsd = amount;
+                                        this.owner.extras.OpenAiMonthlyBudgetUsd = amount;
                                         try
                                         {
                                             ExtraSettingsStore.SaveOpenAiKey(value);
-                                            ExtraSettingsStore.Save(this.ayj.extras);
+                                            ExtraSettingsStore.Save(this.owner.extras);
                                         }
                                         catch
                                         {
-                                            this.ayj.extras.OpenAiMonthlyBudgetUsd = previousBudget;
+                                            this.owner.extras.OpenAiMonthlyBudgetUsd = previousBudget;
                                             try
                                             {
                                                 // Best-effort rollback of the key file; if that also
@@ -166,14 +188,14 @@ namespace UsageWidget
                                             }
                                             catch
                                             {
-                                                this.ayj.openAiKey = ExtraSettingsStore.LoadOpenAiKey();
+                                                this.owner.openAiKey = ExtraSettingsStore.LoadOpenAiKey();
                                             }
                                             // Rethrown so CheckAndSaveAsync and the outer catch
                                             // still see the save as failed; storedPhase is already
                                             // true here.
                                             throw;
                                         }
-                                        this.ayj.openAiKey = value;
+                                        this.owner.openAiKey = value;
                                     }
                                 };
                                 UsageSnapshot result = await ApiConnectionFlow.CheckAndSaveAsync(text, snapshot, save);
@@ -183,48 +205,48 @@ namespace UsageWidget
                                 committed = true;
                                 // While the window is exiting, the view and controls are left
                                 // alone; the key is already saved.
-                                if (!this.ayj.exiting)
+                                if (!this.owner.exiting)
                                 {
-                                    this.ayj.CommitVerifiedServiceSelection(this.id);
+                                    this.owner.CommitVerifiedServiceSelection(this.id);
                                     this.view.Snapshot = result;
                                     this.view.LastSuccess = new DateTimeOffset?(DateTimeOffset.Now);
                                     this.view.Error = null;
                                     this.view.Issue = null;
-                                    this.ayj.RefreshSucceeded(this.view);
+                                    this.owner.RefreshSucceeded(this.view);
                                     // Cached usage history is dropped only when the key or budget
                                     // actually changed; re-checking the same key keeps it.
                                     if (destructive)
                                     {
-                                        this.ayj.ForgetUsageService(this.id);
+                                        this.owner.ForgetUsageService(this.id);
                                     }
-                                    this.ayj.ObserveUsage(this.view, "api");
+                                    this.owner.ObserveUsage(this.view, "api");
                                     this.key.Clear();
                                     this.hint.Text = "저장된 키가 있습니다. 비워 두면 기존 키로 다시 확인합니다.";
-                                    this.ayj.Feedback(this.feedback, "연결 완료 · 저장됨", "사용량을 확인했습니다. 선택한 서비스는 위젯에서 자동으로 갱신합니다.", false);
+                                    this.owner.Feedback(this.feedback, "연결 완료 · 저장됨", "사용량을 확인했습니다. 선택한 서비스는 위젯에서 자동으로 갱신합니다.", false);
                                 }
                             }
                         }
                         catch (ArgumentException exc)
                         {
-                            this.ayj.Feedback(this.feedback, "API 키를 확인해 주세요", exc.Message, true);
+                            this.owner.Feedback(this.feedback, "API 키를 확인해 주세요", exc.Message, true);
                         }
                         catch (Exception exc)
                         {
-                            if (!this.ayj.exiting)
+                            if (!this.owner.exiting)
                             {
                                 if (committed)
                                 {
-                                    this.ayj.Feedback(this.feedback, "연결 저장 완료 · 전환 확인 필요", "연결 정보는 저장했습니다. 기존 서비스 선택은 유지되며, 위의 전환 버튼으로 다시 시도할 수 있습니다.", true);
+                                    this.owner.Feedback(this.feedback, "연결 저장 완료 · 전환 확인 필요", "연결 정보는 저장했습니다. 기존 서비스 선택은 유지되며, 위의 전환 버튼으로 다시 시도할 수 있습니다.", true);
                                 }
                                 else
                                 {
                                     if (storedPhase)
                                     {
-                                        this.ayj.Feedback(this.feedback, "조회 성공 · 저장 실패", "키를 저장하지 못했습니다. 위젯을 다시 실행한 뒤 연결해 주세요.", true);
+                                        this.owner.Feedback(this.feedback, "조회 성공 · 저장 실패", "키를 저장하지 못했습니다. 위젯을 다시 실행한 뒤 연결해 주세요.", true);
                                     }
                                     else
                                     {
-                                        this.ayj.FeedbackIssue(this.feedback, this.id, exc);
+                                        this.owner.FeedbackIssue(this.feedback, this.id, exc);
                                         // The source text of the detail is read back and a note is
                                         // appended saying whether a previously saved key is still
                                         // kept.
@@ -235,7 +257,7 @@ namespace UsageWidget
                                         bool sameKey = !string.IsNullOrEmpty(this.savedKey()) && key.Trim() == this.savedKey();
                                         if (sameKey)
                                         {
-                                            this.ayj.RefreshFailed(this.view, exc);
+                                            this.owner.RefreshFailed(this.view, exc);
                                             this.view.Issue = ConnectionDiagnostics.For(this.id, exc);
                                             this.view.Error = this.view.Issue.Title;
                                         }
@@ -257,11 +279,11 @@ namespace UsageWidget
                             {
                                 this.budget.IsEnabled = true;
                             }
-                            if (!this.ayj.exiting)
+                            if (!this.owner.exiting)
                             {
-                                this.ayj.RefreshLocalExtras();
-                                this.ayj.Render(this.ayj.elevenView, false);
-                                this.ayj.UpdateFooter();
+                                this.owner.RefreshLocalExtras();
+                                this.owner.Render(this.owner.elevenView, false);
+                                this.owner.UpdateFooter();
                             }
                         }
                     }
@@ -272,18 +294,18 @@ namespace UsageWidget
             {
                 // Removal is refused while a connect or refresh is in progress, since that
                 // operation could save or render the key again after it is cleared.
-                bool busy = this.ayj.IsServiceConnectionPending(this.id) || this.view.Busy;
+                bool busy = this.owner.IsServiceConnectionPending(this.id) || this.view.Busy;
                 if (busy)
                 {
-                    this.ayj.Feedback(this.feedback, "조회 진행 중", "현재 조회가 끝난 뒤 연결을 해제해 주세요.", false);
+                    this.owner.Feedback(this.feedback, "조회 진행 중", "현재 조회가 끝난 뒤 연결을 해제해 주세요.", false);
                 }
                 else
                 {
                     try
                     {
-                        if (this.ayj.demo)
+                        if (this.owner.demo)
                         {
-                            this.ayj.Feedback(this.feedback, "미리보기", "실제 저장된 키는 변경하지 않았습니다.", false);
+                            this.owner.Feedback(this.feedback, "미리보기", "실제 저장된 키는 변경하지 않았습니다.", false);
                         }
                         else
                         {
@@ -292,30 +314,30 @@ namespace UsageWidget
                                 // Removing means saving an empty key, not deleting a file; the
                                 // in-memory copy is cleared to match.
                                 SettingsStore.SaveApiKey("");
-                                this.ayj.secret = "";
+                                this.owner.secret = "";
                             }
                             else
                             {
                                 ExtraSettingsStore.SaveOpenAiKey("");
-                                this.ayj.openAiKey = "";
+                                this.owner.openAiKey = "";
                             }
                             this.key.Clear();
                             this.view.Snapshot = null;
                             this.view.LastSuccess = default(DateTimeOffset?);
                             this.view.Error = null;
                             this.view.Issue = null;
-                            this.ayj.ForgetUsageService(this.id);
+                            this.owner.ForgetUsageService(this.id);
                             this.remove.IsEnabled = false;
                             this.hint.Text = "새 키를 붙여 넣으면 다시 연결할 수 있습니다.";
-                            this.ayj.Feedback(this.feedback, "연결 해제됨", "저장된 키를 삭제했습니다. 다시 연결하거나 위에서 다른 서비스로 전환할 수 있습니다.", false);
-                            this.ayj.RefreshLocalExtras();
-                            this.ayj.Render(this.ayj.elevenView, false);
-                            this.ayj.UpdateFooter();
+                            this.owner.Feedback(this.feedback, "연결 해제됨", "저장된 키를 삭제했습니다. 다시 연결하거나 위에서 다른 서비스로 전환할 수 있습니다.", false);
+                            this.owner.RefreshLocalExtras();
+                            this.owner.Render(this.owner.elevenView, false);
+                            this.owner.UpdateFooter();
                         }
                     }
                     catch
                     {
-                        this.ayj.Feedback(this.feedback, "연결 해제 실패", "키를 삭제하지 못했습니다. 위젯을 다시 실행한 뒤 시도해 주세요.", true);
+                        this.owner.Feedback(this.feedback, "연결 해제 실패", "키를 삭제하지 못했습니다. 위젯을 다시 실행한 뒤 시도해 주세요.", true);
                     }
                 }
             }
@@ -363,16 +385,29 @@ namespace UsageWidget
 
             public Action updateState;
 
-            public WidgetWindow azh;
+            public WidgetWindow owner;
+
+            /// <summary>
+            /// The delegate fields run this editor's own methods.
+            /// </summary>
+            public dz()
+            {
+                this.rememberResult = this.azj;
+                this.clearRecovery = this.azk;
+                this.openBrowser = this.azl;
+                this.installed = this.azo;
+                this.updateActions = this.azp;
+                this.updateState = this.azq;
+            }
 
             public void azj()
             {
                 // Records the view's state when this panel's own feedback was shown. azq compares
                 // against it, so the operation message is only replaced once the view has really
                 // changed.
-                this.operationSnapshot = this.azh.codexView.Snapshot;
-                this.operationLastSuccess = this.azh.codexView.LastSuccess;
-                this.operationError = this.azh.codexView.Error;
+                this.operationSnapshot = this.owner.codexView.Snapshot;
+                this.operationLastSuccess = this.owner.codexView.LastSuccess;
+                this.operationError = this.owner.codexView.Error;
             }
 
             public void azk()
@@ -396,11 +431,11 @@ namespace UsageWidget
                                 UseShellExecute = true
                             });
                         });
-                        this.azh.Feedback(this.feedback, "브라우저 로그인 대기", "브라우저에서 Codex 계정으로 로그인하세요. 완료하면 자동으로 갱신합니다. 최대 3분 동안 기다립니다.\n이 창을 닫아도 로그인 대기는 계속됩니다.", false);
+                        this.owner.Feedback(this.feedback, "브라우저 로그인 대기", "브라우저에서 Codex 계정으로 로그인하세요. 완료하면 자동으로 갱신합니다. 최대 3분 동안 기다립니다.\n이 창을 닫아도 로그인 대기는 계속됩니다.", false);
                     }
                     catch
                     {
-                        this.azh.Feedback(this.feedback, "브라우저를 열지 못했습니다", "다시 열거나 로그인 주소를 복사해 브라우저에 붙여 넣으세요. 로그인 대기는 계속됩니다.", true);
+                        this.owner.Feedback(this.feedback, "브라우저를 열지 못했습니다", "다시 열거나 로그인 주소를 복사해 브라우저에 붙여 넣으세요. 로그인 대기는 계속됩니다.", true);
                     }
                 }
             }
@@ -422,11 +457,11 @@ namespace UsageWidget
                         });
                         // The login URL is a live sign-in link, so the message warns against
                         // sharing it.
-                        this.azh.Feedback(this.feedback, "로그인 주소를 복사했습니다", "브라우저 주소창에 붙여 넣어 로그인하세요. 이 주소를 다른 사람에게 공유하지 마세요.", false);
+                        this.owner.Feedback(this.feedback, "로그인 주소를 복사했습니다", "브라우저 주소창에 붙여 넣어 로그인하세요. 이 주소를 다른 사람에게 공유하지 마세요.", false);
                     }
                     catch
                     {
-                        this.azh.Feedback(this.feedback, "주소를 복사하지 못했습니다", "잠시 후 다시 누르거나 브라우저 다시 열기를 이용하세요.", true);
+                        this.owner.Feedback(this.feedback, "주소를 복사하지 못했습니다", "잠시 후 다시 누르거나 브라우저 다시 열기를 이용하세요.", true);
                     }
                 }
             }
@@ -434,7 +469,7 @@ namespace UsageWidget
             public bool azo()
             {
                 bool result;
-                if (this.azh.demo)
+                if (this.owner.demo)
                 {
                     result = true;
                 }
@@ -481,12 +516,12 @@ namespace UsageWidget
             {
                 // While a login is pending or checking is disabled, the in-progress message is
                 // kept as it is.
-                if (this.check.IsEnabled && !this.azh.loginPending)
+                if (this.check.IsEnabled && !this.owner.loginPending)
                 {
                     this.updateActions();
                     // Snapshot is compared by reference; any new snapshot object counts as a
                     // change even if its contents are equal.
-                    bool changed = !this.operationFeedback || !object.ReferenceEquals(this.operationSnapshot, this.azh.codexView.Snapshot) || !this.operationLastSuccess.Equals(this.azh.codexView.LastSuccess) || this.operationError != this.azh.codexView.Error;
+                    bool changed = !this.operationFeedback || !object.ReferenceEquals(this.operationSnapshot, this.owner.codexView.Snapshot) || !this.operationLastSuccess.Equals(this.owner.codexView.LastSuccess) || this.operationError != this.owner.codexView.Error;
                     if (changed)
                     {
                         this.operationFeedback = false;
@@ -494,11 +529,11 @@ namespace UsageWidget
                         {
                             if (this.environment.Distribution.Length > 0)
                             {
-                                this.azh.Feedback(this.feedback, "WSL 연결을 확인해 주세요", this.environment.Hint.Text, true);
+                                this.owner.Feedback(this.feedback, "WSL 연결을 확인해 주세요", this.environment.Hint.Text, true);
                             }
                             else
                             {
-                                this.azh.FeedbackIssue(this.feedback, "codex", new ConnectionException(ConnectionDiagnostics.CodexMissing(!string.IsNullOrWhiteSpace(this.path.Text))));
+                                this.owner.FeedbackIssue(this.feedback, "codex", new ConnectionException(ConnectionDiagnostics.CodexMissing(!string.IsNullOrWhiteSpace(this.path.Text))));
                             }
                         }
                         else
@@ -506,36 +541,36 @@ namespace UsageWidget
                             // Compared ordinally against the saved distribution. A different pick
                             // is only pending until a check succeeds, so the old connection stays
                             // in use until then.
-                            if (!string.Equals(this.environment.Distribution, this.azh.settings.CodexWslDistribution, StringComparison.Ordinal))
+                            if (!string.Equals(this.environment.Distribution, this.owner.settings.CodexWslDistribution, StringComparison.Ordinal))
                             {
-                                this.azh.Feedback(this.feedback, "연결 환경 선택됨", "연결 확인에 성공하면 선택한 환경으로 전환합니다. 기존 연결은 그때까지 유지됩니다.", false);
+                                this.owner.Feedback(this.feedback, "연결 환경 선택됨", "연결 확인에 성공하면 선택한 환경으로 전환합니다. 기존 연결은 그때까지 유지됩니다.", false);
                             }
                             else
                             {
-                                if (!this.azh.IsServiceActive("codex"))
+                                if (!this.owner.IsServiceActive("codex"))
                                 {
-                                    this.azh.Feedback(this.feedback, "설치 확인 완료 · 연결 준비", this.azh.InactiveServiceMessage, false);
+                                    this.owner.Feedback(this.feedback, "설치 확인 완료 · 연결 준비", this.owner.InactiveServiceMessage, false);
                                 }
                                 else
                                 {
-                                    bool connected = this.azh.codexView.LastSuccess != null && string.IsNullOrEmpty(this.azh.codexView.Error);
+                                    bool connected = this.owner.codexView.LastSuccess != null && string.IsNullOrEmpty(this.owner.codexView.Error);
                                     if (connected)
                                     {
-                                        this.azh.Feedback(this.feedback, "연결됨", "기존 Codex 로그인으로 사용량을 확인했습니다.", false);
+                                        this.owner.Feedback(this.feedback, "연결됨", "기존 Codex 로그인으로 사용량을 확인했습니다.", false);
                                     }
                                     else
                                     {
-                                        this.azh.Feedback(this.feedback, "설치 확인 완료 · 연결 준비", "연결 확인을 눌러 로그인과 사용량을 확인하세요. 처음 연결한다면 브라우저로 로그인하세요.", false);
+                                        this.owner.Feedback(this.feedback, "설치 확인 완료 · 연결 준비", "연결 확인을 눌러 로그인과 사용량을 확인하세요. 처음 연결한다면 브라우저로 로그인하세요.", false);
                                     }
-                                    if (this.azh.codexView.Issue != null)
+                                    if (this.owner.codexView.Issue != null)
                                     {
-                                        this.azh.FeedbackIssue(this.feedback, "codex", new ConnectionException(this.azh.codexView.Issue));
+                                        this.owner.FeedbackIssue(this.feedback, "codex", new ConnectionException(this.owner.codexView.Issue));
                                     }
                                     else
                                     {
-                                        if (!string.IsNullOrEmpty(this.azh.codexView.Error))
+                                        if (!string.IsNullOrEmpty(this.owner.codexView.Error))
                                         {
-                                            this.azh.Feedback(this.feedback, "연결을 확인해 주세요", this.azh.codexView.Error, true);
+                                            this.owner.Feedback(this.feedback, "연결을 확인해 주세요", this.owner.codexView.Error, true);
                                         }
                                     }
                                 }
@@ -547,7 +582,7 @@ namespace UsageWidget
 
             public void azr()
             {
-                bool idle = !this.azh.loginPending && this.check.IsEnabled;
+                bool idle = !this.owner.loginPending && this.check.IsEnabled;
                 if (idle)
                 {
                     this.operationFeedback = false;
@@ -557,7 +592,7 @@ namespace UsageWidget
 
             public void azs(object s, TextChangedEventArgs e)
             {
-                bool idle = !this.azh.loginPending && this.check.IsEnabled;
+                bool idle = !this.owner.loginPending && this.check.IsEnabled;
                 if (idle)
                 {
                     this.operationFeedback = false;
@@ -571,7 +606,7 @@ namespace UsageWidget
                 openFileDialog.Filter = L.Text("Codex 실행 파일 (*.exe)|*.exe");
                 openFileDialog.CheckFileExists = true;
                 OpenFileDialog dialog = openFileDialog;
-                bool? result = dialog.ShowDialog(this.azh.servicesWindow);
+                bool? result = dialog.ShowDialog(this.owner.servicesWindow);
                 bool valueOrDefault = result.GetValueOrDefault();
                 // ShowDialog returns true only when a file was confirmed; cancel or close leaves
                 // the path untouched.

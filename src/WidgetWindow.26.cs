@@ -33,75 +33,78 @@ namespace UsageWidget
 {
     public partial class WidgetWindow : LocalizedWindow
     {
-        private async void ConnectCodex(string feedback, Action updateState, Func<bool> installed, Action<string, bool> setPath, Action clearRecovery, Action updateActions, Button login, Button cancel, Button check, Button browse, TextBox path, EnvironmentRunner environment, Action rememberResult)
+        // ConnectCodex and TestCodex belong to the Codex editor dz (WidgetWindow.25.cs).
+        sealed partial class dz
         {
-            if (!RequireServiceConnection("codex", feedback)) return;
-            if (demo) { Feedback(feedback, "미리보기", "실제 로그인 페이지는 열지 않습니다.", false); return; }
-            if (IsServiceConnectionPending("codex")) { Feedback(feedback, "조회 진행 중", "현재 조회 또는 로그인이 끝난 뒤 다시 눌러 주세요.", false); return; }
+        public async void ConnectCodex(ConnectionFeedback feedback, Action updateState, Func<bool> installed, Action<string, bool> setPath, Action clearRecovery, Action updateActions, Button login, Button cancel, Button check, Button browse, TextBox path, ConnectionEnvironmentPicker environment, Action rememberResult)
+        {
+            if (!owner.RequireServiceConnection("codex", feedback)) return;
+            if (owner.demo) { owner.Feedback(feedback, "미리보기", "실제 로그인 페이지는 열지 않습니다.", false); return; }
+            if (owner.IsServiceConnectionPending("codex")) { owner.Feedback(feedback, "조회 진행 중", "현재 조회 또는 로그인이 끝난 뒤 다시 눌러 주세요.", false); return; }
             string previousPath = path.Text.Trim(); string previousEnvironment = environment.Distribution;
             if (!installed()) { updateState(); return; }
             // A path is only checked when no WSL distribution is chosen; an empty path means
             // automatic search, and anything else must be an existing .exe.
             if (previousEnvironment.Length == 0 && previousPath.Length > 0 && (!File.Exists(previousPath) || !string.Equals(Path.GetExtension(previousPath), ".exe", StringComparison.OrdinalIgnoreCase)))
-            { Feedback(feedback, "실행 파일을 확인해 주세요", "존재하는 codex.exe를 선택하거나 경로를 비워 자동 검색하세요.", true); return; }
+            { owner.Feedback(feedback, "실행 파일을 확인해 주세요", "존재하는 codex.exe를 선택하거나 경로를 비워 자동 검색하세요.", true); return; }
             IDisposable connectionReservation;
             // A failed reservation returns silently, leaving the caller's controls unchanged,
             // since nothing was disabled yet.
-            if (!TryReserveServiceConnection("codex", out connectionReservation)) return;
+            if (!owner.TryReserveServiceConnection("codex", out connectionReservation)) return;
             // Linked to the shared connections token so disconnecting all services also aborts
             // this login, while the cancel button can cancel only this operation.
-            CancellationTokenSource operation = CancellationTokenSource.CreateLinkedTokenSource(ServiceConnectionsToken);
-            codexLoginOperation = operation; operationFeedback = true;
-            clearCodexBrowserRecovery = clearRecovery;
-            login.IsEnabled = false; check.IsEnabled = false; path.IsEnabled = false; browse.IsEnabled = false; environment.SetEnabled(false); loginPending = true; cancel.Visibility = System.Windows.Visibility.Visible;
-            Feedback(feedback, "로그인 준비 중", "Codex를 실행하고 로그인 주소를 준비합니다. 브라우저가 열릴 때까지 잠시 기다려 주세요.", false);
-            UpdateFooter();
+            CancellationTokenSource operation = CancellationTokenSource.CreateLinkedTokenSource(owner.ServiceConnectionsToken);
+            owner.codexLoginOperation = operation; operationFeedback = true;
+            owner.clearCodexBrowserRecovery = clearRecovery;
+            login.IsEnabled = false; check.IsEnabled = false; path.IsEnabled = false; browse.IsEnabled = false; environment.SetEnabled(false); owner.loginPending = true; cancel.Visibility = System.Windows.Visibility.Visible;
+            owner.Feedback(feedback, "로그인 준비 중", "Codex를 실행하고 로그인 주소를 준비합니다. 브라우저가 열릴 때까지 잠시 기다려 주세요.", false);
+            owner.UpdateFooter();
             bool persisted = false;
             string oldPath = null; string oldDistribution = null;
             try
             {
-                await WaitForServiceRefreshAsync("codex", operation.Token);
+                await owner.WaitForServiceRefreshAsync("codex", operation.Token);
                 // The connection may have been disconnected or reassigned while waiting for a
                 // running refresh; re-checking here keeps a stale login from writing settings.
-                ThrowIfServiceConnectionChanged("codex", connectionReservation);
-                UsageSnapshot loginSnapshot = await codex.LoginAsync(previousPath, previousEnvironment, status => SetCodexProgress(feedback, status, operation), operation.Token);
+                owner.ThrowIfServiceConnectionChanged("codex", connectionReservation);
+                UsageSnapshot loginSnapshot = await owner.codex.LoginAsync(previousPath, previousEnvironment, status => owner.SetCodexProgress(feedback, status, operation), operation.Token);
                 // A cancelled or closing login returns without touching settings; the finally
                 // block still restores the controls.
-                if (operation.IsCancellationRequested || exiting) return;
+                if (operation.IsCancellationRequested || owner.exiting) return;
                 // Checked again after the login call because the login can take minutes, long
                 // enough for the service selection to change underneath it.
-                ThrowIfServiceConnectionChanged("codex", connectionReservation);
-                oldPath = settings.CodexPath; oldDistribution = settings.CodexWslDistribution;
-                settings.CodexPath = previousPath; settings.CodexWslDistribution = previousEnvironment;
+                owner.ThrowIfServiceConnectionChanged("codex", connectionReservation);
+                oldPath = owner.settings.CodexPath; oldDistribution = owner.settings.CodexWslDistribution;
+                owner.settings.CodexPath = previousPath; owner.settings.CodexWslDistribution = previousEnvironment;
                 // Set before the save so a save failure is reported as "usage read but settings
                 // not saved" rather than as a login error.
                 persisted = true;
                 // The settings object is mutated before the save so the saved file holds the new
                 // path; on failure the old values are restored so memory never disagrees with
                 // disk, and the exception still reaches the outer handler.
-                try { SettingsStore.Save(settings); }
+                try { SettingsStore.Save(owner.settings); }
                 catch
                 {
-                    settings.CodexPath = oldPath;
-                    settings.CodexWslDistribution = oldDistribution;
+                    owner.settings.CodexPath = oldPath;
+                    owner.settings.CodexWslDistribution = oldDistribution;
                     throw;
                 }
-                CommitVerifiedServiceSelection("codex");
-                codexView.Snapshot = loginSnapshot;
-                codexView.LastSuccess = DateTimeOffset.Now; codexView.Error = null; codexView.Issue = null; RefreshSucceeded(codexView); ForgetUsageService("codex"); ObserveUsage(codexView, CodexUsageSource());
-                Feedback(feedback, "로그인 완료", "Codex 사용량을 확인했습니다. 이후에는 자동 갱신됩니다.", false);
+                owner.CommitVerifiedServiceSelection("codex");
+                owner.codexView.Snapshot = loginSnapshot;
+                owner.codexView.LastSuccess = DateTimeOffset.Now; owner.codexView.Error = null; owner.codexView.Issue = null; owner.RefreshSucceeded(owner.codexView); owner.ForgetUsageService("codex"); owner.ObserveUsage(owner.codexView, owner.CodexUsageSource());
+                owner.Feedback(feedback, "로그인 완료", "Codex 사용량을 확인했습니다. 이후에는 자동 갱신됩니다.", false);
             }
             catch (OperationCanceledException)
             {
-                if (!exiting) Feedback(feedback, "로그인 취소됨", "새 로그인 대기를 종료했습니다. 기존 위젯 설정과 이력은 유지됩니다.", false);
+                if (!owner.exiting) owner.Feedback(feedback, "로그인 취소됨", "새 로그인 대기를 종료했습니다. 기존 위젯 설정과 이력은 유지됩니다.", false);
             }
             catch (Exception ex)
             {
-                if (!exiting)
+                if (!owner.exiting)
                 {
-                    if (persisted) Feedback(feedback, "조회 성공 · 설정 저장 실패", "위젯을 다시 실행한 뒤 연결을 확인해 주세요.", true);
-                    else if (ex is TimeoutException) Feedback(feedback, "로그인 대기 시간 초과", ex.Message, true);
-                    else FeedbackIssue(feedback, "codex", ex);
+                    if (persisted) owner.Feedback(feedback, "조회 성공 · 설정 저장 실패", "위젯을 다시 실행한 뒤 연결을 확인해 주세요.", true);
+                    else if (ex is TimeoutException) owner.Feedback(feedback, "로그인 대기 시간 초과", ex.Message, true);
+                    else owner.FeedbackIssue(feedback, "codex", ex);
                 }
             }
             finally
@@ -109,74 +112,75 @@ namespace UsageWidget
                 clearRecovery();
                 // Fields are cleared only if they still point at this call's objects, so a newer
                 // login started afterwards keeps its own cancel and recovery hooks.
-                if (ReferenceEquals(clearCodexBrowserRecovery, clearRecovery)) clearCodexBrowserRecovery = null;
-                if (ReferenceEquals(codexLoginOperation, operation)) codexLoginOperation = null;
+                if (ReferenceEquals(owner.clearCodexBrowserRecovery, clearRecovery)) owner.clearCodexBrowserRecovery = null;
+                if (ReferenceEquals(owner.codexLoginOperation, operation)) owner.codexLoginOperation = null;
                 // The token source is disposed only after the field referring to it is cleared, so
                 // the cancel button cannot reach a disposed source.
                 rememberResult(); operation.Dispose();
-                connectionReservation.Dispose(); loginPending = false;
+                connectionReservation.Dispose(); owner.loginPending = false;
                 login.IsEnabled = true; check.IsEnabled = true; path.IsEnabled = true; browse.IsEnabled = true; environment.SetEnabled(true); cancel.Visibility = System.Windows.Visibility.Collapsed;
                 // MinValue forces the next scheduled refresh to run immediately with whatever
                 // settings ended up saved.
-                updateActions(); nextRefresh = DateTimeOffset.MinValue; if (!exiting) { Render(codexView, true); UpdateServiceVisibility(); UpdateFooter(); }
+                updateActions(); owner.nextRefresh = DateTimeOffset.MinValue; if (!owner.exiting) { owner.Render(owner.codexView, true); owner.UpdateServiceVisibility(); owner.UpdateFooter(); }
             }
         }
 
-        private async void TestCodex(string feedback, Action updateState, Func<bool> installed, Action<string, bool> setPath, Action updateActions, Button check, Button login, Button browse, TextBox path, EnvironmentRunner environment, Action rememberResult)
+        public async void TestCodex(ConnectionFeedback feedback, Action updateState, Func<bool> installed, Action<string, bool> setPath, Action updateActions, Button check, Button login, Button browse, TextBox path, ConnectionEnvironmentPicker environment, Action rememberResult)
         {
-            if (!RequireServiceConnection("codex", feedback)) return;
-            if (IsServiceConnectionPending("codex")) { Feedback(feedback, "조회 진행 중", "현재 조회 또는 로그인이 끝난 뒤 다시 눌러 주세요.", false); return; }
-            if (demo) { Feedback(feedback, "미리보기", "실제 연결과 설정은 변경하지 않았습니다.", false); return; }
+            if (!owner.RequireServiceConnection("codex", feedback)) return;
+            if (owner.IsServiceConnectionPending("codex")) { owner.Feedback(feedback, "조회 진행 중", "현재 조회 또는 로그인이 끝난 뒤 다시 눌러 주세요.", false); return; }
+            if (owner.demo) { owner.Feedback(feedback, "미리보기", "실제 연결과 설정은 변경하지 않았습니다.", false); return; }
             string previousPath = path.Text.Trim(); string previousEnvironment = environment.Distribution;
             if (!installed()) { updateState(); return; }
             if (previousEnvironment.Length == 0 && previousPath.Length > 0 && (!File.Exists(previousPath) || !string.Equals(Path.GetExtension(previousPath), ".exe", StringComparison.OrdinalIgnoreCase)))
-            { Feedback(feedback, "실행 파일을 확인해 주세요", "‘고급 설정’에서 존재하는 codex.exe를 선택하거나 경로를 비워 자동 검색하세요.", true); return; }
+            { owner.Feedback(feedback, "실행 파일을 확인해 주세요", "‘고급 설정’에서 존재하는 codex.exe를 선택하거나 경로를 비워 자동 검색하세요.", true); return; }
             IDisposable connectionReservation;
-            if (!TryReserveServiceConnection("codex", out connectionReservation)) return;
+            if (!owner.TryReserveServiceConnection("codex", out connectionReservation)) return;
             operationFeedback = true;
-            check.IsEnabled = false; login.IsEnabled = false; path.IsEnabled = false; browse.IsEnabled = false; environment.SetEnabled(false); Feedback(feedback, "연결 확인 중…", "Codex 로그인과 사용량을 확인합니다.", false);
+            check.IsEnabled = false; login.IsEnabled = false; path.IsEnabled = false; browse.IsEnabled = false; environment.SetEnabled(false); owner.Feedback(feedback, "연결 확인 중…", "Codex 로그인과 사용량을 확인합니다.", false);
             bool persisted = false;
             try
             {
-                await WaitForServiceRefreshAsync("codex", ServiceConnectionsToken);
-                ThrowIfServiceConnectionChanged("codex", connectionReservation);
+                await owner.WaitForServiceRefreshAsync("codex", owner.ServiceConnectionsToken);
+                owner.ThrowIfServiceConnectionChanged("codex", connectionReservation);
                 // No cancellation token is passed, so this read runs to completion even if
                 // connections are cancelled; exiting is checked afterwards instead.
-                UsageSnapshot verifiedSnapshot = await codex.ReadAsync(previousPath, previousEnvironment);
-                if (exiting) return;
-                ThrowIfServiceConnectionChanged("codex", connectionReservation);
-                string oldPath = settings.CodexPath; string oldDistribution = settings.CodexWslDistribution;
-                settings.CodexPath = previousPath; settings.CodexWslDistribution = previousEnvironment;
+                UsageSnapshot verifiedSnapshot = await owner.codex.ReadAsync(previousPath, previousEnvironment);
+                if (owner.exiting) return;
+                owner.ThrowIfServiceConnectionChanged("codex", connectionReservation);
+                string oldPath = owner.settings.CodexPath; string oldDistribution = owner.settings.CodexWslDistribution;
+                owner.settings.CodexPath = previousPath; owner.settings.CodexWslDistribution = previousEnvironment;
                 persisted = true;
-                try { SettingsStore.Save(settings); }
+                try { SettingsStore.Save(owner.settings); }
                 catch
                 {
-                    settings.CodexPath = oldPath;
-                    settings.CodexWslDistribution = oldDistribution;
+                    owner.settings.CodexPath = oldPath;
+                    owner.settings.CodexWslDistribution = oldDistribution;
                     throw;
                 }
-                CommitVerifiedServiceSelection("codex");
-                codexView.Snapshot = verifiedSnapshot;
-                codexView.LastSuccess = DateTimeOffset.Now; codexView.Error = null; codexView.Issue = null; RefreshSucceeded(codexView); ForgetUsageService("codex"); ObserveUsage(codexView, CodexUsageSource());
-                Feedback(feedback, "연결 완료", "사용량을 확인했습니다. 이후에는 위젯에서 자동 갱신합니다.", false);
+                owner.CommitVerifiedServiceSelection("codex");
+                owner.codexView.Snapshot = verifiedSnapshot;
+                owner.codexView.LastSuccess = DateTimeOffset.Now; owner.codexView.Error = null; owner.codexView.Issue = null; owner.RefreshSucceeded(owner.codexView); owner.ForgetUsageService("codex"); owner.ObserveUsage(owner.codexView, owner.CodexUsageSource());
+                owner.Feedback(feedback, "연결 완료", "사용량을 확인했습니다. 이후에는 위젯에서 자동 갱신합니다.", false);
             }
             catch (Exception ex)
             {
-                if (exiting) return;
-                if (persisted) Feedback(feedback, "조회 성공 · 설정 저장 실패", "위젯을 다시 실행한 뒤 연결을 확인해 주세요.", true);
+                if (owner.exiting) return;
+                if (persisted) owner.Feedback(feedback, "조회 성공 · 설정 저장 실패", "위젯을 다시 실행한 뒤 연결을 확인해 주세요.", true);
                 else
                 {
-                    FeedbackIssue(feedback, "codex", ex);
+                    owner.FeedbackIssue(feedback, "codex", ex);
                     // The view is marked failed only when the tested path and distribution are the
                     // saved ones; a failed test of an unsaved choice must not mark the working
                     // connection as broken.
-                    if (previousPath == settings.CodexPath && previousEnvironment == settings.CodexWslDistribution)
+                    if (previousPath == owner.settings.CodexPath && previousEnvironment == owner.settings.CodexWslDistribution)
                     {
-                        RefreshFailed(codexView, ex); codexView.Issue = ConnectionDiagnostics.For("codex", ex); codexView.Error = codexView.Issue.Title;
+                        owner.RefreshFailed(owner.codexView, ex); owner.codexView.Issue = ConnectionDiagnostics.For("codex", ex); owner.codexView.Error = owner.codexView.Issue.Title;
                     }
                 }
             }
-            finally { rememberResult(); connectionReservation.Dispose(); check.IsEnabled = true; login.IsEnabled = true; path.IsEnabled = true; browse.IsEnabled = true; environment.SetEnabled(true); updateActions(); if (!exiting) { Render(codexView, true); UpdateFooter(); } }
+            finally { rememberResult(); connectionReservation.Dispose(); check.IsEnabled = true; login.IsEnabled = true; path.IsEnabled = true; browse.IsEnabled = true; environment.SetEnabled(true); updateActions(); if (!owner.exiting) { owner.Render(owner.codexView, true); owner.UpdateFooter(); } }
+        }
         }
 
         /// <summary>

@@ -198,7 +198,7 @@ namespace UsageWidget
                 this.LockDashboardHistory();
                 return;
             }
-            HashSet<string> keys = new HashSet<string>(metrics.Select(new Func<HistoryMetricChoice, string>(this.DashboardMetricKey)), StringComparer.Ordinal);
+            HashSet<string> keys = new HashSet<string>(metrics.Select(new Func<HistoryMetricChoice, string>(DashboardMetricKey)), StringComparer.Ordinal);
             // The list is materialised before removing entries, because the dictionary cannot be
             // modified while its key view is being enumerated.
             foreach (string item in dashboardAnalysisCards.Keys.Where(key => !keys.Contains(key)).ToList())

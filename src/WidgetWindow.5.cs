@@ -110,7 +110,7 @@ namespace UsageWidget {
             card.Card.Tag = "history:insights";
             return card;
         }
-        static TextBlock AddDashboardObservedDateRange(TextBlock value) {
+        TextBlock AddDashboardObservedDateRange(TextBlock value) {
             // Assumes the value text sits in a StackPanel; the range is inserted at index 1,
             // directly under it.
             var block = (StackPanel)value.Parent;

@@ -312,17 +312,6 @@ public partial class WidgetWindow : LocalizedWindow {
     }
     private void SetExtraShown(string id, bool shown) { if (id == "openai") extras.ShowOpenAi = shown; else if (id == "claude") extras.ShowClaude = shown; else if (id == "gemini") extras.ShowGemini = shown; else if (id == "cursor") extras.ShowCursor = shown; }
 
-    private async Task ReadOpenAi() {
-        if (demo) {
-            // The demo shows a fixed snapshot and never touches the network. The flag lets later
-            // renders keep the preview state.
-            showingExtraDemo = true; openAiView.Snapshot = UsageSnapshot.Money("OpenAI API", "$18.42 · 이번 달"); openAiView.Busy = false;
-            openAiView.LastUpdate = DateTimeOffset.Now; openAiView.Error = null; Render(openAiView, false); return; }
-        // Without a key there is nothing to fetch. RenderOpenAi shows the not-connected message
-        // instead.
-        if (String.IsNullOrWhiteSpace(openAiKey)) return;
-        await FetchGatedProvider(openAiView, 60, delegate(HttpClient http) { return OpenAiProvider.Fetch(http, openAiKey); }, delegate { return null; }, Render);
-    }
     private void EmptyExtra(ProviderView view, string badge, string message) {
         // Cards not yet built have no body and are skipped.
         if (view.Body == null) return;

@@ -33,11 +33,6 @@ public partial class WidgetWindow : LocalizedWindow {
 	const string WidgetWebsite = "https://widget-maker.example/";
 	[DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
 	static extern int DwmSetWindowAttribute(IntPtr handle, int attribute, ref int value, int size);
-	private bool HasServiceConnectionWork {
-		// True while any login, refresh or service connection is running. Updates are not applied
-		// during this time.
-		get { return refreshing || claudeConnectionBusy || loginPending || codexLoginOperation != null || higgsfieldOperation != null || serviceConnectionWork.Count > 0; }
-	}
 	readonly System.Threading.CancellationTokenSource updateLifetime = new System.Threading.CancellationTokenSource();
 	bool updateBusy, updateInitialized;
 	DateTime nextUpdateCheckUtc;
@@ -99,57 +94,6 @@ public partial class WidgetWindow : LocalizedWindow {
 			updateInstallButton.IsEnabled = !updateBusy && !exiting;
 		}
 	}
-	async Task CheckForUpdateAsync(bool manual) {
-		// updateBusy is set before the first await, so a manual check and a poll cannot run at
-		// once.
-		if (updateBusy) return;
-		updateBusy = true;
-		SetUpdateStatus(manual ? "GitHub Releases에서 업데이트를 확인하는 중입니다." : "업데이트를 자동 확인하는 중입니다.");
-		try {
-			// The beta token is handed to UpdateSecrets and then cleared from there. If protecting
-			// it fails, the token is blanked in settings and the exception reaches the outer catch
-			// as a check failure.
-			if (!string.IsNullOrWhiteSpace(settings.UpdateBetaToken)) try { await UpdateSecrets.ProtectBetaAsync(settings.UpdateBetaToken); UpdateSecrets.ClearBeta(); } catch (Exception) { settings.UpdateBetaToken = ""; throw; }
-			var release = await UpdateInstaller.CheckAsync(settings.UpdateChannel);
-			if (release == null) { SetUpdateStatus("현재 버전이 최신 버전입니다."); return; }
-			try {
-				preparedUpdate = await UpdateInstaller.DownloadAndVerifyAsync(release, updateLifetime.Token);
-				AutoUpdateInstaller.ValidateStaged(preparedUpdate);
-				if (settings.AutoUpdateEnabled) {
-					if (!UpdateCanRestart(manual)) {
-						// Records the verified archive and release identity with
-						// WaitingForSafeRestart set, so a later apply accepts this attempt instead
-						// of rejecting it as unconfirmed.
-						AutoUpdateAttempt.Save(new AutoUpdateAttempt { AttemptId = Process.GetCurrentProcess().Id + ":" + DateTimeOffset.UtcNow.ToString("O"), Version = preparedUpdate.ReleaseVersion, ArchiveSha256 = preparedUpdate.ArchiveSha256, ReleaseIdentitySha256 = preparedUpdate.ReleaseIdentitySha256, TargetDirectory = AppDomain.CurrentDomain.BaseDirectory, WaitingForSafeRestart = true });
-						SetUpdateStatus("확인된 업데이트가 안전한 시점에 자동으로 적용됩니다.");
-						return;
-					}
-					// Reached only when auto-update is on and a restart is safe right now.
-					await ApplyPreparedUpdateAsync(manual);
-					return;
-				}
-				// Skipped after shutdown has cancelled the lifetime, so a closing window does not
-				// announce an update it will not install.
-				if (!updateLifetime.IsCancellationRequested) SetUpdateStatus(PreparedUpdateStatus());
-			} catch (OperationCanceledException) {
-				// preparedUpdate is kept here, unlike the general failure path below.
-				SetUpdateStatus("업데이트 준비를 중단했습니다. 완성된 신뢰 박스는 재시작 후 검증합니다.");
-			} catch (Exception exception) {
-				// A failed validation or apply removes the staged files best-effort, and the
-				// prepared update is dropped so the install button collapses.
-				if (preparedUpdate != null) { try { AutoUpdateInstaller.CancelStaged(preparedUpdate); } catch { } }
-				preparedUpdate = null;
-				SetUpdateStatus("업데이트 준비 실패: " + LogRedaction.Message(exception.Message));
-			}
-		} catch (Exception exception) {
-			SetUpdateStatus("업데이트 확인 실패: " + LogRedaction.Message(exception.Message));
-		} finally {
-			updateBusy = false;
-			// Re-applies the current message after clearing updateBusy, so the check and install
-			// buttons become enabled again.
-			SetUpdateStatus(updateStatus);
-		}
-	}
 	bool UpdateCanRestart(bool manual) {
 		// Restarting is allowed only when no refresh, login, service connection or shutdown is
 		// under way, so none of that work is cut off by the restart callback.
@@ -158,80 +102,6 @@ public partial class WidgetWindow : LocalizedWindow {
 		// manual check, where the user opened it to ask for this update.
 		foreach (Window owned in OwnedWindows) if (!manual || owned != releaseWindow) return false;
 		return true;
-	}
-	async Task ApplyPreparedUpdateAsync(bool manual) {
-		// Refuses to apply while an earlier recorded attempt is still pending verification and is
-		// not one that was deferred for a safe restart, so the same version is never installed
-		// twice in a row.
-		if (updateAttempt != null && !updateAttempt.WaitingForSafeRestart) throw new InvalidOperationException("이전 업데이트 시도 결과가 아직 확인되지 않았습니다. 같은 버전을 반복 적용하지 않습니다.");
-		// The callback cancels pending update work before closing, so nothing resumes against a
-		// process that is shutting down.
-		await AutoUpdateInstaller.ApplyAsync(preparedUpdate, Process.GetCurrentProcess().Id, delegate { updateLifetime.Cancel(); Close(); System.Windows.Application.Current.Shutdown(); });
-	}
-			async Task ReadClaude() {
-		if (refreshing) return;
-		if (!claudeConfigured) {
-			claudeView.NoData = true;
-			// RenderToken only signals a change, so wrapping on overflow is harmless.
-			claudeView.RenderToken = unchecked(claudeView.RenderToken + 1);
-			return;
-		}
-		var reading = new ClaudeQuotaReading { Snapshot = null, Error = null };
-		TimeSpan? refreshedDelay = null;
-		try {
-			// Waits up to 5 seconds for a catch-up read, unless an attempt within the last 5
-			// seconds was suppressed, in which case waiting would only delay the same outcome.
-			if (settings.RefreshAllOnLogin && !claudeQuota.RecentAttemptWasSuppressed(DateTimeOffset.UtcNow, TimeSpan.FromSeconds(5))) {
-				await claudeQuota.AwaitCatchUpAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(true);
-			}
-			reading = await claudeQuota.ReadWithClaudeCodeAsync(DateTimeOffset.UtcNow);
-			refreshedDelay = reading.RefreshDelay;
-		} catch (Exception exception) {
-			AppendError(exception);
-			// The error reading still carries the suppression time, so the empty-source notice can
-			// be shown after a failure.
-			reading = new ClaudeQuotaReading { Snapshot = null, Error = exception, SuppressionNoticeUntil = claudeQuota.SuppressedUntil };
-		}
-		var gate = claudeQuota.SuppressedUntil;
-		// The event gate only ever moves later. An earlier suppression time never shortens a gate
-		// already in place.
-		if (gate > claudeView.EventGateUntil) claudeView.EventGateUntil = gate;
-		claudeQueryError = reading.Error;
-		claudeQueryRejectsReceipt = reading.RejectsReceipt;
-		// A reading without an error but without limits switches to the session-record fallback.
-		// Any other outcome clears it.
-		SetClaudeUnavailable(reading.MissingLimits && reading.Error == null ? "Claude 세션 기록" : null);
-		if (claudeUnavailableJournal != null) {
-			// A local-log fallback gate is sent to that fallback coordinator when the
-			// observation is recorded; do not copy it into the primary Claude gate.
-		} else if (reading.SuppressionNoticeUntil != null) {
-			claudeView.SourceEmptyNoticeUntil = reading.SuppressionNoticeUntil.Value;
-		}
-		// Taken before Refresh runs, so SuccessfulReadAt and the event gate reflect when the read
-		// finished, not when it was applied.
-		DateTimeOffset readingTime = DateTimeOffset.UtcNow;
-		// Apply under Refresh's suspension so an in-flight catch-up cannot first join this read and then merge a stale result over it.
-		await Refresh(() => {
-			claudeView.DataSourceUnavailable = false;
-			if (claudeQueryError != null) ApplyClaudeQueryError();
-			else if (reading.Snapshot != null) claudeView.ApplyClaude(reading.Snapshot);
-			else if (reading.UnchangedGate != null) claudeView.ReadingGateUntil = reading.UnchangedGate.Value;
-			else if (claudeUnavailableSource == null) {
-				claudeView.SuccessfulReadAt = readingTime;
-				// A clean read clears a stale empty-source notice, but one set by this reading's
-				// suppression stays.
-				if (reading.SuppressionNoticeUntil == null) claudeView.SourceEmptyNoticeUntil = null;
-				// For example, a RefreshDelay of 60 s read at 12:00:00 gates events until
-				// 12:01:00.
-				if (reading.RefreshDelay != null) claudeView.EventGateUntil = readingTime + reading.RefreshDelay.Value;
-				else if (claudeQuota.SuppressedUntil <= readingTime) claudeView.EventGateUntil = null;
-				claudeView.NoData = true;
-			}
-			claudeView.RenderToken = unchecked(claudeView.RenderToken + 1);
-		}, manualClaudeRead: true);
-		// The next refresh is scheduled only after the reading has been applied, and only when the
-		// service supplied a delay.
-		if (refreshedDelay != null) SetNextRefresh(DateTimeOffset.UtcNow + refreshedDelay.Value);
 	}
 	void ApplyClaudeQueryError() {
 		if (claudeQueryError == null) return;
@@ -264,7 +134,7 @@ public partial class WidgetWindow : LocalizedWindow {
 	TextBlock dashboardHistoryStatus;
 	Button dashboardHistoryExport;
 	string dashboardHistoryServiceId, dashboardHistoryMetricKey;
-	int dashboardHistoryDays;
+	int dashboardHistoryDays = 7;
 	bool dashboardHistoryUpdating;
 	bool dashboardHistoryAnalysisOnly;
 	bool dashboardHistoryRefreshPending;
@@ -274,7 +144,7 @@ public partial class WidgetWindow : LocalizedWindow {
 	TextBlock dashboardHistoryRecordsCaption;
 	StackPanel dashboardHistoryRecords;
 	string dashboardHistoryRecordsKey;
-	List<UsageHistoryPoint> dashboardHistoryFiltered;
+	List<UsageHistoryPoint> dashboardHistoryFiltered = new List<UsageHistoryPoint>();
 	readonly Dictionary<string, bool> dashboardHistoryDisclosureStates = new Dictionary<string, bool>();
 	DashboardHistoryInsightCard dashboardHistoryInsights;
 	ComboBox dashboardPreferenceMetric;
@@ -293,7 +163,7 @@ public partial class WidgetWindow : LocalizedWindow {
 	string dashboardLanguage;
 	string dashboardNavigationKey;
 	bool dashboardCollapsed;
-	string dashboardFilter = "전체";
+	string dashboardFilter = "all";
 	bool dashboardFavoritesOnly;
 	string dashboardReturnPage;
 	string dashboardReturnFocus;
@@ -389,7 +259,7 @@ public partial class WidgetWindow : LocalizedWindow {
 	UsageHistoryChart historyChart;
 	Button historyExport;
 	bool historyUpdating;
-	List<UsageHistoryPoint> historyFiltered;
+	List<UsageHistoryPoint> historyFiltered = new List<UsageHistoryPoint>();
 	UsageJournal usageJournal;
 	UsageJournal persistentUsageJournal;
 	string usageTrackingError;

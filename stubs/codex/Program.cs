@@ -189,13 +189,17 @@ namespace CodexStandIn
                     bool done = false;
                     while (!done)
                         using (TcpClient client = listener.AcceptTcpClient())
-                            done = Answer(client.GetStream());
+                        {
+                            // A request that stalls or drops only loses its own connection.
+                            client.ReceiveTimeout = 10000;
+                            try { done = Answer(client.GetStream()); }
+                            catch (IOException) { }
+                        }
                     listener.Stop();
                 }
                 catch (SocketException) { }
                 catch (ObjectDisposedException) { }
                 catch (InvalidOperationException) { }
-                catch (IOException) { }
             }
 
             /// <summary>Answers one request to the listener; true when it ended the sign-in.</summary>
@@ -231,7 +235,8 @@ namespace CodexStandIn
                     catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
                     { error = "could not save auth.json: " + exception.Message; }
                 }
-                Reply(stream, "200 OK", error == null ? "Signed in to Codex. You can close this window." : "Sign-in failed: " + error);
+                try { Reply(stream, "200 OK", error == null ? "Signed in to Codex. You can close this window." : "Sign-in failed: " + error); }
+                catch (IOException) { }
                 Send(new Dictionary<string, object> { { "method", "account/login/completed" }, { "params", new Dictionary<string, object> { { "loginId", Id }, { "success", error == null }, { "error", error } } } });
                 return true;
             }
