@@ -1915,6 +1915,7 @@ namespace UsageWidget
             catalog["선택한 WSL 배포판을 확인하지 못했습니다. WSL을 실행한 뒤 다시 확인해 주세요."] = "Could not check the selected WSL distribution. Start WSL, then try again.";
             catalog["선택한 WSL 배포판에 Claude Code를 설치한 뒤 다시 연결해 주세요."] = "Install Claude Code in the selected WSL distribution, then connect again.";
             catalog["WSL Claude 설정이 심볼릭 링크여서 자동으로 변경하지 않았습니다."] = "The WSL Claude settings file is a symbolic link and was left unchanged.";
+            catalog["설정 파일이 링크여서 자동으로 변경하지 않았습니다."] = "The settings file is a link and was left unchanged.";
             catalog["WSL Claude 설정에 접근하지 못했습니다. 배포판과 파일 권한을 확인해 주세요."] = "Could not access WSL Claude settings. Check the distribution and file permissions.";
             catalog["WSL에서 Windows 앱을 실행할 수 없습니다. WSL 상호 운용성을 켠 뒤 다시 연결해 주세요."] = "WSL cannot run Windows apps. Enable WSL interoperability, then connect again.";
             catalog["WSL 배포판을 실행할 수 없습니다. Windows 터미널에서 해당 배포판이 정상적으로 열리는지 확인한 뒤 다시 탐색해 주세요."] = "Could not start the WSL distribution. Open it in Windows Terminal, then scan again.";
