@@ -15,7 +15,7 @@ namespace UsageWidget {
             Id = id;
         }
 
-        public string Id { get; private set; }
+        public string Id { get; set; }
         public UsageSnapshot Snapshot { get; set; }
         public DateTimeOffset? LastSuccess { get; set; }
         public string Error { get; set; }
