@@ -17,7 +17,7 @@ using WpfBrush = System.Windows.Media.Brush;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
 using WpfRuntimeHelpers = System.Runtime.CompilerServices.RuntimeHelpers;
 using WinForms = System.Windows.Forms;
-using static UsageWidget.AppSetup;
+using static UsageWidget.WidgetWindow;
 
 namespace UsageWidget
 {

@@ -67,7 +67,7 @@ namespace UsageWidget
                 // The connection may have been disconnected or reassigned while waiting for a
                 // running refresh; re-checking here keeps a stale login from writing settings.
                 owner.ThrowIfServiceConnectionChanged("codex", connectionReservation);
-                UsageSnapshot loginSnapshot = await owner.codex.LoginAsync(previousPath, previousEnvironment, status => owner.SetCodexProgress(feedback, status, operation), operation.Token);
+                UsageSnapshot loginSnapshot = await owner.codex.LoginAsync(previousPath, previousEnvironment, status => SetCodexProgress(feedback, status, operation), operation.Token);
                 // A cancelled or closing login returns without touching settings; the finally
                 // block still restores the controls.
                 if (operation.IsCancellationRequested || owner.exiting) return;
