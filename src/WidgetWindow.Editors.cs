@@ -113,16 +113,7 @@ namespace UsageWidget
             body.Children.Add(officialGuide);
             StackPanel advanced = new LocalizedStackPanel();
             advanced.Children.Add(ConnectionText("자동 검색에 실패한 경우에만 codex.exe를 선택하세요.", 11, "#647070", FontWeights.Normal, new Thickness(0, 0, 0, 8)));
-            Grid pathRow = new LocalizedGrid();
-            pathRow.ColumnDefinitions.Add(new ColumnDefinition());
-            pathRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            editor.path = new LocalizedTextBox { Text = settings.CodexPath };
-            AutomationProperties.SetName(editor.path, "Codex 실행 파일 경로");
-            pathRow.Children.Add(editor.path);
-            editor.browse = new LocalizedButton { ContentTemplate = ActionTextTemplate(), FontSize = 14, MinHeight = 38, Content = "찾기", Margin = new Thickness(8, 0, 0, 0) };
-            Grid.SetColumn(editor.browse, 1);
-            pathRow.Children.Add(editor.browse);
-            advanced.Children.Add(pathRow);
+            advanced.Children.Add(ExecutablePathRow(settings.CodexPath, "Codex 실행 파일 경로", out editor.path, out editor.browse));
             Details(body, "고급 설정 · Codex 실행 파일 위치", advanced);
             body.Children.Add(ConnectionText("Codex 구독 한도와 추가 크레딧을 표시합니다. 일반 ChatGPT 대화의 남은 횟수는 포함하지 않습니다.", 11, "#647070", FontWeights.Normal, new Thickness(0, 16, 0, 0)));
 
