@@ -221,7 +221,7 @@ namespace UsageWidget {
             public string Name { get; private set; }
             public ImageSource Icon { get { return ServiceIcons.Get(Value); } }
             /// <summary>
-            /// Used by text search and screen readers of the combo box.
+            /// Used by text search, screen readers and ChoiceTemplate's name.
             /// </summary>
             public override string ToString() { return L.Text(Name); }
         }
@@ -256,8 +256,10 @@ namespace UsageWidget {
                 icon.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 8, 0));
                 icon.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
                 row.AppendChild(icon);
-                var name = new FrameworkElementFactory(typeof(LocalizedTextBlock));
-                name.SetBinding(TextBlock.TextProperty, new Binding("Name"));
+                // A factory creates only types with a public constructor, so a plain block shows
+                // the choice itself, whose ToString is the translated name.
+                var name = new FrameworkElementFactory(typeof(TextBlock));
+                name.SetBinding(TextBlock.TextProperty, new Binding());
                 name.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
                 name.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
                 row.AppendChild(name);
