@@ -167,6 +167,7 @@ namespace UsageWidget {
             // The normal refresh glyph is kept while a refresh runs; otherwise a warning glyph
             // replaces it when attention is needed.
             refreshButton.Content = (refreshing || !needsAttention) ? "\uE72C" : "\uE7BA";
+            refreshButton.IsEnabled = !refreshing;
             refreshButton.Foreground = needsAttention ? BrushOf("#91501F") : Muted;
             string status = StatusTooltip();
             // The tooltip is created once and then reused, with only its content updated, so an
