@@ -48,14 +48,7 @@ namespace UsageWidget {
                 { "Version", state.Version }, { "ServiceId", state.ServiceId }, { "Shown", state.Shown }, { "Completed", state.Completed }
             };
             byte[] bytes = new UTF8Encoding(false).GetBytes(new JavaScriptSerializer().Serialize(value));
-            string path = Path.Combine(dataDir, FileName);
-            Directory.CreateDirectory(dataDir);
-            string temporary = Path.Combine(dataDir, "." + FileName + "." + Guid.NewGuid().ToString("N") + ".tmp");
-            try {
-                using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { stream.Write(bytes, 0, bytes.Length); stream.Flush(true); }
-                if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
-            }
-            finally { if (File.Exists(temporary)) File.Delete(temporary); }
+            SettingsStore.WriteAtomically(Path.Combine(dataDir, FileName), bytes);
         }
     }
 }

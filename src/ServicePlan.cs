@@ -42,7 +42,7 @@ namespace UsageWidget {
             if (!IsSupported(id)) throw new ArgumentException("지원하지 않는 서비스입니다.", "id");
             if (!demo) {
                 var value = new Dictionary<string, object> { { "Version", 1 }, { "ServiceId", id } };
-                WriteAtomically(path, new UTF8Encoding(false).GetBytes(new JavaScriptSerializer().Serialize(value)));
+                SettingsStore.WriteAtomically(path, new UTF8Encoding(false).GetBytes(new JavaScriptSerializer().Serialize(value)));
             }
             ActiveServiceId = id;
         }
@@ -58,16 +58,6 @@ namespace UsageWidget {
             catch (UnauthorizedAccessException) { return null; }
             catch (ArgumentException) { return null; }
             catch (InvalidOperationException) { return null; }
-        }
-
-        static void WriteAtomically(string path, byte[] bytes) {
-            string directory = Path.GetDirectoryName(path); Directory.CreateDirectory(directory);
-            string temporary = Path.Combine(directory, "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N") + ".tmp");
-            try {
-                using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { stream.Write(bytes, 0, bytes.Length); stream.Flush(true); }
-                if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
-            }
-            finally { if (File.Exists(temporary)) File.Delete(temporary); }
         }
     }
 }

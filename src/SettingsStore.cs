@@ -245,7 +245,11 @@ namespace UsageWidget
             return double.IsNaN(value) || double.IsInfinity(value) ? null : (object)value;
         }
 
-        private static void WriteAtomically(string path, byte[] bytes)
+        /// <summary>
+        /// Writes a temporary file beside the target and replaces the target with it, so a reader
+        /// sees either the old or the new file; the other data-folder stores write through it too.
+        /// </summary>
+        internal static void WriteAtomically(string path, byte[] bytes)
         {
             string directory = Path.GetDirectoryName(path); Directory.CreateDirectory(directory);
             string temporary = Path.Combine(directory, "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N") + ".tmp");
