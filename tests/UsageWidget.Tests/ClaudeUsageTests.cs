@@ -93,18 +93,10 @@ namespace UsageWidget.Tests {
             Assert.Null(result.Snapshot.Rows.Single().RemainingPercent);
         }
 
-        static string FindStandIn() {
-            for (var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); directory != null; directory = directory.Parent) {
-                var candidate = Path.Combine(directory.FullName, "stubs", "claude", "bin", "Debug", "net48", "claude.exe");
-                if (File.Exists(candidate)) return candidate;
-            }
-            throw new FileNotFoundException("stubs/claude was not built.");
-        }
-
         // Starts the stand-in with the arguments and environment the service itself builds.
         void UseStandIn(string account, string limits) {
             File.WriteAllText(Path.Combine(config, "stand-in.json"), "{\"version\":\"2.1.304\",\"account\":" + account + ",\"limits\":" + limits + "}");
-            string cli = FindStandIn();
+            string cli = StandIns.Find("claude");
             ClaudeQuotaService.StartInfoOverride = (distribution, directory, arguments) => {
                 var info = new ProcessStartInfo(cli, string.Join(" ", arguments.Select(ClaudeQuotaService.Quote))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
                 ClaudeQuotaService.ConfigureEnvironment(info, distribution, directory);

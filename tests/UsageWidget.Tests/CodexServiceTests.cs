@@ -11,7 +11,7 @@ namespace UsageWidget.Tests {
     // Runs CodexService against the stand-in CLI (stubs/codex) the way the window's Codex editor
     // does, with CODEX_HOME pointing the child at a temporary folder.
     public class CodexServiceTests : IDisposable {
-        readonly string cli = FindStandIn();
+        readonly string cli = StandIns.Find("codex");
         readonly string home = Path.Combine(Path.GetTempPath(), "codex-home-" + Guid.NewGuid().ToString("N"));
         readonly string previousHome = Environment.GetEnvironmentVariable("CODEX_HOME");
         readonly long fiveHourReset = DateTimeOffset.UtcNow.AddHours(2).ToUnixTimeSeconds();
@@ -28,14 +28,6 @@ namespace UsageWidget.Tests {
         public void Dispose() {
             Environment.SetEnvironmentVariable("CODEX_HOME", previousHome);
             try { Directory.Delete(home, true); } catch (IOException) { }
-        }
-
-        static string FindStandIn() {
-            for (var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); directory != null; directory = directory.Parent) {
-                var candidate = Path.Combine(directory.FullName, "stubs", "codex", "bin", "Debug", "net48", "codex.exe");
-                if (File.Exists(candidate)) return candidate;
-            }
-            throw new FileNotFoundException("stubs/codex was not built.");
         }
 
         // Plays the browser and the sign-in page: sends the redirect the address asks for.

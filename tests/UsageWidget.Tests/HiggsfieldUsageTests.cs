@@ -11,7 +11,7 @@ namespace UsageWidget.Tests {
         const string Team = "1b4e28ba-2fa1-11d2-883f-0016d3cca427";
         const string Solo = "2c5f39cb-3ab2-42e3-994a-1127e4ddb538";
         readonly string folder = Path.Combine(Path.GetTempPath(), "higgsfield-tests-" + Guid.NewGuid().ToString("N"));
-        readonly string cli = FindStandIn();
+        readonly string cli = StandIns.Find("higgsfield");
         readonly HiggsfieldUsageService service = new HiggsfieldUsageService();
 
         public HiggsfieldUsageTests() {
@@ -24,14 +24,6 @@ namespace UsageWidget.Tests {
             Environment.SetEnvironmentVariable("HIGGSFIELD_STANDIN_STATE", null);
             SettingsStore.DataDirectoryOverride = null;
             Directory.Delete(folder, true);
-        }
-
-        static string FindStandIn() {
-            for (var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); directory != null; directory = directory.Parent) {
-                var candidate = Path.Combine(directory.FullName, "stubs", "higgsfield", "bin", "Debug", "net48", "higgsfield.exe");
-                if (File.Exists(candidate)) return candidate;
-            }
-            throw new FileNotFoundException("stubs/higgsfield was not built.");
         }
 
         void WriteCli(bool signedIn, string selected, double teamCredits = 1234.5) {

@@ -19,7 +19,7 @@ namespace UsageWidget.Tests {
             Directory.CreateDirectory(folder);
             state = Path.Combine(folder, "state.json");
             WriteCosts("usd");
-            server = Process.Start(new ProcessStartInfo(FindStandIn(), "\"" + state + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            server = Process.Start(new ProcessStartInfo(StandIns.Find("usage-api"), "\"" + state + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             var address = new Uri(server.StandardOutput.ReadLine());
             OpenAiUsageService.BaseAddressOverride = address;
             ElevenLabsService.BaseAddressOverride = address;
@@ -33,14 +33,6 @@ namespace UsageWidget.Tests {
             try { server.Kill(); server.WaitForExit(); } catch (InvalidOperationException) { }
             server.Dispose();
             try { Directory.Delete(folder, true); } catch (IOException) { }
-        }
-
-        static string FindStandIn() {
-            for (var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); directory != null; directory = directory.Parent) {
-                var candidate = Path.Combine(directory.FullName, "stubs", "usage-api", "bin", "Debug", "net48", "usage-api.exe");
-                if (File.Exists(candidate)) return candidate;
-            }
-            throw new FileNotFoundException("stubs/usage-api was not built.");
         }
 
         // This month: 1.25 + 2.5 on its first day and 0.75 (in `lastCurrency`) today, a page holding
