@@ -61,7 +61,7 @@ using WpfBrush = System.Windows.Media.Brush;
 [assembly: AssemblyVersion("1.25.33.0")]
 [assembly: AssemblyFileVersion("1.25.33.0")]
 [assembly: AssemblyInformationalVersion("1.25.33.0")]
-[assembly: AssemblyProduct("Usage Meters")]
+[assembly: AssemblyProduct("Nephylo")]
 
 namespace UsageWidget {
     internal static class CodexInstallationDiscovery {

@@ -63,7 +63,7 @@ public partial class WidgetWindow : LocalizedWindow {
       if (claudeQueryError != null) {
         claudeView.Source = "cli";claudeView.Snapshot = null;claudeView.LastSuccess = null;
         claudeView.ReceiptState = ProviderReceiptState.None;claudeView.ReceiptObservedAt = null;claudeView.ReceiptMessage = null;
-        ApplyClaudeQueryError();Render(claudeView, false);AddRetryStatus(claudeView);return;
+        ApplyClaudeQueryError();Render(claudeView, false);return;
       }
       claudeView.Source = "code";
       claudeView.Snapshot = null; claudeView.LastSuccess = null;claudeView.Error = null;claudeView.Issue = null;
@@ -116,7 +116,6 @@ public partial class WidgetWindow : LocalizedWindow {
     } else if (stale) {
       claudeView.Body.Children.Add(T(result.IsDirectQuery ? "새로고침하여 현재 잔여량을 확인하세요." : "Claude Code에서 새 응답 후 갱신됩니다.", 10, "#91501F", FontWeights.Normal));
     }
-    AddRetryStatus(claudeView);
   }
 
   /// <summary>

@@ -488,7 +488,7 @@ namespace UsageWidget
             var source = UsageFreshness.Source(ViewFor(id));
             if (source == "manual") return source;
             if (id == "codex") return CodexUsageSource();
-            if (id == "claude" && source == "code") return ClaudeUsageSource();
+            if (id == "claude") return ClaudeUsageSource();
             return source;
         }
 

@@ -54,19 +54,18 @@ namespace UsageWidget {
                 criticalCombo.Items.Clear();
                 ComboBoxItem selected = null;
                 foreach (var pair in new[] { Tuple.Create(5, "잔량 5% 이하"), Tuple.Create(10, "잔량 10% 이하"), Tuple.Create(0, "잔량 소진(0%)만") }) {
-                    // Critical choices above the low threshold are hidden. With a 10% low
-                    // threshold the list is 5, 10 and 0; with a custom saved threshold of 3, only
-                    // 0 remains.
-                    if (pair.Item1 == 0 || pair.Item1 <= threshold) {
+                    // Critical choices at or above the low threshold are hidden. With a 10% low
+                    // threshold the list is 5 and 0; with a custom saved threshold of 3, only 0
+                    // remains.
+                    if (pair.Item1 == 0 || pair.Item1 < threshold) {
                         var item = new LocalizedComboBoxItem { Content = pair.Item2, Tag = pair.Item1 };
                         criticalCombo.Items.Add(item);
                         if (pair.Item1 == options.CriticalThresholdPercent) selected = item;
                     }
                 }
                 // Falls back to the 0% entry when the saved critical value is no longer offered,
-                // for example saved 10 after the low threshold drops to 10 still shows 5 and 10,
-                // but a saved 10 with threshold 5 leaves only 5 and 0. The 0 entry is always
-                // added, so First cannot throw here.
+                // for example a saved 10 once the low threshold is 10, which leaves only 5 and 0.
+                // The 0 entry is always added, so First cannot throw here.
                 criticalCombo.SelectedItem = selected ?? criticalCombo.Items.Cast<ComboBoxItem>().First(i => (int)i.Tag == 0);
             };
             thresholdCombo.SelectionChanged += (s, e) => updateCritical();

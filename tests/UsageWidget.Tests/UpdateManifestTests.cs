@@ -26,6 +26,26 @@ namespace UsageWidget.Tests {
             }
         }
 
+        [Fact]
+        public void InstallOnThisPcCopiesTheBuiltWidgetIntoTheDataFolder() {
+            string root = Path.Combine(Path.GetTempPath(), "install-" + Guid.NewGuid().ToString("N"));
+            string source = Path.Combine(root, "source"), data = Path.Combine(root, "data"), shortcut = Path.Combine(root, "menu.lnk");
+            try {
+                Directory.CreateDirectory(source);
+                string built = typeof(WidgetInstallation).Assembly.Location;
+                File.Copy(built, Path.Combine(source, "UsageWidget.exe"));
+                File.Copy(built + ".config", Path.Combine(source, "UsageWidget.exe.config"));
+
+                var result = WidgetInstallation.Install(source, data, shortcut, target => false, (path, target) => File.WriteAllText(path, target), () => null, command => { });
+
+                Assert.Equal(Path.Combine(data, "App", "UsageWidget.exe"), result.ExecutablePath);
+                Assert.True(File.Exists(Path.Combine(data, "App", "UsageWidget.exe")));
+                Assert.True(File.Exists(Path.Combine(data, "App", "UsageWidget.exe.config")));
+            } finally {
+                if (Directory.Exists(root)) Directory.Delete(root, true);
+            }
+        }
+
         private static string Envelope(byte[] payload, byte[] signature) {
             return new JavaScriptSerializer().Serialize(new {
                 payloadBase64 = Convert.ToBase64String(payload),
