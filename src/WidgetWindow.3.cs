@@ -412,14 +412,21 @@ namespace UsageWidget
                             queued = null;
                             // The high bit of GetAsyncKeyState(1) is set while that key is held;
                             // clamping is skipped mid-drag so the window is not pulled back while
-                            // the user is still moving it, and the next message after release
-                            // triggers it.
+                            // the user is still moving it; the next message after release, or the
+                            // end of the move loop, triggers it.
                             moving = (GetAsyncKeyState(1) & 32768) != 0;
                             if (!moving)
                             {
                                 reconcile();
                             }
                         });
+                    }
+                    // Message 562 marks the end of the move or size loop, after the button is
+                    // released, so the drag flag is cleared and the bounds are reconciled.
+                    if (message == 562)
+                    {
+                        moving = false;
+                        window.Dispatcher.BeginInvoke(DispatcherPriority.Background, reconcile);
                     }
                     // Returning zero without setting handled leaves the message to normal window
                     // processing; the hook only observes it.
