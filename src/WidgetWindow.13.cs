@@ -228,12 +228,12 @@ namespace UsageWidget
         private void BuildOpenAiSettings(StackPanel body) { BuildApiKeySettings(body, "openai"); }
 
         /// <summary>
-        /// Builds the ElevenLabs or OpenAI key editor. Its controls live in a dw, whose handlers
+        /// Builds the ElevenLabs or OpenAI key editor. Its controls live in an ApiKeySetup, whose handlers
         /// store a key only after a usage read with it has succeeded.
         /// </summary>
         private void BuildApiKeySettings(StackPanel body, string id)
         {
-            dw editor = new dw { owner = this, id = id, isEleven = id == "eleven", view = ViewFor(id) };
+            ApiKeySetup editor = new ApiKeySetup { owner = this, id = id, isEleven = id == "eleven", view = ViewFor(id) };
             editor.savedKey = delegate { return editor.isEleven ? secret : openAiKey; };
             ConnectionSteps(body, "API 연결 · 한 번 설정하면 자동 갱신", new string[] {
                 editor.isEleven ? "키 발급 페이지에서 API 키를 만드세요." : "조직 소유자 계정으로 Admin API 키를 만드세요.",
@@ -268,11 +268,11 @@ namespace UsageWidget
             editor.remove = new LocalizedButton { ContentTemplate = ActionTextTemplate(), FontSize = 14, MinHeight = 38, Content = "저장된 키 삭제 · 연결 해제", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0), IsEnabled = !string.IsNullOrEmpty(editor.savedKey()) };
             advanced.Children.Add(editor.remove);
             Details(body, editor.isEleven ? "표시 범위 · 연결 해제" : "월 예산 · 표시 범위 · 연결 해제", advanced);
-            editor.save.Click += editor.ayo;
-            editor.remove.Click += editor.ayp;
+            editor.save.Click += editor.CheckAndSave;
+            editor.remove.Click += editor.RemoveKey;
             // Registered per service, so a rebuilt editor replaces the earlier refresher.
-            connectionStateRefreshers[id] = editor.ayn;
-            editor.ayn();
+            connectionStateRefreshers[id] = editor.Update;
+            editor.Update();
         }
     }
 }

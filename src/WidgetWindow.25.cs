@@ -13,7 +13,7 @@ namespace UsageWidget
 {
     public partial class WidgetWindow : LocalizedWindow
     {
-        private sealed partial class dw
+        private sealed partial class ApiKeySetup
         {
             public WidgetWindow owner;
 
@@ -37,7 +37,7 @@ namespace UsageWidget
 
             public ConnectionFeedback feedback;
 
-            public void ayn()
+            public void Update()
             {
                 // Feedback is only refreshed while no save is in flight; the save button is
                 // disabled during one, and that operation shows its own messages.
@@ -60,7 +60,7 @@ namespace UsageWidget
                 }
             }
 
-            public async void ayo(object s, RoutedEventArgs e)
+            public async void CheckAndSave(object s, RoutedEventArgs e)
             {
                 if (!this.owner.RequireServiceConnection(this.id, this.feedback))
                 {
@@ -98,29 +98,26 @@ namespace UsageWidget
                         amount = new double?(value);
                     }
                     string key = (this.key.Password.Length == 0) ? this.savedKey() : this.key.Password;
-                    string newValue = key;
                     bool changed;
                     // The key counts as unchanged only when the trimmed input equals the stored
                     // key. Then only an OpenAI budget change counts as a change; for ElevenLabs
                     // (isEleven) nothing does. For example, stored budget 20 and new budget 20
                     // gives false.
-                    if (!(newValue.Trim() != this.savedKey()))
+                    if (key.Trim() == this.savedKey())
                     {
-                        changed = !this.isEleven && !(this.owner.extras.OpenAiMonthlyBudgetUsd == amount);
+                        changed = !this.isEleven && this.owner.extras.OpenAiMonthlyBudgetUsd != amount;
                     }
                     else
                     {
                         changed = true;
                     }
-                    bool destructive = changed;
                     bool storedPhase = false;
                     bool committed = false;
                     IDisposable lease;
                     // A lease is only handed out when no other connect or login for this service
                     // is running; every exit path below disposes it in finally, so it is never
                     // held past this handler.
-                    bool notReserved = !this.owner.TryReserveServiceConnection(this.id, out lease);
-                    if (!notReserved)
+                    if (this.owner.TryReserveServiceConnection(this.id, out lease))
                     {
                         this.save.IsEnabled = false;
                         this.key.IsEnabled = false;
@@ -143,7 +140,6 @@ namespace UsageWidget
                                 // a refresh that would write the same view.
                                 await this.owner.WaitForServiceRefreshAsync(this.id, this.owner.ServiceConnectionsToken);
                                 this.owner.ThrowIfServiceConnectionChanged(this.id, lease);
-                                string text = newValue;
                                 // The probe reads usage with the candidate key; for the OpenAI
                                 // path the candidate budget travels with it, so a bad budget fails
                                 // the check before anything is stored.
@@ -198,7 +194,7 @@ namespace UsageWidget
                                         this.owner.openAiKey = value;
                                     }
                                 };
-                                UsageSnapshot result = await ApiConnectionFlow.CheckAndSaveAsync(text, snapshot, save);
+                                UsageSnapshot result = await ApiConnectionFlow.CheckAndSaveAsync(key, snapshot, save);
                                 // From here on the key is stored. A later exception lands in the
                                 // "saved, switch needs checking" branch rather than being reported
                                 // as a save failure.
@@ -215,7 +211,7 @@ namespace UsageWidget
                                     this.owner.RefreshSucceeded(this.view);
                                     // Cached usage history is dropped only when the key or budget
                                     // actually changed; re-checking the same key keeps it.
-                                    if (destructive)
+                                    if (changed)
                                     {
                                         this.owner.ForgetUsageService(this.id);
                                     }
@@ -290,7 +286,7 @@ namespace UsageWidget
                 }
             }
 
-            public void ayp(object s, RoutedEventArgs e)
+            public void RemoveKey(object s, RoutedEventArgs e)
             {
                 // Removal is refused while a connect or refresh is in progress, since that
                 // operation could save or render the key again after it is cleared.
@@ -343,7 +339,7 @@ namespace UsageWidget
             }
         }
 
-        private sealed partial class dz
+        private sealed partial class CodexSetup
         {
             public bool operationFeedback;
 
@@ -390,33 +386,33 @@ namespace UsageWidget
             /// <summary>
             /// The delegate fields run this editor's own methods.
             /// </summary>
-            public dz()
+            public CodexSetup()
             {
-                this.rememberResult = this.azj;
-                this.clearRecovery = this.azk;
-                this.openBrowser = this.azl;
-                this.installed = this.azo;
-                this.updateActions = this.azp;
-                this.updateState = this.azq;
+                this.rememberResult = this.CaptureOperationState;
+                this.clearRecovery = this.ClearRecovery;
+                this.openBrowser = this.OpenBrowser;
+                this.installed = this.IsInstalled;
+                this.updateActions = this.UpdateActions;
+                this.updateState = this.UpdateState;
             }
 
-            public void azj()
+            public void CaptureOperationState()
             {
-                // Records the view's state when this panel's own feedback was shown. azq compares
-                // against it, so the operation message is only replaced once the view has really
-                // changed.
+                // Records the view's state when this panel's own feedback was shown. UpdateState
+                // compares against it, so the operation message is only replaced once the view has
+                // really changed.
                 this.operationSnapshot = this.owner.codexView.Snapshot;
                 this.operationLastSuccess = this.owner.codexView.LastSuccess;
                 this.operationError = this.owner.codexView.Error;
             }
 
-            public void azk()
+            public void ClearRecovery()
             {
                 this.recovery.Clear();
                 this.recoveryActions.Visibility = Visibility.Collapsed;
             }
 
-            public void azl()
+            public void OpenBrowser()
             {
                 if (this.recovery.Available)
                 {
@@ -440,12 +436,12 @@ namespace UsageWidget
                 }
             }
 
-            public void azm(object s, RoutedEventArgs e)
+            public void ReopenBrowser(object s, RoutedEventArgs e)
             {
                 this.openBrowser();
             }
 
-            public void azn(object s, RoutedEventArgs e)
+            public void CopyLoginUrl(object s, RoutedEventArgs e)
             {
                 if (this.recovery.Available)
                 {
@@ -466,7 +462,7 @@ namespace UsageWidget
                 }
             }
 
-            public bool azo()
+            public bool IsInstalled()
             {
                 bool result;
                 if (this.owner.demo)
@@ -501,7 +497,7 @@ namespace UsageWidget
                 return result;
             }
 
-            public void azp()
+            public void UpdateActions()
             {
                 bool isInstalled = this.installed();
                 // The local path and browse controls only apply outside WSL mode and while
@@ -512,7 +508,7 @@ namespace UsageWidget
                 this.check.Content = (isInstalled ? "연결 확인" : "설치 다시 확인");
             }
 
-            public void azq()
+            public void UpdateState()
             {
                 // While a login is pending or checking is disabled, the in-progress message is
                 // kept as it is.
@@ -580,7 +576,7 @@ namespace UsageWidget
                 }
             }
 
-            public void azr()
+            public void EnvironmentChanged()
             {
                 bool idle = !this.owner.loginPending && this.check.IsEnabled;
                 if (idle)
@@ -590,7 +586,7 @@ namespace UsageWidget
                 this.updateState();
             }
 
-            public void azs(object s, TextChangedEventArgs e)
+            public void PathTextChanged(object s, TextChangedEventArgs e)
             {
                 bool idle = !this.owner.loginPending && this.check.IsEnabled;
                 if (idle)
@@ -600,17 +596,14 @@ namespace UsageWidget
                 this.updateState();
             }
 
-            public void azt(object s, RoutedEventArgs e)
+            public void BrowseExecutable(object s, RoutedEventArgs e)
             {
-                OpenFileDialog openFileDialog = new OpenFileDialog();
-                openFileDialog.Filter = L.Text("Codex 실행 파일 (*.exe)|*.exe");
-                openFileDialog.CheckFileExists = true;
-                OpenFileDialog dialog = openFileDialog;
-                bool? result = dialog.ShowDialog(this.owner.servicesWindow);
-                bool valueOrDefault = result.GetValueOrDefault();
+                OpenFileDialog dialog = new OpenFileDialog();
+                dialog.Filter = L.Text("Codex 실행 파일 (*.exe)|*.exe");
+                dialog.CheckFileExists = true;
                 // ShowDialog returns true only when a file was confirmed; cancel or close leaves
                 // the path untouched.
-                if (valueOrDefault && result != null)
+                if (dialog.ShowDialog(this.owner.servicesWindow) == true)
                 {
                     this.path.Text = dialog.FileName;
                 }

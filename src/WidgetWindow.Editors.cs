@@ -76,12 +76,12 @@ namespace UsageWidget
         }
 
         /// <summary>
-        /// Builds the Codex editor. Its controls live in a dz, whose ConnectCodex and TestCodex
+        /// Builds the Codex editor. Its controls live in a CodexSetup, whose ConnectCodex and TestCodex
         /// run the browser login and the connection check.
         /// </summary>
         private void BuildCodexSettings(StackPanel body)
         {
-            dz editor = new dz { owner = this };
+            CodexSetup editor = new CodexSetup { owner = this };
             editor.environment = AddConnectionEnvironment(body, "codex", settings.CodexWslDistribution);
             ConnectionSteps(body, "설치 확인 → 로그인 확인 → 사용량 확인", new string[] {
                 "Codex가 설치되어 있는지 먼저 확인합니다. 없으면 설치 안내를 따라 설치하세요.",
@@ -117,12 +117,12 @@ namespace UsageWidget
             Details(body, "고급 설정 · Codex 실행 파일 위치", advanced);
             body.Children.Add(ConnectionText("Codex 구독 한도와 추가 크레딧을 표시합니다. 일반 ChatGPT 대화의 남은 횟수는 포함하지 않습니다.", 11, "#647070", FontWeights.Normal, new Thickness(0, 16, 0, 0)));
 
-            openLoginUrl.Click += editor.azm;
-            copyLoginUrl.Click += editor.azn;
+            openLoginUrl.Click += editor.ReopenBrowser;
+            copyLoginUrl.Click += editor.CopyLoginUrl;
             editor.install.Click += delegate { OpenOfficialPage(CodexGuideUrl); };
-            editor.environment.Changed = editor.azr;
-            editor.path.TextChanged += editor.azs;
-            editor.browse.Click += editor.azt;
+            editor.environment.Changed = editor.EnvironmentChanged;
+            editor.path.TextChanged += editor.PathTextChanged;
+            editor.browse.Click += editor.BrowseExecutable;
             // ConnectCodex and TestCodex take a path setter (setPath) that neither calls.
             editor.login.Click += delegate { editor.ConnectCodex(editor.feedback, editor.updateState, editor.installed, null, editor.clearRecovery, editor.updateActions, editor.login, editor.cancel, editor.check, editor.browse, editor.path, editor.environment, editor.rememberResult); };
             editor.check.Click += delegate { editor.TestCodex(editor.feedback, editor.updateState, editor.installed, null, editor.updateActions, editor.check, editor.login, editor.browse, editor.path, editor.environment, editor.rememberResult); };

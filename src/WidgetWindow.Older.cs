@@ -839,7 +839,7 @@ namespace UsageWidget {
             UpdateFooter();
         }
 
-        // WidgetWindow.13.cs (line 230): BuildApiKeySettings (SettingsOperation, ConnectionConfiguration); the built copy is the dw editor in WidgetWindow.25.cs, created by BuildApiKeySettings in WidgetWindow.13.cs
+        // WidgetWindow.13.cs (line 230): BuildApiKeySettings (SettingsOperation, ConnectionConfiguration); the built copy is the ApiKeySetup editor in WidgetWindow.25.cs, created by BuildApiKeySettings in WidgetWindow.13.cs
         private void BuildApiKeySettings(StackPanel body, string id)
         {
             bool isEleven = id == "eleven";
@@ -979,7 +979,7 @@ namespace UsageWidget {
             };
         }
 
-        // WidgetWindow.13.cs (line 369): BuildCodexSettings (ConnectionEnvironmentControl, codex.Login); the built copy is the dz editor in WidgetWindow.25.cs with ConnectCodex and TestCodex (WidgetWindow.26.cs)
+        // WidgetWindow.13.cs (line 369): BuildCodexSettings (ConnectionEnvironmentControl, codex.Login); the built copy is the CodexSetup editor in WidgetWindow.25.cs with ConnectCodex and TestCodex (WidgetWindow.26.cs)
         private void BuildCodexSettings(StackPanel body)
         {
             bool operationFeedback = false;
