@@ -2,14 +2,14 @@
 // copy that the build uses (named in its comment); this file is left out of the build.
 namespace UsageWidget {
     public partial class WidgetWindow : LocalizedWindow {
-        // WidgetWindow.cs (line 36): HasServiceConnectionWork; the built copy is in WidgetWindow.14.cs
+        // WidgetWindow.cs (line 36): HasServiceConnectionWork; the built copy is in WidgetWindow.ServiceConnections.cs
 	private bool HasServiceConnectionWork {
 		// True while any login, refresh or service connection is running. Updates are not applied
 		// during this time.
 		get { return refreshing || claudeConnectionBusy || loginPending || codexLoginOperation != null || higgsfieldOperation != null || serviceConnectionWork.Count > 0; }
 	}
 
-        // WidgetWindow.cs (line 102): CheckForUpdateAsync (UpdateInstaller, UpdateSecrets, LogRedaction); the built copy is in WidgetWindow.21.cs (AutoUpdateClient)
+        // WidgetWindow.cs (line 102): CheckForUpdateAsync (UpdateInstaller, UpdateSecrets, LogRedaction); the built copy is in WidgetWindow.Maintenance.cs (AutoUpdateClient)
 	async Task CheckForUpdateAsync(bool manual) {
 		// updateBusy is set before the first await, so a manual check and a poll cannot run at
 		// once.
@@ -62,7 +62,7 @@ namespace UsageWidget {
 		}
 	}
 
-        // WidgetWindow.cs (line 162): ApplyPreparedUpdateAsync; the built copy is in WidgetWindow.21.cs
+        // WidgetWindow.cs (line 162): ApplyPreparedUpdateAsync; the built copy is in WidgetWindow.Maintenance.cs
 	async Task ApplyPreparedUpdateAsync(bool manual) {
 		// Refuses to apply while an earlier recorded attempt is still pending verification and is
 		// not one that was deferred for a safe restart, so the same version is never installed
@@ -73,7 +73,7 @@ namespace UsageWidget {
 		await AutoUpdateInstaller.ApplyAsync(preparedUpdate, Process.GetCurrentProcess().Id, delegate { updateLifetime.Cancel(); Close(); System.Windows.Application.Current.Shutdown(); });
 	}
 
-        // WidgetWindow.cs (line 171): ReadClaude (ClaudeQuotaReading); the built copy is RefreshClaudeAsync in WidgetWindow.21.cs
+        // WidgetWindow.cs (line 171): ReadClaude (ClaudeQuotaReading); the built copy is RefreshClaudeAsync in WidgetWindow.Maintenance.cs
 			async Task ReadClaude() {
 		if (refreshing) return;
 		if (!claudeConfigured) {
@@ -140,12 +140,12 @@ namespace UsageWidget {
 		if (refreshedDelay != null) SetNextRefresh(DateTimeOffset.UtcNow + refreshedDelay.Value);
 	}
 
-        // WidgetWindow.2.cs (line 91): fragment of BuildCompactBar: the compact refresh button's own click handler; the built handler is OnCompactRefreshClick in WidgetWindow.21.cs
+        // WidgetWindow.CompactBar.cs (line 91): fragment of BuildCompactBar: the compact refresh button's own click handler; the built handler is OnCompactRefreshClick in WidgetWindow.Maintenance.cs
             compactRefreshButton = ToolButton("\uE72C", "새로고침", async delegate {
                 await StartRefreshAsync(false);
             });
 
-        // WidgetWindow.6.cs (line 82): BuildDashboardPreferencesControls (DashboardFavoriteProviderIds, DashboardMetricPreferences); the built copy is DashboardPreferenceEditor in WidgetWindow.22.cs
+        // WidgetWindow.DashboardTimeline.cs (line 82): BuildDashboardPreferencesControls (DashboardFavoriteProviderIds, DashboardMetricPreferences); the built copy is DashboardPreferenceEditor in WidgetWindow.DialogStates.cs
         private FrameworkElement BuildDashboardPreferencesControls(ProviderView view)
         {
             var panel = new StackPanel();
@@ -281,7 +281,7 @@ namespace UsageWidget {
             return container;
         }
 
-        // WidgetWindow.9.cs (line 315): ReadOpenAi (FetchGatedProvider, OpenAiProvider); the built copy is RefreshOpenAiAsync in WidgetWindow.22.cs
+        // WidgetWindow.DashboardServices.cs (line 315): ReadOpenAi (FetchGatedProvider, OpenAiProvider); the built copy is RefreshOpenAiAsync in WidgetWindow.DialogStates.cs
     private async Task ReadOpenAi() {
         if (demo) {
             // The demo shows a fixed snapshot and never touches the network. The flag lets later
@@ -294,10 +294,10 @@ namespace UsageWidget {
         await FetchGatedProvider(openAiView, 60, delegate(HttpClient http) { return OpenAiProvider.Fetch(http, openAiKey); }, delegate { return null; }, Render);
     }
 
-        // WidgetWindow.10.cs (line 208): fragment of OpenServices: the local layout delegate, replaced by ServicesDialogState.AdaptLayout
+        // WidgetWindow.ServiceStatus.cs (line 208): fragment of OpenServices: the local layout delegate, replaced by ServicesDialogState.AdaptLayout
     Action adaptLayout = null;
 
-        // WidgetWindow.10.cs (line 209): fragment of OpenServices: navigation refresh naming controls of another dialog (contextHeader, selectedWidgetIds, connectButton, widgetSetting, openConsoleButton, deleteButton); replaced by ServicesDialogState.RefreshStatuses
+        // WidgetWindow.ServiceStatus.cs (line 209): fragment of OpenServices: navigation refresh naming controls of another dialog (contextHeader, selectedWidgetIds, connectButton, widgetSetting, openConsoleButton, deleteButton); replaced by ServicesDialogState.RefreshStatuses
     // Runs later, after compactSelector has been assigned, so reading it inside this delegate is
     // valid. A selection with no item gives an empty id.
     refreshServiceNavigation = delegate {
@@ -326,19 +326,19 @@ namespace UsageWidget {
         : "연결 해제";
     };
 
-        // WidgetWindow.10.cs (line 236): fragment of OpenServices: selection handler; replaced by ServicesDialogState.SelectionChanged
+        // WidgetWindow.ServiceStatus.cs (line 236): fragment of OpenServices: selection handler; replaced by ServicesDialogState.SelectionChanged
     selector.SelectionChanged += delegate {
       // settings can be null while the dialog is still being built; the editor is refreshed only
       // once settings exist.
       if (settings != null) RefreshConnectionEditor(ids[selector.SelectedIndex]);
     };
 
-        // WidgetWindow.10.cs (line 242): fragment of OpenServices: list size handler; replaced by ServicesDialogState.SelectorSizeChanged
+        // WidgetWindow.ServiceStatus.cs (line 242): fragment of OpenServices: list size handler; replaced by ServicesDialogState.SelectorSizeChanged
     // adaptLayout is assigned below, but the lambda reads the variable when it runs, so it picks
     // up the assigned delegate.
     selector.SizeChanged += (_, __) => adaptLayout();
 
-        // WidgetWindow.10.cs (line 245): fragment of OpenServices: layout delegate; replaced by ServicesDialogState.AdaptLayout
+        // WidgetWindow.ServiceStatus.cs (line 245): fragment of OpenServices: layout delegate; replaced by ServicesDialogState.AdaptLayout
     adaptLayout = delegate {
       // Below 760 pixels the list column collapses and the combo box takes over. A width of 0 (not
       // yet laid out) counts as wide.
@@ -356,7 +356,7 @@ namespace UsageWidget {
       detail.Margin = compact ? new Thickness() : new Thickness(20, 0, 0, 0);
     };
 
-        // WidgetWindow.10.cs (line 266): fragment of OpenServices: selection mirroring; replaced by ServicesDialogState.CompactSelectionChanged and SelectorSelectionChanged
+        // WidgetWindow.ServiceStatus.cs (line 266): fragment of OpenServices: selection mirroring; replaced by ServicesDialogState.CompactSelectionChanged and SelectorSelectionChanged
     compactSelector.SelectionChanged += delegate {
       // Each selector forwards its choice only in its own layout mode, which stops the two
       // SelectionChanged handlers from bouncing changes back and forth.
@@ -366,10 +366,10 @@ namespace UsageWidget {
       if (root.ActualWidth >= 760 && compactSelector.SelectedIndex != selector.SelectedIndex) compactSelector.SelectedIndex = selector.SelectedIndex;
     };
 
-        // WidgetWindow.10.cs (line 274): fragment of OpenServices: root size handler; replaced by ServicesDialogState.RootSizeChanged
+        // WidgetWindow.ServiceStatus.cs (line 274): fragment of OpenServices: root size handler; replaced by ServicesDialogState.RootSizeChanged
     root.SizeChanged += delegate { adaptLayout(); };
 
-        // WidgetWindow.10.cs (line 275): fragment of OpenServices: close handler; replaced by ServicesDialogState.DialogClosed
+        // WidgetWindow.ServiceStatus.cs (line 275): fragment of OpenServices: close handler; replaced by ServicesDialogState.DialogClosed
     window.Closed += delegate {
       // Only clears shared references if they still belong to this window, so a newer dialog is
       // not detached when an older one closes.
@@ -378,7 +378,7 @@ namespace UsageWidget {
       }
     }; window.Show();
 
-        // WidgetWindow.11.cs (line 14): BuildClaudeSettings (ClaudeConnection, RunServiceSetup, RunProviderRead); the built copy is ClaudeSetup (WidgetWindow.23.cs, Apps.xaml.cs)
+        // WidgetWindow.ManualUsage.cs (line 14): BuildClaudeSettings (ClaudeConnection, RunServiceSetup, RunProviderRead); the built copy is ClaudeSetup (WidgetWindow.ClaudeSetup.cs, WidgetWindow.SetupHandlers.cs)
         private void BuildClaudeSettings(StackPanel body)
         {
             var summary = new LocalizedStackPanel();
@@ -489,7 +489,7 @@ namespace UsageWidget {
             Details(body, "연결 문제 해결 · 연결 해제", diagnostics);
         }
 
-        // WidgetWindow.11.cs (line 288): ReadHiggsfield (GetWebAsync, ObserveProviderAsync); the built copy is RefreshHiggsfieldAsync in Refreshes.xaml.cs
+        // WidgetWindow.ManualUsage.cs (line 288): ReadHiggsfield (GetWebAsync, ObserveProviderAsync); the built copy is RefreshHiggsfieldAsync in WidgetWindow.HiggsfieldRefresh.cs
         /// <summary>
         /// Reads the video service's web credits. Demo mode only simulates and never touches the
         /// network or the saved settings. A new call cancels any read in flight, but it returns at
@@ -571,7 +571,7 @@ namespace UsageWidget {
             }
         }
 
-        // WidgetWindow.12.cs (line 287): RequestAutomaticRefresh, used only with RefreshDueAsync
+        // WidgetWindow.Cards.cs (line 287): RequestAutomaticRefresh, used only with RefreshDueAsync
         private void RequestAutomaticRefresh()
         {
             automaticRefreshPending = true;
@@ -581,7 +581,7 @@ namespace UsageWidget {
             QueueAutomaticRefresh();
         }
 
-        // WidgetWindow.12.cs (line 296): QueueAutomaticRefresh, used only with RefreshDueAsync
+        // WidgetWindow.Cards.cs (line 296): QueueAutomaticRefresh, used only with RefreshDueAsync
         private void QueueAutomaticRefresh()
         {
             // Only one dispatcher callback is queued at a time, and none while a refresh runs, in
@@ -601,7 +601,7 @@ namespace UsageWidget {
             }));
         }
 
-        // WidgetWindow.12.cs (line 315): RefreshDueAsync (plans, UiGate, the *Card views); the built readers are ReadUsageAsync (WidgetWindow.26.cs), RefreshClaudeAsync, RefreshOpenAiAsync and RefreshHiggsfieldAsync
+        // WidgetWindow.Cards.cs (line 315): RefreshDueAsync (plans, UiGate, the *Card views); the built readers are ReadUsageAsync (WidgetWindow.Reading.cs), RefreshClaudeAsync, RefreshOpenAiAsync and RefreshHiggsfieldAsync
         private async Task RefreshDueAsync(bool manual)
         {
             // A manual request is always a full pass. An automatic one is full only once
@@ -669,13 +669,13 @@ namespace UsageWidget {
             }
         }
 
-        // WidgetWindow.12.cs (line 382): ReadCodex; the built copy is ReadUsageAsync("codex") in WidgetWindow.26.cs
+        // WidgetWindow.Cards.cs (line 382): ReadCodex; the built copy is ReadUsageAsync("codex") in WidgetWindow.Reading.cs
         private Task ReadCodex()
         {
             return ReadCodexCore(false);
         }
 
-        // WidgetWindow.12.cs (line 387): ReadCodexCore (CodexUsageClient, CodexCard); the built copy is ReadUsageAsync("codex") in WidgetWindow.26.cs
+        // WidgetWindow.Cards.cs (line 387): ReadCodexCore (CodexUsageClient, CodexCard); the built copy is ReadUsageAsync("codex") in WidgetWindow.Reading.cs
         private async Task ReadCodexCore(bool manual)
         {
             var started = DateTimeOffset.Now;
@@ -721,7 +721,7 @@ namespace UsageWidget {
             UpdateFooter();
         }
 
-        // WidgetWindow.12.cs (line 432): ReadEleven (ElevenSnapshot, ElevenCard); the built copy is ReadUsageAsync("eleven") in WidgetWindow.26.cs
+        // WidgetWindow.Cards.cs (line 432): ReadEleven (ElevenSnapshot, ElevenCard); the built copy is ReadUsageAsync("eleven") in WidgetWindow.Reading.cs
         private async Task ReadEleven()
         {
             var started = DateTimeOffset.Now;
@@ -839,7 +839,7 @@ namespace UsageWidget {
             UpdateFooter();
         }
 
-        // WidgetWindow.13.cs (line 230): BuildApiKeySettings (SettingsOperation, ConnectionConfiguration); the built copy is the ApiKeySetup editor in WidgetWindow.25.cs, created by BuildApiKeySettings in WidgetWindow.13.cs
+        // WidgetWindow.Settings.cs (line 230): BuildApiKeySettings (SettingsOperation, ConnectionConfiguration); the built copy is the ApiKeySetup editor in WidgetWindow.ApiKeyCodexSetup.cs, created by BuildApiKeySettings in WidgetWindow.Settings.cs
         private void BuildApiKeySettings(StackPanel body, string id)
         {
             bool isEleven = id == "eleven";
@@ -979,7 +979,7 @@ namespace UsageWidget {
             };
         }
 
-        // WidgetWindow.13.cs (line 369): BuildCodexSettings (ConnectionEnvironmentControl, codex.Login); the built copy is the CodexSetup editor in WidgetWindow.25.cs with ConnectCodex and TestCodex (WidgetWindow.26.cs)
+        // WidgetWindow.Settings.cs (line 369): BuildCodexSettings (ConnectionEnvironmentControl, codex.Login); the built copy is the CodexSetup editor in WidgetWindow.ApiKeyCodexSetup.cs with ConnectCodex and TestCodex (WidgetWindow.Reading.cs)
         private void BuildCodexSettings(StackPanel body)
         {
             bool operationFeedback = false;
@@ -1164,7 +1164,7 @@ namespace UsageWidget {
             body.Children.Add(ConnectionText("Codex 구독 한도와 추가 크레딧을 표시합니다. 일반 ChatGPT 대화의 남은 횟수는 포함하지 않습니다.", 11, "#647070", FontWeights.Normal, new Thickness(0, 16, 0, 0)));
         }
 
-        // WidgetWindow.14.cs (line 134): WaitForServiceRefreshAsync (waits for ProviderView events); the built copy is in WidgetWindow.26.cs
+        // WidgetWindow.ServiceConnections.cs (line 134): WaitForServiceRefreshAsync (waits for ProviderView events); the built copy is in WidgetWindow.Reading.cs
         private async Task WaitForServiceRefreshAsync(string id,
             CancellationToken cancellationToken)
         {
@@ -1217,7 +1217,7 @@ namespace UsageWidget {
             }
         }
 
-        // WidgetWindow.14.cs (line 270): ShouldAttemptCodexRead, used only by CanReadCodexCandidateAsync
+        // WidgetWindow.ServiceConnections.cs (line 270): ShouldAttemptCodexRead, used only by CanReadCodexCandidateAsync
         /// <summary>
         /// A read is skipped only when there is no known connection, the call is automatic, and a
         /// cached candidate check for the same path and distribution is still valid and found
@@ -1229,7 +1229,7 @@ namespace UsageWidget {
                 codexCandidateAvailable;
         }
 
-        // WidgetWindow.14.cs (line 281): CanReadCodexCandidateAsync; the built copy is IsCodexAvailableAsync in WidgetWindow.26.cs
+        // WidgetWindow.ServiceConnections.cs (line 281): CanReadCodexCandidateAsync; the built copy is IsCodexAvailableAsync in WidgetWindow.Reading.cs
         /// <summary>
         /// The availability result is cached for 10 minutes against the current path and WSL
         /// distribution; changing either setting invalidates it through HasCurrentCodexCandidate.
@@ -1247,7 +1247,7 @@ namespace UsageWidget {
             return candidateAvailable || HasCodexConnection();
         }
 
-        // WidgetWindow.14.cs (line 359): VerifyServiceForSelection (called nowhere; waits on the older WaitForServiceRefreshAsync and a WaitForManualReadAsync defined nowhere); the editors verify a service themselves and then call CommitVerifiedServiceSelection
+        // WidgetWindow.ServiceConnections.cs (line 359): VerifyServiceForSelection (called nowhere; waits on the older WaitForServiceRefreshAsync and a WaitForManualReadAsync defined nowhere); the editors verify a service themselves and then call CommitVerifiedServiceSelection
         /// <summary>
         /// First lets any running refresh settle, then starts a manual refresh and returns the
         /// snapshot it produced; the linked token stops both waits when the service connection
@@ -1267,7 +1267,7 @@ namespace UsageWidget {
             }
         }
 
-        // WidgetWindow.15.cs (line 336): fragment of OpenUsageHistory: clear button handler (MainActivity); replaced by ClearUsageHistory()
+        // WidgetWindow.AnalysisPanel.cs (line 336): fragment of OpenUsageHistory: clear button handler (MainActivity); replaced by ClearUsageHistory()
             clear.Click += (s, e) =>
             {
                 bool clearedNotices = false;
@@ -1286,7 +1286,7 @@ namespace UsageWidget {
                     });
             };
 
-        // WidgetWindow.15.cs (line 374): fragment of OpenUsageHistory: clear-notices handler (MainActivity, SessionObservation); replaced by usageJournal.ClearNotices()
+        // WidgetWindow.AnalysisPanel.cs (line 374): fragment of OpenUsageHistory: clear-notices handler (MainActivity, SessionObservation); replaced by usageJournal.ClearNotices()
             clearNotices.Click += (s, e) =>
             {
                 var observation = new SessionObservation(SessionOriginRole);
@@ -1299,7 +1299,7 @@ namespace UsageWidget {
                     () => historyWindow == dialog && observation.IsCurrent());
             };
 
-        // WidgetWindow.16.cs (line 113): fragment of BuildNotificationSettingsDialog: test button handler (TestUsageNotices, BrushFromHex); replaced by TestUsageNotification (WidgetWindow.17.cs)
+        // WidgetWindow.UsageTracking.cs (line 113): fragment of BuildNotificationSettingsDialog: test button handler (TestUsageNotices, BrushFromHex); replaced by TestUsageNotification (WidgetWindow.WeeklySummary.cs)
             testButton.Click += (s, e) => {
                 try {
                     // The test notice goes through TestUsageNotices with its own options that have
@@ -1321,7 +1321,7 @@ namespace UsageWidget {
                 }
             };
 
-        // WidgetWindow.16.cs (line 133): fragment of BuildNotificationSettingsDialog: save handler assigning the read-only usageJournal.Options; replaced by SaveUsageAlertSettings (UsageWidget.cs)
+        // WidgetWindow.UsageTracking.cs (line 133): fragment of BuildNotificationSettingsDialog: save handler assigning the read-only usageJournal.Options; replaced by SaveUsageAlertSettings (UsageWidget.cs)
             save.Click += (s, e) => {
                 try {
                     bool creditsEnabled = creditEnabled.IsChecked == true, usdEnabled2 = usdEnabled.IsChecked == true;
@@ -1354,7 +1354,7 @@ namespace UsageWidget {
                 } catch (Exception ex) { status.Text = ex.Message; status.Foreground = BrushFromHex("#843126"); }
             };
 
-        // WidgetWindow.16.cs (line 194): TryFlushUsageTrackingForExitAsync; the built copy is ConfirmUsageHistorySavedAsync in UsageWidget.cs
+        // WidgetWindow.UsageTracking.cs (line 194): TryFlushUsageTrackingForExitAsync; the built copy is ConfirmUsageHistorySavedAsync in UsageWidget.cs
         async Task<bool> TryFlushUsageTrackingForExitAsync() {
             // Keeps looping while the user picks Retry. Returning true allows the exit; false
             // means the exit is cancelled.
@@ -1390,14 +1390,14 @@ namespace UsageWidget {
             }
         }
 
-        // WidgetWindow.16.cs (line 379): ActiveUsageServices (timings); the built copy is ActiveServiceIds in UsageWidget.cs
+        // WidgetWindow.UsageTracking.cs (line 379): ActiveUsageServices (timings); the built copy is ActiveServiceIds in UsageWidget.cs
         IEnumerable<string> ActiveUsageServices() {
             yield return "codex";
             if (ProFeaturesAvailable || timings.Exists(t => t.Id == "higgsfield"))
                 yield return "higgsfield";
         }
 
-        // WidgetWindow.20.cs (line 26): fragment of CreatePlanLabel: theme subscription through WidgetTextSettings and RefreshStaticText; replaced by TrackPlanLabel (UsageWidget.cs)
+        // WidgetWindow.StatusFooter.cs (line 26): fragment of CreatePlanLabel: theme subscription through WidgetTextSettings and RefreshStaticText; replaced by TrackPlanLabel (UsageWidget.cs)
             // The theme and window-close subscriptions are added on Loaded and removed on Unloaded
             // or owner Closed; the flag keeps a label that is loaded again from subscribing twice
             // and a second unsubscribe from running twice.
@@ -1430,7 +1430,7 @@ namespace UsageWidget {
             };
             label.Unloaded += delegate { unsubscribe(); };
 
-        // WidgetWindow.20.cs (line 265): fragment of CreateRefreshDetailsPopup: popup wiring calling BeginRefresh; replaced by WireRefreshDetailsPopup (UsageWidget.cs)
+        // WidgetWindow.StatusFooter.cs (line 265): fragment of CreateRefreshDetailsPopup: popup wiring calling BeginRefresh; replaced by WireRefreshDetailsPopup (UsageWidget.cs)
             refresh.Click += delegate {
                 popup.IsOpen = false;
                 BeginRefresh(true);

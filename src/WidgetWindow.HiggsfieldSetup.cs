@@ -26,7 +26,7 @@ namespace UsageWidget
 {
     public partial class WidgetWindow : LocalizedWindow
     {
-        // The Higgsfield sign-in and workspace operations belong to HiggsfieldSetup (Apps.xaml.cs).
+        // The Higgsfield sign-in and workspace operations belong to HiggsfieldSetup (WidgetWindow.SetupHandlers.cs).
         sealed partial class HiggsfieldSetup
         {
         public async Task ConnectHiggsfieldCore(bool authenticate)

@@ -33,7 +33,7 @@ namespace UsageWidget
 {
     public partial class WidgetWindow : LocalizedWindow
     {
-        // ConnectCodex and TestCodex belong to the Codex editor CodexSetup (WidgetWindow.25.cs).
+        // ConnectCodex and TestCodex belong to the Codex editor CodexSetup (WidgetWindow.ApiKeyCodexSetup.cs).
         sealed partial class CodexSetup
         {
         public async void ConnectCodex(ConnectionFeedback feedback, Action updateState, Func<bool> installed, Action<string, bool> setPath, Action clearRecovery, Action updateActions, Button login, Button cancel, Button check, Button browse, TextBox path, ConnectionEnvironmentPicker environment, Action rememberResult)
