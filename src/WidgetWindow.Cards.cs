@@ -289,8 +289,8 @@ namespace UsageWidget
             // Timeouts and cancellations get a fixed message. Other messages longer than 220
             // characters are replaced with a general hint, because the text is shown on the card.
             if (ex is TaskCanceledException || ex is TimeoutException) return "응답 시간이 초과되었습니다. 잠시 후 다시 시도합니다.";
-            string m = ex.Message ?? "연결을 확인해 주세요.";
-            return m.Length > 220 ? "조회하지 못했습니다. 설정과 인터넷 연결을 확인해 주세요." : m;
+            string message = ex.Message ?? "연결을 확인해 주세요.";
+            return message.Length > 220 ? "조회하지 못했습니다. 설정과 인터넷 연결을 확인해 주세요." : message;
         }
 
         private void UpdateFooter()

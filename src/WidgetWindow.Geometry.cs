@@ -85,9 +85,9 @@ namespace UsageWidget {
     private static string WeeklyHighlightsText(WeeklyUsageReport report, bool example) {
       // The headline picks the item with the largest absolute change, so a -40% change outranks a
       // +25% one.
-      WeeklyUsageItem item = report.Items.Where(itemValue => itemValue.Comparable && itemValue.DifferencePercent.HasValue).OrderByDescending(itemValue => Math.Abs(itemValue.DifferencePercent.Value)).FirstOrDefault();
+      WeeklyUsageItem item = report.Items.Where(candidate => candidate.Comparable && candidate.DifferencePercent.HasValue).OrderByDescending(candidate => Math.Abs(candidate.DifferencePercent.Value)).FirstOrDefault();
       if (item != null) return WeeklyIdentity(item, example) + " · " + String.Format(CultureInfo.CurrentCulture, L.Text("이전 7일 대비 {0}%"), item.DifferencePercent.Value.ToString("+0.#;-0.#;0", CultureInfo.CurrentCulture));
-      int measured = report.Items.Count(itemValue => itemValue.Current.HasConsumption);
+      int measured = report.Items.Count(candidate => candidate.Current.HasConsumption);
       return measured > 0 ? String.Format(CultureInfo.CurrentCulture, L.Text("{0}개 항목의 관측 소모량을 정리했습니다."), measured) : L.Text("기록을 모으고 있습니다. 관측하지 못한 사용량을 0으로 표시하지 않습니다.");
     }
     private void CopyWeeklySummary() {

@@ -386,10 +386,10 @@ namespace UsageWidget {
         }
 
         private void RefreshFailed(ProviderView view, Exception error) {
-            ConnectionException typed = error as ConnectionException;
+            ConnectionException connectionError = error as ConnectionException;
             // A RetryNotBefore from a ConnectionException is passed on to the schedule; any other
             // error passes null.
-            view.RefreshSchedule.Failed(DateTimeOffset.Now, settings.RefreshSeconds, typed == null ? (DateTimeOffset?) null : typed.RetryNotBefore);
+            view.RefreshSchedule.Failed(DateTimeOffset.Now, settings.RefreshSeconds, connectionError == null ? (DateTimeOffset?) null : connectionError.RetryNotBefore);
         }
 
         private void AddRetryStatus(ProviderView view) {

@@ -22,11 +22,11 @@ using WinColor = System.Windows.Media.Color;
 namespace UsageWidget {
     public partial class WidgetWindow : LocalizedWindow {
         Window BuildNotificationSettingsDialog() {
-            var dlg = CreateManagementDialog("알림 · 이력 설정", 560, 760, 430);
-            notificationWindow = dlg;
+            var dialog = CreateManagementDialog("알림 · 이력 설정", 560, 760, 430);
+            notificationWindow = dialog;
             StackPanel footerPanel;
-            var body = ManagementBody(dlg, "알림 · 이력", "필요한 순간만 알려드리고, 확인한 사용량을 보관합니다.", out footerPanel);
-            var cancel = ManagementAction("취소", () => dlg.Close(), false);
+            var body = ManagementBody(dialog, "알림 · 이력", "필요한 순간만 알려드리고, 확인한 사용량을 보관합니다.", out footerPanel);
+            var cancel = ManagementAction("취소", () => dialog.Close(), false);
             cancel.IsCancel = true;
             var save = ManagementAction("저장", null, true);
             footerPanel.Children.Add(cancel);
@@ -110,9 +110,9 @@ namespace UsageWidget {
             var status = HistoryText(demo ? "미리보기 모드의 설정은 PC에 저장하지 않습니다." : "", 11, "#647070", FontWeights.Normal, new Thickness(0, 12, 0, 0));
             body.Children.Add(status);
             testButton.Click += (s, e) => { status.Text = TestUsageNotification(); };
-            save.Click += (s, e) => SaveUsageAlertSettings(dlg, save, status, thresholdCombo, criticalCombo, lowBox, resetBox, historyBox, forecastBox, creditEnabled, creditThreshold, usdEnabled, usdThreshold);
-            dlg.Closed += (s, e) => notificationWindow = null;
-            return dlg;
+            save.Click += (s, e) => SaveUsageAlertSettings(dialog, save, status, thresholdCombo, criticalCombo, lowBox, resetBox, historyBox, forecastBox, creditEnabled, creditThreshold, usdEnabled, usdThreshold);
+            dialog.Closed += (s, e) => notificationWindow = null;
+            return dialog;
         }
 
         TextBox AbsoluteThresholdEditor(StackPanel body, CheckBox enabled, double? value, string unit) {

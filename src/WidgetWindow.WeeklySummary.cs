@@ -56,17 +56,17 @@ public partial class WidgetWindow : LocalizedWindow {
         // Late reset notices take priority over all others. They show up to four distinct service
         // names and the count of other notices.
         if (lateNotices.Count > 0) {
-            string ls = "늦게 확인한 초기화 일정 " + lateNotices.Count + "개입니다. 실제 잔량은 새로고침으로 확인하세요.";
-            ls += "\n" + string.Join(", ", lateNotices.Select(n => L.Text(UsageServiceName(n.ServiceId))).Distinct().Take(4));
+            string lateSummary = "늦게 확인한 초기화 일정 " + lateNotices.Count + "개입니다. 실제 잔량은 새로고침으로 확인하세요.";
+            lateSummary += "\n" + string.Join(", ", lateNotices.Select(n => L.Text(UsageServiceName(n.ServiceId))).Distinct().Take(4));
             int rest = notices.Count - lateNotices.Count;
-            if (rest > 0) ls += "\n외 " + rest + "개 · 클릭하여 이력 확인";
-            else ls += "\n전체 알림은 사용 이력에서 확인하세요.";
-            return ls;
+            if (rest > 0) lateSummary += "\n외 " + rest + "개 · 클릭하여 이력 확인";
+            else lateSummary += "\n전체 알림은 사용 이력에서 확인하세요.";
+            return lateSummary;
         }
         // Otherwise only the first three notices are listed, followed by a count of the rest.
-        string s = string.Join("\n", notices.Take(3).Select(n => UsageServiceName(n.ServiceId) + " · " + n.Message).ToArray());
-        if (notices.Count > 3) s += "\n외 " + (notices.Count - 3) + "개 · 클릭하여 이력 확인";
-        return s;
+        string summary = string.Join("\n", notices.Take(3).Select(n => UsageServiceName(n.ServiceId) + " · " + n.Message).ToArray());
+        if (notices.Count > 3) summary += "\n외 " + (notices.Count - 3) + "개 · 클릭하여 이력 확인";
+        return summary;
     }
     private string TestUsageNotification() {
         // Preview mode never raises a real tray balloon.
@@ -85,15 +85,15 @@ public partial class WidgetWindow : LocalizedWindow {
         // This makes 361 points spaced 20 minutes apart, covering 120 hours up to now. i = 360 is
         // the oldest point.
         for (int i = 360; i >= 0; i--) {
-            var p = i / 3.0;
+            var hoursAgo = i / 3.0;
             var observedAt = now.AddMinutes(-i * 20);
-            // p runs from 120 for the oldest point down to 0 for now. Remaining is 86 + 120 ×
+            // hoursAgo runs from 120 for the oldest point to 0 for now. Remaining is 86 + 120 ×
             // 0.11666… = 100 at the oldest point and falls to 86 now.
-            usageJournal.Observe("codex", new UsageSnapshot { Plan = "PLUS", Rows = new List<UsageRow> { new UsageRow { Label = "주간 한도", RemainingPercent = 86 + p * 0.11666666666666667, ResetsAt = codexView.Snapshot.Rows[1].ResetsAt } } },
+            usageJournal.Observe("codex", new UsageSnapshot { Plan = "PLUS", Rows = new List<UsageRow> { new UsageRow { Label = "주간 한도", RemainingPercent = 86 + hoursAgo * 0.11666666666666667, ResetsAt = codexView.Snapshot.Rows[1].ResetsAt } } },
                 observedAt, "api", observedAt);
             // On the same scale, credits go from 64.2 + 120 × 0.29833… = 100 percent and 64200 +
             // 120 × 298.33… = 100000 at the oldest point down to 64.2 percent and 64200 now.
-            usageJournal.Observe("eleven", new UsageSnapshot { Plan = "CREATOR", Rows = new List<UsageRow> { new UsageRow { Label = "기본 제공 크레딧", RemainingPercent = 64.2 + p * 0.2983333333333333, Remaining = 64200 + p * 298.3333333333333, Limit = 100000, ResetsAt = elevenView.Snapshot.Rows[0].ResetsAt } } },
+            usageJournal.Observe("eleven", new UsageSnapshot { Plan = "CREATOR", Rows = new List<UsageRow> { new UsageRow { Label = "기본 제공 크레딧", RemainingPercent = 64.2 + hoursAgo * 0.2983333333333333, Remaining = 64200 + hoursAgo * 298.3333333333333, Limit = 100000, ResetsAt = elevenView.Snapshot.Rows[0].ResetsAt } } },
                 observedAt, "api", observedAt);
         }
     }
@@ -191,23 +191,23 @@ public partial class WidgetWindow : LocalizedWindow {
     private void OpenWeeklyTrackingSettings() { OpenNotificationSettings(); }
 
     private Button WeeklyAction(string title, Action action, string id) {
-        var b = ManagementAction(title, action, false);
-        b.FontSize = 14; b.MinHeight = 36; b.Padding = new Thickness(12, 7, 12, 7); b.Margin = new Thickness(0, 0, 8, 8); b.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-        AutomationProperties.SetAutomationId(b, id);
-        return b;
+        var button = ManagementAction(title, action, false);
+        button.FontSize = 14; button.MinHeight = 36; button.Padding = new Thickness(12, 7, 12, 7); button.Margin = new Thickness(0, 0, 8, 8); button.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        AutomationProperties.SetAutomationId(button, id);
+        return button;
     }
 
     private TextBlock WeeklyText(string text, double size, FontWeight weight, Thickness margin) {
-        var t = T(text, size, weight == FontWeights.SemiBold ? "#252827" : "#475256", weight, margin);
+        var block = T(text, size, weight == FontWeights.SemiBold ? "#252827" : "#475256", weight, margin);
         // Raw marks this text as already final, so values set later are not run through
         // localization.
-        UiL.Raw(t); t.LineHeight = size * 1.5;
-        return t;
+        UiL.Raw(block); block.LineHeight = size * 1.5;
+        return block;
     }
 
     private TextBlock WeeklyLabel(string text, double size, Thickness margin) {
-        var t = T(text, size, "#475256", FontWeights.Normal, margin); t.LineHeight = size * 1.5;
-        return t;
+        var block = T(text, size, "#475256", FontWeights.Normal, margin); block.LineHeight = size * 1.5;
+        return block;
     }
 
     private WeeklyUsageReport ReadWeeklySummary(DateTimeOffset now) {
