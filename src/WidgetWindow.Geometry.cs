@@ -14,8 +14,8 @@ using Microsoft.Win32;
 
 namespace UsageWidget {
   public partial class WidgetWindow : LocalizedWindow {
-    private WidgetWindow.WeeklySummaryCard CreateWeeklySummaryCard(WeeklyUsageItem item) {
-      WidgetWindow.WeeklySummaryCard card = new WidgetWindow.WeeklySummaryCard(); LocalizedStackPanel content = new LocalizedStackPanel();
+    private WeeklySummaryCard CreateWeeklySummaryCard(WeeklyUsageItem item) {
+      WeeklySummaryCard card = new WeeklySummaryCard(); LocalizedStackPanel content = new LocalizedStackPanel();
       DockPanel header = new DockPanel();
       Image icon = new Image { Source = ServiceIcons.Get(item.ServiceId), Width = 20, Height = 20, Margin = new Thickness(0, 2, 10, 0), VerticalAlignment = VerticalAlignment.Top };
       DockPanel.SetDock(icon, Dock.Left); header.Children.Add(icon);
@@ -37,7 +37,7 @@ namespace UsageWidget {
       history.Margin = new Thickness(0, 18, 0, 0); content.Children.Add(history);
       card.Root = DashboardCard(content); return card;
     }
-    private void UpdateWeeklySummaryCard(WidgetWindow.WeeklySummaryCard card, WeeklyUsageItem item, int lowThreshold) {
+    private void UpdateWeeklySummaryCard(WeeklySummaryCard card, WeeklyUsageItem item, int lowThreshold) {
       card.Identity.Text = WeeklyIdentity(item, demo);
       card.Consumption.Text = WeeklyConsumption(item.Current, item.Unit);
       card.Coverage.Text = String.Format(CultureInfo.CurrentCulture, L.Text("관측 {0}/7일 · 확정 구간 {1}시간"), item.Current.ObservedDays, WeeklyNumber(item.Current.CoveredHours));

@@ -35,12 +35,11 @@ namespace UsageWidget
             {
                 motion = new ProviderFoldMotion { Body = new FoldPart(view.Body), Summary = new FoldPart(view.Summary), Collapsed = collapsed };
                 providerFoldMotions[view.Id] = motion;
-                var trackedMotion = motion;
                 view.Body.IsVisibleChanged += delegate
                 {
                     // When the body hides mid-fold and motion is not allowed, the fold ends at its
                     // final state rather than being left part-way.
-                    if (trackedMotion.Running && !MotionAllowed) FinishProviderFold(trackedMotion);
+                    if (motion.Running && !MotionAllowed) FinishProviderFold(motion);
                 };
                 // The first call for a card has nothing to animate from, so it goes straight to
                 // the final state.
@@ -150,8 +149,7 @@ namespace UsageWidget
         }
         internal static string UsageValue(UsageRow row)
         {
-            var value = row.DisplayValue ?? (row.RemainingPercent.HasValue ? row.RemainingPercent.Value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "%" : (row.Remaining.HasValue ? row.Remaining.Value.ToString("N0") : (string.IsNullOrWhiteSpace(row.Detail) || !row.Detail.Contains("무제한") ? "—" : "무제한")));
-            return value;
+            return row.DisplayValue ?? (row.RemainingPercent.HasValue ? row.RemainingPercent.Value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "%" : (row.Remaining.HasValue ? row.Remaining.Value.ToString("N0") : (string.IsNullOrWhiteSpace(row.Detail) || !row.Detail.Contains("무제한") ? "—" : "무제한")));
         }
         private void ApplyServiceLayout()
         {
