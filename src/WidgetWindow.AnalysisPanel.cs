@@ -266,7 +266,7 @@ namespace UsageWidget
             return "서비스";
         }
 
-        // One metric identity, one title — full title without repeat.
+        // The title of one metric: the service name, then the label, without naming the service twice.
         internal static string UsageMetricTitle(string serviceId, string label, bool manual)
         {
             string service = L.Text(HistoryServiceName(serviceId));

@@ -146,7 +146,7 @@ public partial class WidgetWindow : LocalizedWindow {
   /// ids fall back to the first entry because IndexOf returns -1 and Max clamps it to 0.
   /// </summary>
   private void OpenServices(string initialId) {
-    // ids, names, shortNames and the displayNames below are parallel arrays; their order must
+    // ids and the names and shortNames below are parallel arrays; their order must
     // match item for item.
     string[] ids = new[] { "codex", "eleven", "openai", "claude", "gemini", "cursor", "higgsfield", "higgsfield-api" };
     if (servicesWindow != null) {
