@@ -87,10 +87,10 @@ namespace UsageWidget {
                     .OrderByDescending(PackageVersion)
                     .ThenByDescending(value => value, StringComparer.OrdinalIgnoreCase);
                 foreach (string name in names) {
-                    string base_ = GetPackagePath(api, name);
-                    if (base_ == null) continue;
+                    string folder = GetPackagePath(api, name);
+                    if (folder == null) continue;
                     foreach (string relative in RelativeExecutables) {
-                        string candidate = Path.Combine(base_, relative);
+                        string candidate = Path.Combine(folder, relative);
                         // A candidate that cannot be probed is treated as absent, and the next
                         // path is tried.
                         try { if (fileExists(candidate)) return candidate; }
@@ -123,14 +123,14 @@ namespace UsageWidget {
                     // than leftover memory.
                     Marshal.Copy(new byte[bytes], 0, buffer, bytes);
                     uint countIn = count, lengthIn = length;
-                    int result64 = api.GetPackages(PackageFamily, ref countIn, pointers, ref lengthIn, buffer);
+                    int status = api.GetPackages(PackageFamily, ref countIn, pointers, ref lengthIn, buffer);
                     // The package set can change between the sizing call and this call. When the
                     // API asks for more room, the new sizes are taken and the loop tries once
                     // more; after two attempts it gives up with whatever has been collected.
-                    if (result64 == InsufficientBuffer) { count = countIn; length = lengthIn; continue; }
+                    if (status == InsufficientBuffer) { count = countIn; length = lengthIn; continue; }
                     // The API must report success and must not claim more entries or characters
                     // than were allocated. Otherwise nothing is trusted.
-                    if (result64 != 0 || countIn > count || lengthIn > length) return result;
+                    if (status != 0 || countIn > count || lengthIn > length) return result;
                     for (int i = 0; i < (int)countIn; i++) {
                         // Each returned pointer should point inside the buffer. Offsets outside
                         // it, or not on a character boundary, are skipped so the code never reads
@@ -140,13 +140,13 @@ namespace UsageWidget {
                         // Reads at most 1025 characters and never past the reported length. This
                         // leaves room for a 1024-character name plus its terminator.
                         int available = Math.Min(1025, (int)lengthIn - (int)(offset / 2));
-                        string s = Marshal.PtrToStringUni(pointers[i], available);
-                        int nul = s.IndexOf('\0');
+                        string packageName = Marshal.PtrToStringUni(pointers[i], available);
+                        int nul = packageName.IndexOf('\0');
                         // A name must end in a NUL within 1024 characters and must not be empty.
                         // Otherwise it is dropped.
                         if (nul <= 0 || nul > 1024) continue;
-                        s = s.Substring(0, nul);
-                        if (IsCodexPackage(s) && !result.Contains(s, StringComparer.OrdinalIgnoreCase)) result.Add(s);
+                        packageName = packageName.Substring(0, nul);
+                        if (IsCodexPackage(packageName) && !result.Contains(packageName, StringComparer.OrdinalIgnoreCase)) result.Add(packageName);
                     }
                     return result;
                 } finally { Marshal.FreeHGlobal(buffer); }

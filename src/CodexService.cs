@@ -24,7 +24,7 @@ namespace UsageWidget
         /// </summary>
         private readonly SemaphoreSlim operationGate = new SemaphoreSlim(1, 1);
         /// <summary>
-        /// Guards process, processPath, pending, nextId, activeLogin and disposed; the reader
+        /// Guards process, processIdentity, pending, nextId, activeLogin and disposed; the reader
         /// threads and the callers both take it.
         /// </summary>
         private readonly object stateLock = new object();
@@ -39,7 +39,7 @@ namespace UsageWidget
         /// </summary>
         private readonly Dictionary<int, TaskCompletionSource<Dictionary<string, object>>> pending = new Dictionary<int, TaskCompletionSource<Dictionary<string, object>>>();
         private Process process;
-        private string processPath;
+        private string processIdentity;
         private int nextId;
         private bool disposed;
         private CodexLoginAttempt activeLogin;
@@ -164,7 +164,7 @@ namespace UsageWidget
             lock (stateLock)
             {
                 if (process != null && !process.HasExited &&
-                    string.Equals(identity, processPath, useWsl ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase))
+                    string.Equals(identity, processIdentity, useWsl ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }
@@ -219,7 +219,7 @@ namespace UsageWidget
                     throw new ObjectDisposedException("CodexService");
                 }
                 process = started;
-                processPath = identity;
+                processIdentity = identity;
             }
             // The readers start after the process is published, because they stop as soon as the
             // process field no longer refers to their child.
@@ -385,7 +385,7 @@ namespace UsageWidget
             {
                 current = process;
                 process = null;
-                processPath = null;
+                processIdentity = null;
                 // Pending waiters are taken out under the lock and failed afterwards, as in
                 // ReadOutput.
                 stranded.AddRange(pending.Values);
@@ -530,8 +530,8 @@ namespace UsageWidget
             {
                 // The value is remainingPercent here, so unlike the windows it is not subtracted
                 // from 100.
-                double? used = UsageJson.Number(individual, "remainingPercent");
-                snapshot.Rows.Add(new UsageRow { Label = name + " · 개인 지출 한도", RemainingPercent = used.HasValue ? UsageJson.Clamp(used.Value) : (double?)null, ResetsAt = UsageJson.Epoch(individual, "resetsAt"), Detail = "계정의 개인 지출 한도 기준" });
+                double? remaining = UsageJson.Number(individual, "remainingPercent");
+                snapshot.Rows.Add(new UsageRow { Label = name + " · 개인 지출 한도", RemainingPercent = remaining.HasValue ? UsageJson.Clamp(remaining.Value) : (double?)null, ResetsAt = UsageJson.Epoch(individual, "resetsAt"), Detail = "계정의 개인 지출 한도 기준" });
             }
             Dictionary<string, object> credits = UsageJson.Object(bucket, "credits");
             // Rows for credits are shown only when the account has credits or unlimited ones; an
