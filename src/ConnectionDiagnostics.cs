@@ -19,13 +19,13 @@ public static class ConnectionDiagnostics {
     /// carries neither a date nor a delta.
     /// </summary>
     public static DateTimeOffset? RetryAfter(HttpResponseMessage response) {
-        var h = response.Headers.RetryAfter;
-        if (h == null) return null;
-        if (h.Date.HasValue) return h.Date;
-        if (!h.Delta.HasValue) return null;
+        var header = response.Headers.RetryAfter;
+        if (header == null) return null;
+        if (header.Date.HasValue) return header.Date;
+        if (!header.Delta.HasValue) return null;
         // A huge delta can push past DateTimeOffset.MaxValue, which throws; that case is treated
         // as no hint.
-        try { return DateTimeOffset.UtcNow.Add(h.Delta.Value); }
+        try { return DateTimeOffset.UtcNow.Add(header.Delta.Value); }
         catch (ArgumentOutOfRangeException) { return null; }
     }
 

@@ -215,14 +215,14 @@ namespace UsageWidget
             } catch (InvalidOperationException) {
                 throw SchemaError();
             }
-            object rawCredits;
+            object value;
             // Credits must be numeric within the bound Numeric enforces; a missing or rejected
             // value is a schema error. An unsuitable plan name only falls back to a default label.
-            var credits = root != null && root.TryGetValue("credits", out rawCredits)
-                ? HiggsfieldSettingsStore.Numeric(rawCredits, 1000000000000)
+            var credits = root != null && root.TryGetValue("credits", out value)
+                ? HiggsfieldSettingsStore.Numeric(value, 1000000000000)
                 : null;
             if (credits == null) throw SchemaError();
-            var rawPlan = root.TryGetValue("subscription_plan_type", out rawCredits) ? rawCredits as string : null;
+            var rawPlan = root.TryGetValue("subscription_plan_type", out value) ? value as string : null;
             if (String.IsNullOrEmpty(rawPlan) || rawPlan.Length > 48) rawPlan = "웹 구독";
             else foreach (var character in rawPlan) {
                 if (!Char.IsLetterOrDigit(character) && character != '_' && character != '-' && character != ' ') { rawPlan = "웹 구독"; break; }
