@@ -228,18 +228,15 @@ namespace UsageWidget
                 if (!Char.IsLetterOrDigit(character) && character != '_' && character != '-' && character != ' ') { rawPlan = "웹 구독"; break; }
             }
             var snapshot = new UsageSnapshot { Plan = rawPlan, Rows = new List<UsageRow>() };
-            var rows = snapshot.Rows;
             var row = new UsageRow {
                 Label = "웹 잔여 크레딧",
                 Remaining = credits
             };
             // Formats with two decimals and then drops trailing zeros and the point, e.g. 1234.5 →
             // "1,234.50" → "1,234.5" and 1200 → "1,200.00" → "1,200".
-            var displayCredits = credits.Value.ToString("N2", CultureInfo.InvariantCulture).TrimEnd('0');
-            row.DisplayValue = displayCredits.TrimEnd('.');
+            row.DisplayValue = credits.Value.ToString("N2", CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.');
             row.DisplaySubtitle = "크레딧 · 공식 CLI 조회";
-            rows.Add(row);
-            snapshot.Rows = rows;
+            snapshot.Rows.Add(row);
             snapshot.Note = "웹사이트 구독 크레딧 · 개발자 API 잔액과 별도";
             return snapshot;
         }
