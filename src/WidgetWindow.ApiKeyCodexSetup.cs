@@ -82,7 +82,7 @@ namespace UsageWidget
                 }
                 else
                 {
-                    double? amount = default(double?);
+                    double? amount = null;
                     if (this.budget != null && !string.IsNullOrWhiteSpace(this.budget.Text))
                     {
                         double value;
@@ -95,7 +95,7 @@ namespace UsageWidget
                             this.owner.Feedback(this.feedback, "월 예산을 확인해 주세요", "0.01 USD 이상의 금액을 입력하거나 비워 두세요. 예: 20.00", true);
                             return;
                         }
-                        amount = new double?(value);
+                        amount = value;
                     }
                     string key = (this.key.Password.Length == 0) ? this.savedKey() : this.key.Password;
                     bool changed;
@@ -205,7 +205,7 @@ namespace UsageWidget
                                 {
                                     this.owner.CommitVerifiedServiceSelection(this.id);
                                     this.view.Snapshot = result;
-                                    this.view.LastSuccess = new DateTimeOffset?(DateTimeOffset.Now);
+                                    this.view.LastSuccess = DateTimeOffset.Now;
                                     this.view.Error = null;
                                     this.view.Issue = null;
                                     this.owner.RefreshSucceeded(this.view);
@@ -319,7 +319,7 @@ namespace UsageWidget
                             }
                             this.key.Clear();
                             this.view.Snapshot = null;
-                            this.view.LastSuccess = default(DateTimeOffset?);
+                            this.view.LastSuccess = null;
                             this.view.Error = null;
                             this.view.Issue = null;
                             this.owner.ForgetUsageService(this.id);

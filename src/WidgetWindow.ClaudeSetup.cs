@@ -14,7 +14,7 @@ namespace UsageWidget {
                 /// </summary>
                 public async void ShownClicked(object s, RoutedEventArgs e) {
                     var previous = state.owner.IsExtraShown(selection.id);
-                    state.owner.SetExtraShown(selection.id, ((ToggleButton)shown).IsChecked == true);
+                    state.owner.SetExtraShown(selection.id, shown.IsChecked == true);
 
                     try {
                         // Demo mode never writes extra settings to disk.
@@ -33,7 +33,7 @@ namespace UsageWidget {
                         }
                     } catch {
                         state.owner.SetExtraShown(selection.id, previous);
-                        ((ToggleButton)shown).IsChecked = previous;
+                        shown.IsChecked = previous;
                         toggleError.Text = "표시 설정을 저장하지 못했습니다.";
                     }
                 }

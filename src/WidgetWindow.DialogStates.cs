@@ -108,8 +108,8 @@ namespace UsageWidget {
                 this.window = window; this.widget = widget;
                 reconcile = Reconcile;
                 initialized = delegate(object sender, EventArgs args) {
-                    HwndSourceHook handler = null; source = HwndSource.FromHwnd(new WindowInteropHelper(window).Handle);
-                    if (source != null) { if (handler == null) handler = Handle; hook = handler; source.AddHook(hook); }
+                    source = HwndSource.FromHwnd(new WindowInteropHelper(window).Handle);
+                    if (source != null) { hook = Handle; source.AddHook(hook); }
                     reconcile();
                 };
                 stateChanged = delegate(object sender, EventArgs args) { reconcile(); };
