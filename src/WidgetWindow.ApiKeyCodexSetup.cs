@@ -97,13 +97,13 @@ namespace UsageWidget
                         }
                         amount = value;
                     }
-                    string key = (this.key.Password.Length == 0) ? this.savedKey() : this.key.Password;
+                    string candidateKey = (this.key.Password.Length == 0) ? this.savedKey() : this.key.Password;
                     bool changed;
                     // The key counts as unchanged only when the trimmed input equals the stored
                     // key. Then only an OpenAI budget change counts as a change; for ElevenLabs
                     // (isEleven) nothing does. For example, stored budget 20 and new budget 20
                     // gives false.
-                    if (key.Trim() == this.savedKey())
+                    if (candidateKey.Trim() == this.savedKey())
                     {
                         changed = !this.isEleven && this.owner.extras.OpenAiMonthlyBudgetUsd != amount;
                     }
@@ -143,11 +143,11 @@ namespace UsageWidget
                                 // The probe reads usage with the candidate key; for the OpenAI
                                 // path the candidate budget travels with it, so a bad budget fails
                                 // the check before anything is stored.
-                                Func<string, Task<UsageSnapshot>> snapshot = (string value) => this.isEleven ? this.owner.eleven.ReadAsync(value) : this.owner.openAi.ReadAsync(value, amount);
+                                Func<string, Task<UsageSnapshot>> readUsage = (string value) => this.isEleven ? this.owner.eleven.ReadAsync(value) : this.owner.openAi.ReadAsync(value, amount);
                                 // Runs only after the usage read succeeds. It rechecks the lease
                                 // first so a service switch or removal made during the await
                                 // cannot be overwritten by this stale key.
-                                Action<string> save = delegate(string value)
+                                Action<string> saveKey = delegate(string value)
                                 {
                                     this.owner.ThrowIfServiceConnectionChanged(this.id, lease);
                                     // Set before any write so the outer catch can tell a failed
@@ -194,7 +194,7 @@ namespace UsageWidget
                                         this.owner.openAiKey = value;
                                     }
                                 };
-                                UsageSnapshot result = await ApiConnectionFlow.CheckAndSaveAsync(key, snapshot, save);
+                                UsageSnapshot result = await ApiConnectionFlow.CheckAndSaveAsync(candidateKey, readUsage, saveKey);
                                 // From here on the key is stored. A later exception lands in the
                                 // "saved, switch needs checking" branch rather than being reported
                                 // as a save failure.
@@ -250,7 +250,7 @@ namespace UsageWidget
                                         // Only when the failed key is the stored one is the
                                         // failure written into the view; a failed new key must not
                                         // mark the working saved connection as broken.
-                                        bool sameKey = !string.IsNullOrEmpty(this.savedKey()) && key.Trim() == this.savedKey();
+                                        bool sameKey = !string.IsNullOrEmpty(this.savedKey()) && candidateKey.Trim() == this.savedKey();
                                         if (sameKey)
                                         {
                                             this.owner.RefreshFailed(this.view, exc);
@@ -266,7 +266,7 @@ namespace UsageWidget
                             // The plaintext key reference is dropped, and the controls are
                             // re-enabled on every path, including exceptions. Remove is enabled
                             // only if a stored key still exists.
-                            key = null;
+                            candidateKey = null;
                             lease.Dispose();
                             this.save.IsEnabled = true;
                             this.key.IsEnabled = true;

@@ -41,11 +41,11 @@ namespace UsageWidget
             if (!owner.RequireServiceConnection("codex", feedback)) return;
             if (owner.demo) { owner.Feedback(feedback, "미리보기", "실제 로그인 페이지는 열지 않습니다.", false); return; }
             if (owner.IsServiceConnectionPending("codex")) { owner.Feedback(feedback, "조회 진행 중", "현재 조회 또는 로그인이 끝난 뒤 다시 눌러 주세요.", false); return; }
-            string previousPath = path.Text.Trim(); string previousEnvironment = environment.Distribution;
+            string chosenPath = path.Text.Trim(); string chosenDistribution = environment.Distribution;
             if (!installed()) { updateState(); return; }
             // A path is only checked when no WSL distribution is chosen; an empty path means
             // automatic search, and anything else must be an existing .exe.
-            if (previousEnvironment.Length == 0 && previousPath.Length > 0 && (!File.Exists(previousPath) || !string.Equals(Path.GetExtension(previousPath), ".exe", StringComparison.OrdinalIgnoreCase)))
+            if (chosenDistribution.Length == 0 && chosenPath.Length > 0 && (!File.Exists(chosenPath) || !string.Equals(Path.GetExtension(chosenPath), ".exe", StringComparison.OrdinalIgnoreCase)))
             { owner.Feedback(feedback, "실행 파일을 확인해 주세요", "존재하는 codex.exe를 선택하거나 경로를 비워 자동 검색하세요.", true); return; }
             IDisposable connectionReservation;
             // A failed reservation returns silently, leaving the caller's controls unchanged,
@@ -67,7 +67,7 @@ namespace UsageWidget
                 // The connection may have been disconnected or reassigned while waiting for a
                 // running refresh; re-checking here keeps a stale login from writing settings.
                 owner.ThrowIfServiceConnectionChanged("codex", connectionReservation);
-                UsageSnapshot loginSnapshot = await owner.codex.LoginAsync(previousPath, previousEnvironment, status => SetCodexProgress(feedback, status, operation), operation.Token);
+                UsageSnapshot loginSnapshot = await owner.codex.LoginAsync(chosenPath, chosenDistribution, status => SetCodexProgress(feedback, status, operation), operation.Token);
                 // A cancelled or closing login returns without touching settings; the finally
                 // block still restores the controls.
                 if (operation.IsCancellationRequested || owner.exiting) return;
@@ -75,7 +75,7 @@ namespace UsageWidget
                 // enough for the service selection to change underneath it.
                 owner.ThrowIfServiceConnectionChanged("codex", connectionReservation);
                 oldPath = owner.settings.CodexPath; oldDistribution = owner.settings.CodexWslDistribution;
-                owner.settings.CodexPath = previousPath; owner.settings.CodexWslDistribution = previousEnvironment;
+                owner.settings.CodexPath = chosenPath; owner.settings.CodexWslDistribution = chosenDistribution;
                 // Set before the save so a save failure is reported as "usage read but settings
                 // not saved" rather than as a login error.
                 persisted = true;
@@ -130,9 +130,9 @@ namespace UsageWidget
             if (!owner.RequireServiceConnection("codex", feedback)) return;
             if (owner.IsServiceConnectionPending("codex")) { owner.Feedback(feedback, "조회 진행 중", "현재 조회 또는 로그인이 끝난 뒤 다시 눌러 주세요.", false); return; }
             if (owner.demo) { owner.Feedback(feedback, "미리보기", "실제 연결과 설정은 변경하지 않았습니다.", false); return; }
-            string previousPath = path.Text.Trim(); string previousEnvironment = environment.Distribution;
+            string chosenPath = path.Text.Trim(); string chosenDistribution = environment.Distribution;
             if (!installed()) { updateState(); return; }
-            if (previousEnvironment.Length == 0 && previousPath.Length > 0 && (!File.Exists(previousPath) || !string.Equals(Path.GetExtension(previousPath), ".exe", StringComparison.OrdinalIgnoreCase)))
+            if (chosenDistribution.Length == 0 && chosenPath.Length > 0 && (!File.Exists(chosenPath) || !string.Equals(Path.GetExtension(chosenPath), ".exe", StringComparison.OrdinalIgnoreCase)))
             { owner.Feedback(feedback, "실행 파일을 확인해 주세요", "‘고급 설정’에서 존재하는 codex.exe를 선택하거나 경로를 비워 자동 검색하세요.", true); return; }
             IDisposable connectionReservation;
             if (!owner.TryReserveServiceConnection("codex", out connectionReservation)) return;
@@ -145,11 +145,11 @@ namespace UsageWidget
                 owner.ThrowIfServiceConnectionChanged("codex", connectionReservation);
                 // No cancellation token is passed, so this read runs to completion even if
                 // connections are cancelled; exiting is checked afterwards instead.
-                UsageSnapshot verifiedSnapshot = await owner.codex.ReadAsync(previousPath, previousEnvironment);
+                UsageSnapshot verifiedSnapshot = await owner.codex.ReadAsync(chosenPath, chosenDistribution);
                 if (owner.exiting) return;
                 owner.ThrowIfServiceConnectionChanged("codex", connectionReservation);
                 string oldPath = owner.settings.CodexPath; string oldDistribution = owner.settings.CodexWslDistribution;
-                owner.settings.CodexPath = previousPath; owner.settings.CodexWslDistribution = previousEnvironment;
+                owner.settings.CodexPath = chosenPath; owner.settings.CodexWslDistribution = chosenDistribution;
                 persisted = true;
                 try { SettingsStore.Save(owner.settings); }
                 catch
@@ -173,7 +173,7 @@ namespace UsageWidget
                     // The view is marked failed only when the tested path and distribution are the
                     // saved ones; a failed test of an unsaved choice must not mark the working
                     // connection as broken.
-                    if (previousPath == owner.settings.CodexPath && previousEnvironment == owner.settings.CodexWslDistribution)
+                    if (chosenPath == owner.settings.CodexPath && chosenDistribution == owner.settings.CodexWslDistribution)
                     {
                         owner.RefreshFailed(owner.codexView, ex); owner.codexView.Issue = ConnectionDiagnostics.For("codex", ex); owner.codexView.Error = owner.codexView.Issue.Title;
                     }
