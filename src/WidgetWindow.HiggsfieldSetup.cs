@@ -36,10 +36,10 @@ namespace UsageWidget
             if (owner.IsServiceConnectionPending("higgsfield") || owner.higgsfieldOperation != null) { owner.Feedback(feedback, "조회 진행 중", "진행 중인 조회가 끝난 뒤 다시 눌러 주세요.", false); return; }
 
             string cli = path.Text.Trim(), workspaceId = workspace.Text.Trim();
-            Guid ignoredWorkspace = Guid.Empty;
+            Guid parsedWorkspace = Guid.Empty;
             // An empty ID is allowed and leaves the choice to the CLI; a non-empty one must be a
             // hyphenated UUID ("D" format) and not all zeros.
-            if (workspaceId.Length != 0 && (!Guid.TryParseExact(workspaceId, "D", out ignoredWorkspace) || ignoredWorkspace == Guid.Empty)) { owner.Feedback(feedback, "워크스페이스 ID 확인", "공식 CLI의 workspace list에 표시된 UUID 형식 ID를 입력하거나 비워 두세요.", true); return; }
+            if (workspaceId.Length != 0 && (!Guid.TryParseExact(workspaceId, "D", out parsedWorkspace) || parsedWorkspace == Guid.Empty)) { owner.Feedback(feedback, "워크스페이스 ID 확인", "공식 CLI의 workspace list에 표시된 UUID 형식 ID를 입력하거나 비워 두세요.", true); return; }
             // An empty path means auto-search; a typed path must exist and end in .exe, compared
             // case-insensitively.
             if (cli.Length != 0 && (!File.Exists(cli) || !string.Equals(System.IO.Path.GetExtension(cli), ".exe", StringComparison.OrdinalIgnoreCase))) { owner.Feedback(feedback, "실행 파일 확인", "존재하는 .exe를 선택하거나 경로를 비워 자동 검색하세요.", true); return; }

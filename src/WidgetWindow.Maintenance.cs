@@ -190,9 +190,9 @@ namespace UsageWidget
             {
                 // Below 350 pixels wide the reload button wraps under the choice list instead of
                 // sitting beside it.
-                bool c = e.NewSize.Width < 350;
-                Grid.SetColumn(picker.Reload, c ? 0 : 1); Grid.SetRow(picker.Reload, c ? 1 : 0); picker.Reload.HorizontalAlignment = HorizontalAlignment.Left;
-                picker.Reload.Margin = c ? new Thickness(0, 8, 0, 0) : new Thickness(8, 0, 0, 0);
+                bool narrow = e.NewSize.Width < 350;
+                Grid.SetColumn(picker.Reload, narrow ? 0 : 1); Grid.SetRow(picker.Reload, narrow ? 1 : 0); picker.Reload.HorizontalAlignment = HorizontalAlignment.Left;
+                picker.Reload.Margin = narrow ? new Thickness(0, 8, 0, 0) : new Thickness(8, 0, 0, 0);
             }
 
             public void PopulateChoices(string target)

@@ -97,10 +97,10 @@ namespace UsageWidget
         }
         private Button ManagementAction(string label, Action click, bool primary = false)
         {
-            var b = new LocalizedButton { Content = label, ContentTemplate = ActionTextTemplate(), FontSize = 14, MinHeight = 38, MinWidth = 78, Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(8, 0, 0, 0) };
-            if (primary) { b.Background = BrushOf("#2448F5"); b.Foreground = BrushOf("#FFFFFF"); b.BorderBrush = BrushOf("#2448F5"); }
-            if (click != null) b.Click += (s, e) => click();
-            return b;
+            var button = new LocalizedButton { Content = label, ContentTemplate = ActionTextTemplate(), FontSize = 14, MinHeight = 38, MinWidth = 78, Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(8, 0, 0, 0) };
+            if (primary) { button.Background = BrushOf("#2448F5"); button.Foreground = BrushOf("#FFFFFF"); button.BorderBrush = BrushOf("#2448F5"); }
+            if (click != null) button.Click += (s, e) => click();
+            return button;
         }
         private static DataTemplate ActionTextTemplate()
         {
