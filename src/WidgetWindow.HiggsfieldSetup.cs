@@ -182,7 +182,7 @@ namespace UsageWidget
             // responsive.
             string found = await Task.Run(new Func<string>(input.Run));
             // Drop the result if the window closed, the app is exiting, a newer probe started, the
-            // user left step 1, or the service changed while the probe ran.
+            // user left the preparation step, or the service changed while the probe ran.
             if (exiting || onboardingWindow == null || generation != onboardingProbeGeneration || onboardingStep != 1 || onboardingState.ServiceId != input.id) return;
             onboardingDetection = found == "saved" ? OnboardingText("저장된 연결 정보가 있습니다. 연결 화면에서 실제 조회를 확인해 주세요.", "Saved connection information was found. Verify a real reading in connection settings.") : found == "installed" ? OnboardingText("Codex 설치를 찾았습니다. 다음으로 로그인과 사용량을 확인합니다.", "A Codex installation was found. Next, verify sign-in and usage.") : found == "configuration" ? OnboardingText("Claude 설정 폴더를 찾았습니다. 구독·로그인과 수신 상태는 연결 화면에서 확인합니다.", "A Claude configuration folder was found. Check subscription, sign-in and receipt status in connection settings.") : found == "wsl" ? OnboardingText("저장된 WSL 환경이 있습니다. 연결 화면에서 배포판을 확인해 주세요.", "A saved WSL environment was found. Check the distribution in connection settings.") : OnboardingText("아래 안내에 따라 연결을 준비해 주세요. 설치 여부만으로 연결 완료로 표시하지 않습니다.", "Follow the steps below to prepare a connection. An installation alone is not a verified connection.");
             if (onboardingFeedback != null) onboardingFeedback.Text = onboardingDetection;
