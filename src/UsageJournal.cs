@@ -542,24 +542,24 @@ namespace UsageWidget
             // yesterday weighs 7 and a day 7 days ago weighs 1. For example, 10 consumed yesterday
             // and 4 consumed six days ago give weights 7 and 2, a trend of (70+8)/9 ≈ 8.67, and a
             // weighted deviation of about 2.6.
-            double tw = eligible.Sum(day => 8 - (today - day.Day).TotalDays);
-            double trend = eligible.Sum(day => day.Consumed * (8 - (today - day.Day).TotalDays)) / tw;
-            double sd = Math.Sqrt(eligible.Sum(day => Math.Pow(day.Consumed - trend, 2) * (8 - (today - day.Day).TotalDays)) / tw);
+            double totalWeight = eligible.Sum(day => 8 - (today - day.Day).TotalDays);
+            double trend = eligible.Sum(day => day.Consumed * (8 - (today - day.Day).TotalDays)) / totalWeight;
+            double sd = Math.Sqrt(eligible.Sum(day => Math.Pow(day.Consumed - trend, 2) * (8 - (today - day.Day).TotalDays)) / totalWeight);
             // The pessimistic rate is trend + sd and gives the earliest empty time. The optimistic
             // rate is trend - sd, floored at 0, and gives the latest empty time. When the
             // optimistic rate is 0, LatestEmptyAt is null, so the risk can reach at most level 1.
-            double p = Math.Max(0, trend - sd);
-            double r = trend + sd;
+            double optimisticRate = Math.Max(0, trend - sd);
+            double pessimisticRate = trend + sd;
             result.TodaySpike = current != null && current.Hours >= result.RequiredDailyHours && current.Consumed > trend;
             // When today has enough observed hours and is already above the weighted trend,
             // today's consumption replaces the trend, and the earliest-empty rate is raised to at
             // least that value.
-            if (result.TodaySpike) { trend = current.Consumed; r = Math.Max(r, trend); }
+            if (result.TodaySpike) { trend = current.Consumed; pessimisticRate = Math.Max(pessimisticRate, trend); }
             result.TrendPerDay = trend;
             if (trend <= 0 || !state.Remaining.HasValue) { result.Status = "소비 변화 없음"; return result; }
             result.PredictedEmptyAt = ExhaustionAt(now, state.Remaining.Value, trend);
-            result.EarliestEmptyAt = ExhaustionAt(now, state.Remaining.Value, r);
-            result.LatestEmptyAt = ExhaustionAt(now, state.Remaining.Value, p);
+            result.EarliestEmptyAt = ExhaustionAt(now, state.Remaining.Value, pessimisticRate);
+            result.LatestEmptyAt = ExhaustionAt(now, state.Remaining.Value, optimisticRate);
             // Risk 1 means only the earliest estimate falls before the reset. Risk 2 means the
             // latest estimate does too. Risk 3 means risk 2 with the latest estimate also within
             // 24 hours.
@@ -959,14 +959,14 @@ namespace UsageWidget
                 {
                     UsageHistoryPoint first = members[0];
                     result.Add(first);
-                    foreach (var g in members.GroupBy(p => p.ObservedAt.UtcTicks / TimeSpan.FromMinutes(minutes).Ticks))
+                    foreach (var bucket in members.GroupBy(p => p.ObservedAt.UtcTicks / TimeSpan.FromMinutes(minutes).Ticks))
                     {
                         // Each time bucket keeps its latest point. ResolutionMinutes records the
                         // widest bucket that point has stood for.
-                        UsageHistoryPoint representative = g.Last();
+                        UsageHistoryPoint representative = bucket.Last();
                         if (!ReferenceEquals(first, representative))
                         {
-                            if (g.Count() > 1 || representative.ResolutionMinutes > 0)
+                            if (bucket.Count() > 1 || representative.ResolutionMinutes > 0)
                             {
                                 representative = CopyPoint(representative);
                                 representative.ResolutionMinutes = Math.Max(representative.ResolutionMinutes, minutes);
@@ -1438,9 +1438,9 @@ namespace UsageWidget
         private static AnalysisState RestoreAnalysisDocument(AnalysisStateDocument entry, DateTimeOffset now)
         {
             if (entry == null || !ServiceIds.Contains(entry.ServiceId) || !ValidSource(entry.Source)) return null;
-            string label = CleanText(entry.Label, 120), tz = CleanText(entry.TimeZoneId, 256);
+            string label = CleanText(entry.Label, 120), timeZoneId = CleanText(entry.TimeZoneId, 256);
             DateTimeOffset? first = ReadStamp(entry.FirstObserved), last = ReadStamp(entry.LastObserved);
-            Guid ignored; if (label == null || tz == null || !Guid.TryParseExact(entry.Epoch, "N", out ignored) || !first.HasValue || !last.HasValue || first > last || last > now.AddMinutes(1) || last < now.AddDays(-30) || (entry.Unit != null && entry.Unit != "%p" && entry.Unit != "credits" && entry.Unit != "USD")) return null;
+            Guid ignored; if (label == null || timeZoneId == null || !Guid.TryParseExact(entry.Epoch, "N", out ignored) || !first.HasValue || !last.HasValue || first > last || last > now.AddMinutes(1) || last < now.AddDays(-30) || (entry.Unit != null && entry.Unit != "%p" && entry.Unit != "credits" && entry.Unit != "USD")) return null;
             var state = new AnalysisState
             {
                 ServiceId = entry.ServiceId,
@@ -1448,7 +1448,7 @@ namespace UsageWidget
                 Source = entry.Source,
                 Unit = entry.Unit,
                 Epoch = entry.Epoch,
-                TimeZoneId = tz,
+                TimeZoneId = timeZoneId,
                 Plan = CleanText(entry.Plan, 80),
                 FirstObserved = first,
                 LastObserved = last,
