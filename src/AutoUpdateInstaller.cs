@@ -429,8 +429,8 @@ namespace UsageWidget {
 
         internal static void CleanupOldStages() {
             try {
-                bool owned; using (System.Threading.Mutex m = new System.Threading.Mutex(true, @"Local\UsageWidget.AutoUpdate.v1", out owned)) {
-                    if (!owned) return; try { CleanupOldStages(UpdateRoot, DateTime.UtcNow); } finally { m.ReleaseMutex(); } }
+                bool owned; using (System.Threading.Mutex mutex = new System.Threading.Mutex(true, @"Local\UsageWidget.AutoUpdate.v1", out owned)) {
+                    if (!owned) return; try { CleanupOldStages(UpdateRoot, DateTime.UtcNow); } finally { mutex.ReleaseMutex(); } }
             } catch { }
         }
         /// <summary>

@@ -32,17 +32,17 @@ namespace UsageWidget
                 "01110100011000110001100011000101110"};
             var group = new DrawingGroup();
             var ink = WidgetPalette.Brush("#2448F5");
-            for (var row = 0; row < bitmap.Length; row++)
+            for (var glyph = 0; glyph < bitmap.Length; glyph++)
             {
                 // The loop bound is fixed at 35, so every string must be exactly 35 characters
                 // long (5 wide × 7 tall) or indexing throws.
-                for (var column = 0; column < 35; column++)
+                for (var pixel = 0; pixel < 35; pixel++)
                 {
-                    if (bitmap[row][column] != '1') continue;
+                    if (bitmap[glyph][pixel] != '1') continue;
                     // Each pixel is 2×2 units and glyphs sit 6 pixel columns apart (5 wide plus a
                     // 1-pixel gap); glyph 6, for example, starts at x = 6 * 6 * 2 = 72.
                     group.Children.Add(new GeometryDrawing(ink, null,
-                        new RectangleGeometry(new Rect((row * 6 + column % 5) * 2, column / 5 * 2, 2, 2))));
+                        new RectangleGeometry(new Rect((glyph * 6 + pixel % 5) * 2, pixel / 5 * 2, 2, 2))));
                 }
             }
             return new DrawingImage(group);
@@ -562,12 +562,12 @@ namespace UsageWidget
         /// </summary>
         internal static bool IsObservationStale(ProviderView view, DateTimeOffset now)
         {
-            var bridgeAvailable = IsCode(view);
-            if (!bridgeAvailable && !Automatic(view)) return false;
+            var isCode = IsCode(view);
+            if (!isCode && !Automatic(view)) return false;
             var observed = ObservedAt(view);
             // With no observation, only code sources count as stale.
-            if (!observed.HasValue) return bridgeAvailable;
-            return observed.Value > now || now - observed.Value > TimeSpan.FromMinutes(bridgeAvailable ? 30 : 10);
+            if (!observed.HasValue) return isCode;
+            return observed.Value > now || now - observed.Value > TimeSpan.FromMinutes(isCode ? 30 : 10);
         }
 
         /// <summary>

@@ -23,9 +23,9 @@ namespace UsageWidget
         {
             get
             {
-                string base_ = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                if (String.IsNullOrWhiteSpace(base_) || !Path.IsPathRooted(base_)) throw Failure("InvalidLocation");
-                return Path.Combine(base_, ".evvatra");
+                string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                if (String.IsNullOrWhiteSpace(profile) || !Path.IsPathRooted(profile)) throw Failure("InvalidLocation");
+                return Path.Combine(profile, ".evvatra");
             }
         }
         public static string LegacyInstallationDirectory

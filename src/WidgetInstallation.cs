@@ -193,7 +193,7 @@ namespace UsageWidget {
 return true;}}return false;}
         private static string Digest(string path){using(var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read))using(var sha=System.Security.Cryptography.SHA256.Create()){ return Convert.ToBase64String(sha.ComputeHash(stream));}}
         private static void Replace(string staged,string target){
-            int delay=0;
+            int attempt=0;
             while(true){
                 try{if(File.Exists(target))File.Replace(staged,target,null);else File.Move(staged,target);return;}
                 catch(IOException exception){
@@ -201,10 +201,10 @@ return true;}}return false;}
                     // 33 lock violation, 1175 unable to remove replaced file.
                     int error=exception.HResult&0xffff;
                     // 32/33/1175 cover a short-lived Explorer/AV or prior-install handle; retry briefly, then fail safe.
-                    if(delay>=4||(error!=32&&error!=33&&error!=1175)||!File.Exists(staged))throw;
-                    Thread.Sleep(50*(delay+1));
+                    if(attempt>=4||(error!=32&&error!=33&&error!=1175)||!File.Exists(staged))throw;
+                    Thread.Sleep(50*(attempt+1));
                 }
-                delay++;
+                attempt++;
             }
         }
         private static void Restore(string previous,string target){
