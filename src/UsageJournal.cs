@@ -1046,7 +1046,7 @@ namespace UsageWidget
             if (!value.HasValue) return null;
             // The round-trip "o" format is exact, locale independent and DST
             // distinguishable when the local wall-clock time repeats in autumn.
-            return ((DateTimeOffset)value).ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
+            return value.Value.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
         }
 
         private static DateTimeOffset? ReadStamp(string value)

@@ -422,7 +422,7 @@ namespace UsageWidget
             string resolved;
             // Creation 3 opens an existing item only; flag 0x02000000 allows opening directories,
             // and access 0 needs no read rights.
-            using (var handle = CreateFile(full, 0, FileShare.ReadWrite | FileShare.Delete, IntPtr.Zero, 3, (uint)0x02000000, IntPtr.Zero))
+            using (var handle = CreateFile(full, 0, FileShare.ReadWrite | FileShare.Delete, IntPtr.Zero, 3, 0x02000000, IntPtr.Zero))
             {
                 if (handle.IsInvalid) throw new IOException("Cannot resolve profile location.");
                 resolved = ResolveHandle(handle);

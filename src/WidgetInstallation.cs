@@ -151,14 +151,13 @@ namespace UsageWidget {
                     }catch{
                         // Undo so a failed copy/verify/startup change cannot become a broken install.
                         Action<Action> restore=action=>{try{action();}catch{keepBackup=true;}};
-                        foreach(var legacyPath in changedLegacy.AsEnumerable().Reverse()){var savedPath=legacyPath;restore(()=>Restore(oldLegacy[savedPath],savedPath));}
+                        foreach(var legacyPath in changedLegacy.AsEnumerable().Reverse()){restore(()=>Restore(oldLegacy[legacyPath],legacyPath));}
                         // Undo in reverse: transient shortcut/logon state first, then app files.
-                        if(startupChanged){Action<Action> keep2=restore;keep2(()=>writeStartup(priorStartup));}
-                        if(shortcutChanged){Action<Action> keep3=restore;keep3(()=>{if(existingShortcut)Restore(Path.Combine(backup,"start-menu.lnk"),shortcutPath);else if(File.Exists(shortcutPath))File.Delete(shortcutPath);});}
+                        if(startupChanged){restore(()=>writeStartup(priorStartup));}
+                        if(shortcutChanged){restore(()=>{if(existingShortcut)Restore(Path.Combine(backup,"start-menu.lnk"),shortcutPath);else if(File.Exists(shortcutPath))File.Delete(shortcutPath);});}
                         foreach(var name in staged.AsEnumerable().Reverse()){
-                            var savedName=name;
-                            restore(()=>{string current=Path.Combine(destination,savedName);
-                                if(existed.Contains(savedName))Restore(Path.Combine(backup,savedName),current);else if(File.Exists(current))File.Delete(current);});
+                            restore(()=>{string current=Path.Combine(destination,name);
+                                if(existed.Contains(name))Restore(Path.Combine(backup,name),current);else if(File.Exists(current))File.Delete(current);});
                         }
                         // When a restore step failed, the backup folder is the only copy of the
                         // previous files, so it is kept and its path is shown instead of
