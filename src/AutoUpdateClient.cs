@@ -44,11 +44,11 @@ namespace UsageWidget
                     using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, requestCancellation.Token).ConfigureAwait(false))
                     using (var registration = requestCancellation.Token.Register(response.Dispose))
                     {
-                        CheckResponse(response, ManifestUri, 16 * 1024);
+                        CheckResponse(response, ManifestUri, AutoUpdateManifest.MaximumManifestBytes);
                         using (var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                         using (var probe = new MemoryStream())
                         {
-                            await CopyBoundedAsync(source, probe, 16 * 1024, requestCancellation.Token).ConfigureAwait(false);
+                            await CopyBoundedAsync(source, probe, AutoUpdateManifest.MaximumManifestBytes, requestCancellation.Token).ConfigureAwait(false);
                             requestCancellation.Token.ThrowIfCancellationRequested();
                             // Invalid UTF-8 throws instead of being replaced, and no byte order
                             // mark is expected.

@@ -337,7 +337,7 @@ namespace UsageWidget {
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) {
                 // Manifests are limited to between 1 and 16384 bytes. Decoding is strict UTF-8
                 // without BOM handling, so invalid bytes throw.
-                if (stream.Length < 1 || stream.Length > 16384) throw new InvalidDataException("Invalid update manifest size.");
+                if (stream.Length < 1 || stream.Length > AutoUpdateManifest.MaximumManifestBytes) throw new InvalidDataException("Invalid update manifest size.");
                 using (StreamReader reader = new StreamReader(stream, new UTF8Encoding(false, true))) return AutoUpdateManifest.ParseAndVerify(reader.ReadToEnd());
             }
         }

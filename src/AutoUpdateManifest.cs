@@ -28,7 +28,7 @@ namespace UsageWidget {
         public string SignedEnvelope { get; private set; }
 
         public Uri InstallerUri {
-            get { return new Uri("https://evvatra.com/downloads/" + FileName); }
+            get { return new Uri(AutoUpdateClient.DownloadBase + FileName); }
         }
 
         private AutoUpdateManifest() {}
