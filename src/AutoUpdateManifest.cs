@@ -134,7 +134,7 @@ namespace UsageWidget {
             }
             // The signed version token must therefore be visible verbatim in its signed installer name.
             string fileName = ReadString(manifest, "fileName");
-            // For example, version "1.4.0" requires a name ending in "-Setup-1.4.0.exe".
+            // For example, version "1.4.0" requires the name "Evvatra-Setup-1.4.0.exe".
             string expectedFileName = "Evvatra-Setup-" + versionText + ".exe";
             if (fileName != expectedFileName) {
                 throw InvalidManifest();

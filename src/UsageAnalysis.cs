@@ -229,7 +229,7 @@ namespace UsageWidget
         public int LowThresholdPercent = 20;
         public int CriticalThresholdPercent = 10;
         /// <summary>
-        /// Nullable thresholds; a null value presumably stands for no threshold, unlike the percent
+        /// Nullable thresholds; a null value stands for no threshold, unlike the percent
         /// thresholds which are always set.
         /// </summary>
         public double? HiggsfieldCreditsThreshold = 20;

@@ -541,7 +541,7 @@ namespace UsageWidget
             // Each eligible day within the last 7 is weighted by 8 minus its age in days, so
             // yesterday weighs 7 and a day 7 days ago weighs 1. For example, 10 consumed yesterday
             // and 4 consumed six days ago give weights 7 and 2, a trend of (70+8)/9 ≈ 8.67, and a
-            // weighted deviation of about 2.6.
+            // weighted deviation of about 2.5.
             double totalWeight = eligible.Sum(day => 8 - (today - day.Day).TotalDays);
             double trend = eligible.Sum(day => day.Consumed * (8 - (today - day.Day).TotalDays)) / totalWeight;
             double sd = Math.Sqrt(eligible.Sum(day => Math.Pow(day.Consumed - trend, 2) * (8 - (today - day.Day).TotalDays)) / totalWeight);
