@@ -16,26 +16,26 @@ namespace UsageWidget
     {
         private void ConnectionSteps(StackPanel body, string mode, params string[] steps)
         {
-            LocalizedStackPanel c = new LocalizedStackPanel();
-            c.Children.Add((UIElement)this.ConnectionText(mode, 14.0, "#2448F5", FontWeights.SemiBold, new Thickness(0.0, 0.0, 0.0, 8.0)));
-            for (int e = 0; e < steps.Length; e = e + 1)
+            LocalizedStackPanel stepList = new LocalizedStackPanel();
+            stepList.Children.Add(this.ConnectionText(mode, 14.0, "#2448F5", FontWeights.SemiBold, new Thickness(0.0, 0.0, 0.0, 8.0)));
+            for (int i = 0; i < steps.Length; i++)
             {
-                c.Children.Add((UIElement)this.ConnectionText((e + 1) + "  " + steps[e], 14.0, "#475256", FontWeights.Normal, new Thickness(0.0, 0.0, 0.0, 7.0)));
+                stepList.Children.Add(this.ConnectionText((i + 1) + "  " + steps[i], 14.0, "#475256", FontWeights.Normal, new Thickness(0.0, 0.0, 0.0, 7.0)));
             }
-            string g = body.Tag as string;
+            string serviceId = body.Tag as string;
             // The gemini, cursor and higgsfield-api services get a header about recording instead
             // of connecting.
-            Expander h = this.Details(body, (g == "gemini" || g == "cursor") || g == "higgsfield-api" ? "기록 방법" : "연결 방법", c);
-            h.Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
+            Expander details = this.Details(body, (serviceId == "gemini" || serviceId == "cursor") || serviceId == "higgsfield-api" ? "기록 방법" : "연결 방법", stepList);
+            details.Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
             // The help panel opens by default when the panel has no service tag or the service has
             // no saved connection, and stays collapsed once one exists.
-            h.IsExpanded = string.IsNullOrEmpty(g) || !ServiceHasSavedConnection(g);
+            details.IsExpanded = string.IsNullOrEmpty(serviceId) || !ServiceHasSavedConnection(serviceId);
         }
 
         private Expander Details(StackPanel body, string title, StackPanel content)
         {
             content.Margin = new Thickness(0.0);
-            Expander c = new LocalizedExpander
+            LocalizedExpander expander = new LocalizedExpander
             {
                 Header = title,
                 Content = content,
@@ -43,75 +43,71 @@ namespace UsageWidget
                 Margin = new Thickness(0.0, 10.0, 0.0, 0.0),
                 FontSize = 14.0
             };
-            c.IsExpanded = false;
-            LocalizedExpander localizedExpander = (LocalizedExpander)c;
+            expander.IsExpanded = false;
             // The accessible name is bound to Header so screen readers follow header changes,
             // including localized ones.
-            BindingOperations.SetBinding(localizedExpander, AutomationProperties.NameProperty, new Binding("Header")
+            BindingOperations.SetBinding(expander, AutomationProperties.NameProperty, new Binding("Header")
             {
-                Source = localizedExpander
+                Source = expander
             });
-            body.Children.Add((UIElement)c);
-            return c;
+            body.Children.Add(expander);
+            return expander;
         }
 
         private void AddConnectionHelp(ProviderView view)
         {
-            Button c = this.SmallAction("해결 방법", delegate
+            Button help = this.SmallAction("해결 방법", delegate
             {
                 this.OpenServices(view.Id);
             });
-            AutomationProperties.SetName(c, view.Id + " 연결 문제 해결 방법");
-            view.Body.Children.Add((UIElement)c);
+            AutomationProperties.SetName(help, view.Id + " 연결 문제 해결 방법");
+            view.Body.Children.Add(help);
         }
         private DashboardAnalysisCard CreateDashboardAnalysisCard(string key)
         {
-            DashboardAnalysisCard c = new DashboardAnalysisCard();
-            LocalizedStackPanel localizedStackPanel = new LocalizedStackPanel();
-            c.Identity = this.DashboardText("", 14.0, "#647070", FontWeights.Normal, null);
+            DashboardAnalysisCard card = new DashboardAnalysisCard();
+            LocalizedStackPanel content = new LocalizedStackPanel();
+            card.Identity = this.DashboardText("", 14.0, "#647070", FontWeights.Normal, null);
             // Marked raw because this text comes from data and must not be passed through
             // localization.
-            UiL.Raw(c.Identity);
-            localizedStackPanel.Children.Add((UIElement)c.Identity);
-            c.Conclusion = this.DashboardText("", 22.0, "#252827", FontWeights.SemiBold, new Thickness(0.0, 10.0, 0.0, 0.0));
-            localizedStackPanel.Children.Add((UIElement)c.Conclusion);
-            c.Basis = this.DashboardText("", 13.0, "#647070", FontWeights.Normal, new Thickness(0.0, 8.0, 0.0, 0.0));
-            UiL.Raw(c.Basis);
-            localizedStackPanel.Children.Add((UIElement)c.Basis);
+            UiL.Raw(card.Identity);
+            content.Children.Add(card.Identity);
+            card.Conclusion = this.DashboardText("", 22.0, "#252827", FontWeights.SemiBold, new Thickness(0.0, 10.0, 0.0, 0.0));
+            content.Children.Add(card.Conclusion);
+            card.Basis = this.DashboardText("", 13.0, "#647070", FontWeights.Normal, new Thickness(0.0, 8.0, 0.0, 0.0));
+            UiL.Raw(card.Basis);
+            content.Children.Add(card.Basis);
             Grid grid = new Grid
             {
                 Margin = new Thickness(0.0, 22.0, 0.0, 20.0)
             };
-            for (int num = 0; num < 3; num++)
+            for (int column = 0; column < 3; column++)
             {
                 grid.ColumnDefinitions.Add(new ColumnDefinition
                 {
                     Width = new GridLength(1.0, GridUnitType.Star)
                 });
             }
-            c.Average = this.AddDashboardAnalysisMetric(grid, 0, "하루 평균 소모량", out c.AverageUnit);
-            c.Recommended = this.AddDashboardAnalysisMetric(grid, 1, "하루 권장 소모량", out c.RecommendedUnit);
-            // The reset tile's unit block is taken into a local so that its text can be set.
-            TextBlock unit = default(TextBlock);
-            c.Reset = this.AddDashboardAnalysisMetric(grid, 2, "초기화 예정", out unit);
-            c.Reset.FontSize = 18.0;
-            c.Reset.LineHeight = 27.0;
-            c.ResetUnit = unit;
-            unit.Text = "현지 시간";
+            card.Average = this.AddDashboardAnalysisMetric(grid, 0, "하루 평균 소모량", out card.AverageUnit);
+            card.Recommended = this.AddDashboardAnalysisMetric(grid, 1, "하루 권장 소모량", out card.RecommendedUnit);
+            card.Reset = this.AddDashboardAnalysisMetric(grid, 2, "초기화 예정", out card.ResetUnit);
+            card.Reset.FontSize = 18.0;
+            card.Reset.LineHeight = 27.0;
+            card.ResetUnit.Text = "현지 시간";
             grid.SizeChanged += delegate
             {
                 WidgetWindow.ArrangeDashboardAnalysisMetrics(grid);
             };
-            localizedStackPanel.Children.Add((UIElement)grid);
-            c.Description = this.DashboardText("", 14.0, "#647070", FontWeights.Normal, null);
-            UiL.Raw(c.Description);
-            localizedStackPanel.Children.Add((UIElement)c.Description);
-            c.Support = this.DashboardText("", 13.0, "#647070", FontWeights.Normal, new Thickness(0.0, 12.0, 0.0, 0.0));
-            UiL.Raw(c.Support);
-            c.Disclosure = new LocalizedExpander
+            content.Children.Add(grid);
+            card.Description = this.DashboardText("", 14.0, "#647070", FontWeights.Normal, null);
+            UiL.Raw(card.Description);
+            content.Children.Add(card.Description);
+            card.Support = this.DashboardText("", 13.0, "#647070", FontWeights.Normal, new Thickness(0.0, 12.0, 0.0, 0.0));
+            UiL.Raw(card.Support);
+            card.Disclosure = new LocalizedExpander
             {
                 Header = "관측·계산 안내",
-                Content = c.Support,
+                Content = card.Support,
                 FontSize = 13.0,
                 Foreground = WidgetWindow.Muted,
                 Margin = new Thickness(0.0, 16.0, 0.0, 0.0),
@@ -122,33 +118,33 @@ namespace UsageWidget
             // card keeps what the user opened.
             if (this.dashboardHistoryDisclosureStates.TryGetValue(key, out expanded))
             {
-                c.Disclosure.IsExpanded = expanded;
+                card.Disclosure.IsExpanded = expanded;
             }
-            localizedStackPanel.Children.Add((UIElement)c.Disclosure);
-            c.Card = this.DashboardCard(localizedStackPanel);
-            c.Card.Tag = key;
-            c.Card.Padding = new Thickness(20.0);
-            return c;
+            content.Children.Add(card.Disclosure);
+            card.Card = this.DashboardCard(content);
+            card.Card.Tag = key;
+            card.Card.Padding = new Thickness(20.0);
+            return card;
         }
 
         private static void ArrangeDashboardAnalysisMetrics(Grid metrics)
         {
             // Narrow mode applies below 560 and only once a width is known; a zero width before
             // the first layout keeps the three-column layout.
-            bool flag = metrics.ActualWidth > 0.0 && metrics.ActualWidth < 560.0;
+            bool narrow = metrics.ActualWidth > 0.0 && metrics.ActualWidth < 560.0;
             // The mode is cached in Tag so repeated SizeChanged events rebuild rows only when the
             // mode actually flips.
-            if (metrics.Tag is bool && (bool)metrics.Tag == flag)
+            if (metrics.Tag is bool && (bool)metrics.Tag == narrow)
             {
                 return;
             }
-            metrics.Tag = flag;
+            metrics.Tag = narrow;
             metrics.RowDefinitions.Clear();
             metrics.RowDefinitions.Add(new RowDefinition
             {
                 Height = GridLength.Auto
             });
-            if (flag)
+            if (narrow)
             {
                 metrics.RowDefinitions.Add(new RowDefinition
                 {
@@ -157,37 +153,37 @@ namespace UsageWidget
             }
             // In narrow mode the third column collapses to zero width and the third metric moves
             // to its own row spanning all columns, with a top margin instead of a left one.
-            metrics.ColumnDefinitions[2].Width = (flag ? new GridLength(0.0) : new GridLength(1.0, GridUnitType.Star));
+            metrics.ColumnDefinitions[2].Width = (narrow ? new GridLength(0.0) : new GridLength(1.0, GridUnitType.Star));
             for (int i = 0; i < metrics.Children.Count; i++)
             {
-                FrameworkElement frameworkElement = metrics.Children[i] as FrameworkElement;
-                if (frameworkElement != null)
+                FrameworkElement child = metrics.Children[i] as FrameworkElement;
+                if (child != null)
                 {
-                    bool flag2 = flag && i == 2;
-                    Grid.SetRow(frameworkElement, flag2 ? 1 : 0);
-                    Grid.SetColumn(frameworkElement, flag2 ? 0 : i);
-                    Grid.SetColumnSpan(frameworkElement, flag2 ? 3 : 1);
-                    frameworkElement.Margin = new Thickness((double)((i == 0 || flag2) ? 0 : 20), (double)(flag2 ? 20 : 0), 0.0, 0.0);
+                    bool ownRow = narrow && i == 2;
+                    Grid.SetRow(child, ownRow ? 1 : 0);
+                    Grid.SetColumn(child, ownRow ? 0 : i);
+                    Grid.SetColumnSpan(child, ownRow ? 3 : 1);
+                    child.Margin = new Thickness((i == 0 || ownRow) ? 0 : 20, ownRow ? 20 : 0, 0.0, 0.0);
                 }
             }
         }
 
         private TextBlock AddDashboardAnalysisMetric(Grid metrics, int column, string title, out TextBlock unit)
         {
-            LocalizedStackPanel localizedStackPanel = new LocalizedStackPanel
+            LocalizedStackPanel panel = new LocalizedStackPanel
             {
-                Margin = new Thickness((double)((column == 0) ? 0 : 20), 0.0, 0.0, 0.0)
+                Margin = new Thickness((column == 0) ? 0 : 20, 0.0, 0.0, 0.0)
             };
-            localizedStackPanel.Children.Add((UIElement)this.DashboardText(title, 13.0, "#647070", FontWeights.Normal, null));
-            TextBlock textBlock = this.DashboardText("—", 30.0, "#252827", FontWeights.SemiBold, new Thickness(0.0, 8.0, 0.0, 0.0));
-            UiL.Raw(textBlock);
-            Typography.SetNumeralAlignment(textBlock, FontNumeralAlignment.Tabular);
-            localizedStackPanel.Children.Add((UIElement)textBlock);
+            panel.Children.Add(this.DashboardText(title, 13.0, "#647070", FontWeights.Normal, null));
+            TextBlock value = this.DashboardText("—", 30.0, "#252827", FontWeights.SemiBold, new Thickness(0.0, 8.0, 0.0, 0.0));
+            UiL.Raw(value);
+            Typography.SetNumeralAlignment(value, FontNumeralAlignment.Tabular);
+            panel.Children.Add(value);
             unit = this.DashboardText("", 13.0, "#647070", FontWeights.Normal, new Thickness(0.0, 4.0, 0.0, 0.0));
-            localizedStackPanel.Children.Add((UIElement)unit);
-            Grid.SetColumn(localizedStackPanel, column);
-            metrics.Children.Add((UIElement)localizedStackPanel);
-            return textBlock;
+            panel.Children.Add(unit);
+            Grid.SetColumn(panel, column);
+            metrics.Children.Add(panel);
+            return value;
         }
 
         private void UpdateDashboardAnalysisCards(List<HistoryMetricChoice> metrics, List<UsageHistoryPoint> points, HashSet<string> connected, DateTimeOffset now)
@@ -198,13 +194,13 @@ namespace UsageWidget
                 this.LockDashboardHistory();
                 return;
             }
-            HashSet<string> keys = new HashSet<string>(metrics.Select(new Func<HistoryMetricChoice, string>(DashboardMetricKey)), StringComparer.Ordinal);
+            HashSet<string> keys = new HashSet<string>(metrics.Select(DashboardMetricKey), StringComparer.Ordinal);
             // The list is materialised before removing entries, because the dictionary cannot be
             // modified while its key view is being enumerated.
-            foreach (string item in dashboardAnalysisCards.Keys.Where(key => !keys.Contains(key)).ToList())
+            foreach (string staleKey in dashboardAnalysisCards.Keys.Where(key => !keys.Contains(key)).ToList())
             {
-                dashboardHistoryContent.Children.Remove(dashboardAnalysisCards[item].Card);
-                dashboardAnalysisCards.Remove(item);
+                dashboardHistoryContent.Children.Remove(dashboardAnalysisCards[staleKey].Card);
+                dashboardAnalysisCards.Remove(staleKey);
             }
             if (metrics.Count == 0)
             {
@@ -220,38 +216,38 @@ namespace UsageWidget
             }
             for (int i = 0; i < metrics.Count; i++)
             {
-                HistoryMetricChoice item2 = metrics[i];
-                string key2 = DashboardMetricKey(item2);
-                DashboardAnalysisCard value;
-                if (!dashboardAnalysisCards.TryGetValue(key2, out value))
+                HistoryMetricChoice metric = metrics[i];
+                string metricKey = DashboardMetricKey(metric);
+                DashboardAnalysisCard card;
+                if (!dashboardAnalysisCards.TryGetValue(metricKey, out card))
                 {
-                    value = CreateDashboardAnalysisCard(key2);
-                    dashboardAnalysisCards.Add(key2, value);
+                    card = CreateDashboardAnalysisCard(metricKey);
+                    dashboardAnalysisCards.Add(metricKey, card);
                     // The index is clamped to the child count, so inserting card i works even when
                     // fewer earlier cards exist yet.
-                    dashboardHistoryContent.Children.Insert(Math.Min(i, dashboardHistoryContent.Children.Count), value.Card);
+                    dashboardHistoryContent.Children.Insert(Math.Min(i, dashboardHistoryContent.Children.Count), card.Card);
                 }
-                UsageHistoryPoint latest = points.LastOrDefault((UsageHistoryPoint item) => item.ServiceId == item2.ServiceId && item.Label == item2.Label);
+                UsageHistoryPoint latest = points.LastOrDefault((UsageHistoryPoint item) => item.ServiceId == metric.ServiceId && item.Label == metric.Label);
                 // A connected service uses its current source; otherwise the source of the most
                 // recent point for this metric is used, so the history shown matches the data that
                 // produced it.
-                string source = connected.Contains(item2.ServiceId) ? CurrentAnalysisSource(item2.ServiceId) : ((latest == null) ? null : latest.Source);
+                string source = connected.Contains(metric.ServiceId) ? CurrentAnalysisSource(metric.ServiceId) : ((latest == null) ? null : latest.Source);
                 // The latest point is looked up again, restricted to that source, so the "last
                 // checked" time matches the analysed series and not a point from another source.
-                UsageHistoryPoint usageHistoryPoint = points.LastOrDefault((UsageHistoryPoint item) => item.ServiceId == item2.ServiceId && item.Label == item2.Label && item.Source == source);
+                UsageHistoryPoint latestFromSource = points.LastOrDefault((UsageHistoryPoint item) => item.ServiceId == metric.ServiceId && item.Label == metric.Label && item.Source == source);
                 UsageAnalysis analysis = null;
                 // Any exception from the journal leaves the analysis null, and the card then shows
                 // its load-failure message instead of breaking the whole refresh.
                 try
                 {
-                    analysis = usageJournal.GetAnalysis(item2.ServiceId, item2.Label, source, now);
+                    analysis = usageJournal.GetAnalysis(metric.ServiceId, metric.Label, source, now);
                 }
                 catch
                 {
                 }
-                ProviderView view = connected.Contains(item2.ServiceId) ? ViewFor(item2.ServiceId) : null;
-                bool current = DashboardAnalysisCurrent(view, item2.Label, analysis, now);
-                UpdateDashboardAnalysisCard(value, item2, source, analysis, usageHistoryPoint, current, now);
+                ProviderView view = connected.Contains(metric.ServiceId) ? ViewFor(metric.ServiceId) : null;
+                bool current = DashboardAnalysisCurrent(view, metric.Label, analysis, now);
+                UpdateDashboardAnalysisCard(card, metric, source, analysis, latestFromSource, current, now);
             }
         }
 
@@ -265,15 +261,15 @@ namespace UsageWidget
             {
                 return false;
             }
-            List<UsageRow> list = view.Snapshot.Rows.Where((UsageRow item) => item != null && item.Label == label).ToList();
+            List<UsageRow> matches = view.Snapshot.Rows.Where((UsageRow item) => item != null && item.Label == label).ToList();
             // Zero or several rows with the same label make the match ambiguous, so the analysis
             // is not treated as current.
-            if (list.Count != 1)
+            if (matches.Count != 1)
             {
                 return false;
             }
-            UsageRow usageRow = list[0];
-            if (!DashboardAssessment.IsUsableRow(view, usageRow, now))
+            UsageRow row = matches[0];
+            if (!DashboardAssessment.IsUsableRow(view, row, now))
             {
                 return false;
             }
@@ -283,25 +279,25 @@ namespace UsageWidget
             {
                 return true;
             }
-            string text = UsageFreshness.Source(view);
-            bool flag = text == "code" || text.StartsWith("code:", StringComparison.Ordinal);
+            string source = UsageFreshness.Source(view);
+            bool codeSource = source == "code" || source.StartsWith("code:", StringComparison.Ordinal);
             // Code sources prefer the receipt observation time and fall back to the last success;
             // every other source uses only the last success.
-            DateTimeOffset? dateTimeOffset = (flag ? (view.ReceiptObservedAt ?? view.LastSuccess) : view.LastSuccess);
+            DateTimeOffset? observedAt = (codeSource ? (view.ReceiptObservedAt ?? view.LastSuccess) : view.LastSuccess);
             // The observation must not lie in the future and must be recent: within 30 minutes for
             // code sources and 10 minutes otherwise. With now at 12:00, an observation at 11:52
             // counts for either kind, and one at 11:45 counts only for a code source.
-            if (dateTimeOffset.HasValue && (dateTimeOffset.GetValueOrDefault() <= now && now - dateTimeOffset.Value <= TimeSpan.FromMinutes(flag ? 30 : 10)))
+            if (observedAt.HasValue && observedAt.Value <= now && now - observedAt.Value <= TimeSpan.FromMinutes(codeSource ? 30 : 10))
             {
                 // A row whose reset time has already passed reports a quota that no longer
                 // applies.
-                if (usageRow.ResetsAt.HasValue && usageRow.ResetsAt.Value <= now)
+                if (row.ResetsAt.HasValue && row.ResetsAt.Value <= now)
                 {
                     return false;
                 }
                 // When the journal's reset time disagrees with the live row, the analysis belongs
                 // to an earlier period and is not treated as current.
-                if (analysis == null || !analysis.ResetAt.HasValue || analysis.ResetAt == usageRow.ResetsAt)
+                if (analysis == null || !analysis.ResetAt.HasValue || analysis.ResetAt == row.ResetsAt)
                 {
                     return true;
                 }
@@ -328,39 +324,39 @@ namespace UsageWidget
                 card.Support.Text = "";
                 return;
             }
-            string text = (current ? InlineUsageInsightText(analysis, now) : null);
+            string insight = (current ? InlineUsageInsightText(analysis, now) : null);
             // A not-current analysis always says a fresh check is needed. Otherwise inline insight
             // text wins, then the status, where the plain "analysable" status is replaced by a
             // 7-day heading.
-            card.Conclusion.Text = ((!current) ? "최근 잔량 확인 필요" : (string.IsNullOrEmpty(text) ? ((analysis.Status == "분석 가능") ? "최근 7일 분석" : analysis.Status) : text));
-            List<string> list = new List<string>();
+            card.Conclusion.Text = ((!current) ? "최근 잔량 확인 필요" : (string.IsNullOrEmpty(insight) ? ((analysis.Status == "분석 가능") ? "최근 7일 분석" : analysis.Status) : insight));
+            List<string> lines = new List<string>();
             if (!current)
             {
-                list.Add(L.Text("마지막 확인 기록으로 평균만 표시합니다. 새 잔량을 확인하면 예측을 다시 표시합니다."));
+                lines.Add(L.Text("마지막 확인 기록으로 평균만 표시합니다. 새 잔량을 확인하면 예측을 다시 표시합니다."));
             }
             else
             {
-                foreach (string item in AnalysisDisplayLines(analysis, include: true))
+                foreach (string line in AnalysisDisplayLines(analysis, include: true))
                 {
                     // Lines that repeat the three metric tiles are dropped. The localized
                     // templates are cut at the first "{" so they match the text before the
                     // filled-in values.
-                    if (!item.StartsWith(L.Text("하루 평균 소모량 · {0} {1}").Split('{')[0], StringComparison.Ordinal) && !item.StartsWith(L.Text("하루 권장 소모량 · {0} {1} 이하 (24시간 환산)").Split('{')[0], StringComparison.Ordinal) && !item.StartsWith(L.Text("초기화 예정") + " · ", StringComparison.Ordinal))
+                    if (!line.StartsWith(L.Text("하루 평균 소모량 · {0} {1}").Split('{')[0], StringComparison.Ordinal) && !line.StartsWith(L.Text("하루 권장 소모량 · {0} {1} 이하 (24시간 환산)").Split('{')[0], StringComparison.Ordinal) && !line.StartsWith(L.Text("초기화 예정") + " · ", StringComparison.Ordinal))
                     {
-                        list.Add(item);
+                        lines.Add(line);
                     }
                 }
             }
             // Duplicates are removed first; then the first two lines go in the visible description
             // and the rest go into the collapsed support text.
-            list = list.Distinct().ToList();
-            card.Description.Text = string.Join("\n", list.Take(2));
-            card.Description.Visibility = ((list.Count == 0) ? Visibility.Collapsed : Visibility.Visible);
-            List<string> list2 = new List<string> { L.Text(HistorySourceName(source)) };
-            list2.AddRange(list.Skip(2));
-            list2.AddRange(AnalysisSupportLines(analysis, current));
-            list2.Add(L.Text("관측한 사용 추세에 따른 참고값입니다. 사용 패턴에 따라 달라질 수 있습니다."));
-            card.Support.Text = string.Join("\n", list2.Distinct());
+            lines = lines.Distinct().ToList();
+            card.Description.Text = string.Join("\n", lines.Take(2));
+            card.Description.Visibility = ((lines.Count == 0) ? Visibility.Collapsed : Visibility.Visible);
+            List<string> supportLines = new List<string> { L.Text(HistorySourceName(source)) };
+            supportLines.AddRange(lines.Skip(2));
+            supportLines.AddRange(AnalysisSupportLines(analysis, current));
+            supportLines.Add(L.Text("관측한 사용 추세에 따른 참고값입니다. 사용 패턴에 따라 달라질 수 있습니다."));
+            card.Support.Text = string.Join("\n", supportLines.Distinct());
         }
 
         private void RestoreDashboardGeometry(Window window)
@@ -387,8 +383,8 @@ namespace UsageWidget
                 {
                     return;
                 }
-                Rect right = GetDashboardWorkArea(window, window.Left, window.Top);
-                ApplyDashboardBounds(window, ClampDashboardBounds(window.Left, window.Top, window.ActualWidth > 0.0 ? window.ActualWidth : window.Width, window.ActualHeight > 0.0 ? window.ActualHeight : window.Height, right), right);
+                Rect area = GetDashboardWorkArea(window, window.Left, window.Top);
+                ApplyDashboardBounds(window, ClampDashboardBounds(window.Left, window.Top, window.ActualWidth > 0.0 ? window.ActualWidth : window.Width, window.ActualHeight > 0.0 ? window.ActualHeight : window.Height, area), area);
             };
             EventHandler initialized = null;
             initialized = delegate
@@ -544,13 +540,13 @@ namespace UsageWidget
                 // Without a presentation source, the DPI scale is estimated as the ratio of the
                 // primary screen's device pixels to WPF units. For example, 2880 over 1920 gives
                 // 1.5.
-                double num = ((workArea.Width > 0.0) ? ((double)workingArea.Width / workArea.Width) : 1.0);
-                if (!IsGeometryNumber(num) || num <= 0.0)
+                double scale = ((workArea.Width > 0.0) ? (workingArea.Width / workArea.Width) : 1.0);
+                if (!IsGeometryNumber(scale) || scale <= 0.0)
                 {
-                    num = 1.0;
+                    scale = 1.0;
                 }
-                transformToDevice = new System.Windows.Media.Matrix(num, 0.0, 0.0, num, 0.0, 0.0);
-                transformFromDevice = new System.Windows.Media.Matrix(1.0 / num, 0.0, 0.0, 1.0 / num, 0.0, 0.0);
+                transformToDevice = new System.Windows.Media.Matrix(scale, 0.0, 0.0, scale, 0.0, 0.0);
+                transformFromDevice = new System.Windows.Media.Matrix(1.0 / scale, 0.0, 0.0, 1.0 / scale, 0.0, 0.0);
             }
             System.Windows.Forms.Screen screen;
             if (IsGeometryNumber(preferredLeft) && IsGeometryNumber(preferredTop))
@@ -562,15 +558,15 @@ namespace UsageWidget
             }
             else
             {
-                System.IntPtr intPtr = new WindowInteropHelper(window).Handle;
-                if (intPtr == System.IntPtr.Zero)
+                System.IntPtr handle = new WindowInteropHelper(window).Handle;
+                if (handle == System.IntPtr.Zero)
                 {
-                    intPtr = new WindowInteropHelper(this).Handle;
+                    handle = new WindowInteropHelper(this).Handle;
                 }
-                screen = ((intPtr == System.IntPtr.Zero) ? System.Windows.Forms.Screen.PrimaryScreen : System.Windows.Forms.Screen.FromHandle(intPtr));
+                screen = ((handle == System.IntPtr.Zero) ? System.Windows.Forms.Screen.PrimaryScreen : System.Windows.Forms.Screen.FromHandle(handle));
             }
-            System.Drawing.Rectangle workingArea2 = screen.WorkingArea;
-            return new System.Windows.Rect(transformFromDevice.Transform(new System.Windows.Point(workingArea2.Left, workingArea2.Top)), transformFromDevice.Transform(new System.Windows.Point(workingArea2.Right, workingArea2.Bottom)));
+            System.Drawing.Rectangle screenArea = screen.WorkingArea;
+            return new System.Windows.Rect(transformFromDevice.Transform(new System.Windows.Point(screenArea.Left, screenArea.Top)), transformFromDevice.Transform(new System.Windows.Point(screenArea.Right, screenArea.Bottom)));
         }
 
         private void ResetDashboardHistoryState()
