@@ -85,7 +85,7 @@ namespace UsageWidget {
                     : numeric.Count == 0 ? "그래프로 표시할 수치가 없습니다. 아래 기록을 확인하세요."
                     : numeric.Select(UsageHistoryChart.MetricUnit).Distinct().Count() > 1 ? "기록의 단위가 변경되었습니다. 아래에서 개별 수치를 확인하세요."
                     : null;
-                // The last argument is a minimum of 30, otherwise three refresh intervals in
+                // The gap argument is a minimum of 30, otherwise three refresh intervals in
                 // minutes; for example a 1200-second refresh gives 1200 / 60 * 3 = 60.
                 historyChart.SetPoints(empty == null ? historyFiltered : new List<UsageHistoryPoint>(), start, now, Math.Max(30, settings.RefreshSeconds / 60d * 3), empty);
                 historyChartCaption.Text = (selectedMetric != null && selectedMetric.Label != null ? selectedMetric.Label : "잔량") + " 추이";

@@ -26,7 +26,7 @@ public partial class WidgetWindow : LocalizedWindow {
         return DashboardCard(panel);
     }
 
-    // JP-UIX-018E-07: compact current-state card opening the service detail directly.
+    // A compact current-state card that opens the service detail directly.
     private FrameworkElement BuildDashboardServiceCard(ProviderView view) {
         StackPanel body = new StackPanel();
         DockPanel header = new DockPanel { LastChildFill = true };

@@ -98,7 +98,7 @@ namespace UsageWidget
                 ComboBoxItem item = dashboardHistoryService.SelectedItem as ComboBoxItem;
                 dashboardHistoryServiceId = item == null ? "" : item.Tag as string;
                 // A metric key belongs to one service, so it is cleared when the service changes;
-                // passing true presumably lets the update choose a new default.
+                // passing true makes the update choose a new default.
                 dashboardHistoryMetricKey = null;
                 UpdateDashboardHistoryData(true);
             };
