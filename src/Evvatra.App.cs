@@ -64,7 +64,7 @@ namespace UsageWidget {
                     // Order of preference: the previously selected metric if it still exists; on a
                     // reset with one service chosen, the first metric; otherwise the blank "all
                     // items" entry.
-                    historyMetric.SelectedItem = restored != null ? restored : resetMetric && metrics.Count > 0 && !string.IsNullOrEmpty(service) ? metrics[0] : (object)historyMetric.Items[0];
+                    historyMetric.SelectedItem = restored != null ? restored : resetMetric && metrics.Count > 0 && !string.IsNullOrEmpty(service) ? metrics[0] : historyMetric.Items[0];
                 }
                 selectedMetric = historyMetric.SelectedItem as HistoryMetricChoice;
                 DateTimeOffset now = DateTimeOffset.Now;

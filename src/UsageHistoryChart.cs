@@ -67,7 +67,7 @@ namespace UsageWidget {
             var largest = numeric.Select(MetricValue).Where(v => v.HasValue).Select(v => v.Value).DefaultIfEmpty(0).Max();
             // Percent axes are fixed at 0..100; other units are rounded up, e.g. a largest value
             // of 4,200 gives ceil(4.2 * 1.1) * 1000 = 5,000.
-            maximum = unit == "%" ? 100 : ((Func<double, double>)NiceMaximum)(largest);
+            maximum = unit == "%" ? 100 : NiceMaximum(largest);
             int previous = -1;
             for (int i = 0; i < points.Count; i++) {
                 var p = points[i];
@@ -230,7 +230,7 @@ namespace UsageWidget {
         /// Percent takes priority over the raw amount. NaN, infinite, negative values and percents
         /// over 100 count as missing, which keeps them off the chart.
         /// </summary>
-        internal static double? MetricValue(UsageHistoryPoint point) { if (point == null) return null; double? value = point.RemainingPercent == null ? point.Remaining : (double)point.RemainingPercent.Value; if (value == null || Double.IsNaN(value.Value) || Double.IsInfinity(value.Value) || value.Value < 0 || point.RemainingPercent != null && value.Value > 100) return null; return value; }
+        internal static double? MetricValue(UsageHistoryPoint point) { if (point == null) return null; double? value = point.RemainingPercent == null ? point.Remaining : point.RemainingPercent.Value; if (value == null || Double.IsNaN(value.Value) || Double.IsInfinity(value.Value) || value.Value < 0 || point.RemainingPercent != null && value.Value > 100) return null; return value; }
         internal static string MetricUnit(UsageHistoryPoint point) { return point == null || MetricValue(point) == null ? "" : point.RemainingPercent != null ? "%" : point.ServiceId == "higgsfield-api" || point.ServiceId == "openai" ? "USD" : "크레딧"; }
         internal static double NiceMaximum(double largest) {
             if (Double.IsNaN(largest) || Double.IsInfinity(largest) || largest <= 0) return 1;

@@ -411,12 +411,12 @@ namespace UsageWidget {
         /// value 40 + chip 50 with padding 7+7 and border 0+0 gives 129.
         /// </summary>
         static double MeasureCompactCell(CompactServiceCell cell) {
-            var stack = (FrameworkElement)cell.Button.Content;
+            var stack = (Panel)cell.Button.Content;
             // The reset text may have changed while its chip was collapsed, so its cached measure
             // is cleared before the chip is measured again.
             cell.Reset.InvalidateMeasure();
             double width = 0;
-            foreach (FrameworkElement child in ((Panel)stack).Children) {
+            foreach (FrameworkElement child in stack.Children) {
                 child.InvalidateMeasure();
                 child.Measure(new Size(double.PositiveInfinity, 32));
                 if (child.Visibility != Visibility.Collapsed)

@@ -130,28 +130,27 @@ namespace UsageWidget
             combo.HorizontalAlignment = HorizontalAlignment.Stretch;
             combo.Style = (Style)Resources[typeof(ComboBox)];
             combo.ItemContainerStyle = (Style)Resources[typeof(ComboBoxItem)];
-            LocalizedComboBox comboBox = combo;
-            System.Windows.Automation.AutomationProperties.SetName(comboBox, L.Text("사용 이력") + " · " + L.Text(label));
-            System.Windows.Automation.AutomationProperties.SetAutomationId(comboBox, "dashboard-history-filter-" + column);
-            comboBox.DropDownClosed += (s, e) =>
+            System.Windows.Automation.AutomationProperties.SetName(combo, L.Text("사용 이력") + " · " + L.Text(label));
+            System.Windows.Automation.AutomationProperties.SetAutomationId(combo, "dashboard-history-filter-" + column);
+            combo.DropDownClosed += (s, e) =>
             {
                 // The pending refresh runs only when this combo still belongs to the current page
                 // and no other filter popup is open, so a combo left over from a rebuilt page
                 // cannot trigger an update.
                 if (dashboardHistoryRefreshPending
-                    && (ReferenceEquals(comboBox, dashboardHistoryService)
-                        || ReferenceEquals(comboBox, dashboardHistoryMetric)
-                        || ReferenceEquals(comboBox, dashboardHistoryRange))
+                    && (ReferenceEquals(combo, dashboardHistoryService)
+                        || ReferenceEquals(combo, dashboardHistoryMetric)
+                        || ReferenceEquals(combo, dashboardHistoryRange))
                     && !DashboardHistoryPopupOpen())
                 {
                     dashboardHistoryRefreshPending = false;
                     UpdateDashboardHistoryData(false);
                 }
             };
-            panel.Children.Add(comboBox);
+            panel.Children.Add(combo);
             Grid.SetColumn(panel, column);
             grid.Children.Add(panel);
-            return comboBox;
+            return combo;
         }
 
         static void ArrangeDashboardHistoryFilters(Grid filters, bool analysisOnly)
