@@ -167,16 +167,16 @@ namespace UsageWidget {
             var text = Formatted(value, 13, ink); var detail = Formatted(time, 10, WidgetPalette.Brush("#647070"));
             double width = Math.Min(Math.Max(118, Math.Max(text.Width, detail.Width) + 24), Math.Max(80, ActualWidth - 16));
             text.MaxTextWidth = width - 24; text.Trimming = TextTrimming.CharacterEllipsis;
-            double sourceY = readableDashboardText ? 8 + text.Height + 6 : 30; double sourceH = readableDashboardText ? sourceY + detail.Height + 6 : 47;
+            double detailY = readableDashboardText ? 8 + text.Height + 6 : 30; double manualY = readableDashboardText ? detailY + detail.Height + 6 : 47;
             // In the normal text mode the heights are fixed (54, or 71 with the manual line); the
             // readable mode measures the actual text instead.
-            double height = readableDashboardText ? (point.Source == "manual" ? sourceH + Formatted("수동 입력", 10, ink).Height : sourceY + detail.Height) + 10 : (point.Source == "manual" ? 71 : 54);
+            double height = readableDashboardText ? (point.Source == "manual" ? manualY + Formatted("수동 입력", 10, ink).Height : detailY + detail.Height) + 10 : (point.Source == "manual" ? 71 : 54);
             // The tooltip is placed above the point; when that would cross the plot top it flips
             // below, and it is always kept 4 px inside the control.
             double left = Math.Max(8, Math.Min(ActualWidth - width - 8, position.X - width / 2)); double top = position.Y - height - 12; if (top < plot.Top) top = Math.Min(plot.Bottom - height, position.Y + 14); top = Math.Max(4, Math.Min(ActualHeight - height - 4, top));
             drawing.DrawRoundedRectangle(WidgetPalette.Brush("#FAFAF7"), new Pen(WidgetPalette.Brush("#D6D9D7"), 1), new Rect(left, top, width, height), 7, 7);
-            drawing.DrawText(text, new Point(left + 12, top + 8)); drawing.DrawText(detail, new Point(left + 12, top + sourceY));
-            if (point.Source == "manual") DrawText(drawing, "수동 입력", 10, WidgetPalette.Brush("#647070"), left + 12, top + sourceH, width - 24);
+            drawing.DrawText(text, new Point(left + 12, top + 8)); drawing.DrawText(detail, new Point(left + 12, top + detailY));
+            if (point.Source == "manual") DrawText(drawing, "수동 입력", 10, WidgetPalette.Brush("#647070"), left + 12, top + manualY, width - 24);
         }
         internal int FindClosestPointIndex(double fraction) {
             if (numericIndexes.Count == 0 || !String.IsNullOrEmpty(message) || Double.IsNaN(fraction)) return -1;

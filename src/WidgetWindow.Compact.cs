@@ -104,7 +104,6 @@ namespace UsageWidget {
             DateTimeOffset now = DateTimeOffset.Now;
             ContextMenu menu = CompactMenu(compactOverflowButton);
             foreach (string id in compactOverflowIds) {
-                string serviceId = id;
                 var item = new MenuItem {
                     Header = CompactOverflowLabel(id, now),
                     Icon = new Image { Source = ServiceIcons.Get(id), Width = 16, Height = 16 },
@@ -113,7 +112,7 @@ namespace UsageWidget {
                 // The overflow menu is still closing when the item is chosen, so the details open
                 // once it has gone.
                 item.Click += delegate {
-                    Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(delegate { OpenCompactDetails(serviceId, compactOverflowButton); }));
+                    Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(delegate { OpenCompactDetails(id, compactOverflowButton); }));
                 };
                 menu.Items.Add(item);
             }

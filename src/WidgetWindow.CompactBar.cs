@@ -42,7 +42,7 @@ namespace UsageWidget {
             };
             for (int r = 0; r < 3; r++)
                 for (int c = 0; c < 2; c++) {
-                    var p = new Border {
+                    var dot = new Border {
                         Width = 2,
                         Height = 2,
                         CornerRadius = new CornerRadius(1),
@@ -51,7 +51,7 @@ namespace UsageWidget {
                         VerticalAlignment = VerticalAlignment.Top,
                         Margin = new Thickness(c * 4, r * 5, 0, 0)
                     };
-                    grip.Children.Add(p);
+                    grip.Children.Add(dot);
                 }
             drag.Child = grip;
             // Only single clicks start a drag, so double clicks pass through. DragMove throws
@@ -98,10 +98,10 @@ namespace UsageWidget {
             compactRestoreButton.Content = CompactRestoreIcon();
             var more = ToolButton("\uE712", "더 보기", null);
             more.Click += delegate { OpenMoreMenu(more); };
-            foreach (Button b in new[] { compactRefreshButton, compactRestoreButton, more }) {
-                b.Style = (Style)Resources["WidgetCompactAction"];
-                b.Width = 24;
-                compactControls.Children.Add(b);
+            foreach (Button button in new[] { compactRefreshButton, compactRestoreButton, more }) {
+                button.Style = (Style)Resources["WidgetCompactAction"];
+                button.Width = 24;
+                compactControls.Children.Add(button);
             }
             compactControlGroup.Children.Add(compactControls);
             compactControlGroup.Children.Add(new Border {
@@ -287,17 +287,17 @@ namespace UsageWidget {
                 CompactServiceCell cell;
                 if (!compactCells.TryGetValue(id, out cell))
                     compactCells[id] = cell = CreateCompactCell(id);
-                ProviderView v = ViewFor(id);
-                CompactUsageSummary s = CompactUsageSummary.From(v, now);
-                cell.Summary = s;
-                cell.Metric.Text = s.Metric;
-                cell.Metric.Visibility = String.IsNullOrEmpty(s.Metric)
+                ProviderView view = ViewFor(id);
+                CompactUsageSummary summary = CompactUsageSummary.From(view, now);
+                cell.Summary = summary;
+                cell.Metric.Text = summary.Metric;
+                cell.Metric.Visibility = String.IsNullOrEmpty(summary.Metric)
                     ? Visibility.Collapsed : Visibility.Visible;
-                cell.Value.Text = s.Value;
+                cell.Value.Text = summary.Value;
                 // The text is localized again here, while the accessible name reads the same Reset
                 // value directly.
-                cell.Reset.Text = "↻ " + L.Text(s.Reset);
-                cell.Warning.Visibility = s.Warning ? Visibility.Visible : Visibility.Collapsed;
+                cell.Reset.Text = "↻ " + L.Text(summary.Reset);
+                cell.Warning.Visibility = summary.Warning ? Visibility.Visible : Visibility.Collapsed;
                 string detailsText = CompactDetailsText(id, now);
                 var tip = cell.Button.ToolTip as ToolTip;
                 if (tip == null) {
@@ -311,9 +311,9 @@ namespace UsageWidget {
                     TextWrapping = TextWrapping.Wrap
                 };
                 AutomationProperties.SetName(cell.Button,
-                    L.Text(UsageServiceName(id)) + " · " + L.Text(s.Metric) + " " +
-                    L.Text(s.Value) + " · " + L.Text("초기화") + " " +
-                    L.Text(s.Reset) + (s.Warning ? " · " + L.Text(s.StateLabel) : ""));
+                    L.Text(UsageServiceName(id)) + " · " + L.Text(summary.Metric) + " " +
+                    L.Text(summary.Value) + " · " + L.Text("초기화") + " " +
+                    L.Text(summary.Reset) + (summary.Warning ? " · " + L.Text(summary.StateLabel) : ""));
                 AutomationProperties.SetHelpText(cell.Button, detailsText);
                 // Cells can be left shrunk by an earlier fit, so they are restored before
                 // measuring.

@@ -42,9 +42,9 @@ namespace UsageWidget
             // The number of rows whose remaining value can currently be judged. When it is zero
             // the low tile shows "—" instead of 0, so that an unknown balance is not read as
             // "nothing is low".
-            int low = states.Values.Sum(s => s.UsableCount);
+            int usableCount = states.Values.Sum(s => s.UsableCount);
             dashboardSummaryGrid.Children.Add(DashboardSummary("등록 서비스", views.Count.ToString(CultureInfo.InvariantCulture), "all", "연결된 지원 서비스"));
-            dashboardSummaryGrid.Children.Add(DashboardSummary("잔량 부족", low == 0 ? "—" : states.Values.Sum(s => s.LowCount).ToString(CultureInfo.InvariantCulture), "low", "항목별 잔량 알림 기준 · 클릭하여 필터"));
+            dashboardSummaryGrid.Children.Add(DashboardSummary("잔량 부족", usableCount == 0 ? "—" : states.Values.Sum(s => s.LowCount).ToString(CultureInfo.InvariantCulture), "low", "항목별 잔량 알림 기준 · 클릭하여 필터"));
             dashboardSummaryGrid.Children.Add(DashboardSummary("확인 필요", states.Values.Count(s => s.HasUnknown).ToString(CultureInfo.InvariantCulture), "attention", "연결 오류 · 이전 값 · 수신 대기"));
             dashboardSummaryGrid.Children.Add(DashboardSummary("24시간 내 초기화", states.Values.Sum(s => s.ResetCount).ToString(CultureInfo.InvariantCulture), "reset", "확인 가능한 초기화 일정 · 클릭하여 필터"));
             page.Children.Add(dashboardSummaryGrid);
@@ -94,7 +94,7 @@ namespace UsageWidget
             // An empty page for "no services at all" is kept apart from "the filter matched
             // nothing". The second message tells the user which control removes the empty result.
             if (views.Count == 0) page.Children.Add(BuildDashboardEmpty());
-            else if (cards.Count == 0) { var empty = new StackPanel(); empty.Children.Add(DashboardText("해당하는 항목이 없습니다.", 14, "#252827", FontWeights.SemiBold)); empty.Children.Add(DashboardText(dashboardFavoritesOnly ? "즐겨찾기만 보기를 해제하거나 서비스 상세에서 즐겨찾기를 추가하세요." : (dashboardFilter == "low" && low == 0 ? "현재 잔량을 판단할 수 없습니다. 확인 필요 항목을 살펴보세요." : "다른 요약을 선택하면 해당 서비스가 표시됩니다."), 12, "#647070", FontWeights.Normal, new Thickness(0, 8, 0, 0))); page.Children.Add(DashboardCard(empty)); }
+            else if (cards.Count == 0) { var empty = new StackPanel(); empty.Children.Add(DashboardText("해당하는 항목이 없습니다.", 14, "#252827", FontWeights.SemiBold)); empty.Children.Add(DashboardText(dashboardFavoritesOnly ? "즐겨찾기만 보기를 해제하거나 서비스 상세에서 즐겨찾기를 추가하세요." : (dashboardFilter == "low" && usableCount == 0 ? "현재 잔량을 판단할 수 없습니다. 확인 필요 항목을 살펴보세요." : "다른 요약을 선택하면 해당 서비스가 표시됩니다."), 12, "#647070", FontWeights.Normal, new Thickness(0, 8, 0, 0))); page.Children.Add(DashboardCard(empty)); }
             foreach (var view in cards) dashboardOverviewGrid.Children.Add(BuildDashboardOverviewCard(view));
             if (views.Count > 0)
             {
@@ -108,16 +108,16 @@ namespace UsageWidget
             var content = new Grid();
             content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto, SharedSizeGroup = "DashboardSummaryLabel" });
             content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var label0 = DashboardText(label, 11, "#647070"); label0.TextWrapping = TextWrapping.Wrap; label0.ToolTip = L.Text(label); content.Children.Add(label0);
-            var labelValue = DashboardText(value, 30, "#252827", FontWeights.SemiBold, new Thickness(0, 8, 0, 0));
+            var labelText = DashboardText(label, 11, "#647070"); labelText.TextWrapping = TextWrapping.Wrap; labelText.ToolTip = L.Text(label); content.Children.Add(labelText);
+            var valueText = DashboardText(value, 30, "#252827", FontWeights.SemiBold, new Thickness(0, 8, 0, 0));
             var valueLine = new WrapPanel();
-            valueLine.Children.Add(labelValue);
-            var unit = filter == "low" || filter == "reset";
+            valueLine.Children.Add(valueText);
+            var countsLimits = filter == "low" || filter == "reset";
             var unitText = DashboardText("", 10, "#647070", FontWeights.Normal, new Thickness(6, 0, 0, 3)); UiL.Raw(unitText);
             // In English the unit is plural unless the value is exactly "1", so "—" and "0" both
             // take the plural. Low and reset tiles count limits, and the others count services.
-            unitText.Text = L.Language == "en" ? (unit ? "limit" : "service") + (value == "1" ? "" : "s") : (unit ? "한도" : "서비스"); valueLine.Children.Add(unitText);
-            (valueLine.Children[1] as FrameworkElement).VerticalAlignment = VerticalAlignment.Bottom;
+            unitText.Text = L.Language == "en" ? (countsLimits ? "limit" : "service") + (value == "1" ? "" : "s") : (countsLimits ? "한도" : "서비스"); valueLine.Children.Add(unitText);
+            unitText.VerticalAlignment = VerticalAlignment.Bottom;
             Grid.SetRow(valueLine, 1);
             content.Children.Add(valueLine);
 

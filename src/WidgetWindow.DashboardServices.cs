@@ -243,8 +243,8 @@ public partial class WidgetWindow : LocalizedWindow {
         serviceActions[id] = row; extraCards[id] = card;
     }
     private Button SmallAction(string title, Action action) {
-        LocalizedButton b = new LocalizedButton { Content = title, ContentTemplate = ActionTextTemplate(), FontSize = 13, MinHeight = 32, Padding = new Thickness(0,6,0,6), Background = Brushes.Transparent, Foreground = BrushOf("#2448F5"), BorderThickness = new Thickness(0), Margin = new Thickness(0,0,14,0) };
-        b.Click += delegate { action(); }; return b;
+        LocalizedButton button = new LocalizedButton { Content = title, ContentTemplate = ActionTextTemplate(), FontSize = 13, MinHeight = 32, Padding = new Thickness(0,6,0,6), Background = Brushes.Transparent, Foreground = BrushOf("#2448F5"), BorderThickness = new Thickness(0), Margin = new Thickness(0,0,14,0) };
+        button.Click += delegate { action(); }; return button;
     }
 
     private static string UsageUrl(string id) {
