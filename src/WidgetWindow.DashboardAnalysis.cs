@@ -336,7 +336,7 @@ namespace UsageWidget
             }
             else
             {
-                foreach (string line in AnalysisDisplayLines(analysis, include: true))
+                foreach (string line in AnalysisDisplayLines(analysis, current: true))
                 {
                     // Lines that repeat the three metric tiles are dropped. The localized
                     // templates are cut at the first "{" so they match the text before the
