@@ -145,7 +145,7 @@ namespace UsageWidget {
                 if (summary.DifferencePercent.HasValue) {
                     // Changes smaller than 0.05% in size are reported as no change, because "0.#"
                     // would otherwise show 0%.
-                    double p = summary.DifferencePercent.Value; difference = Math.Abs(p) < 0.05 ? L.Text("관측 소모량 변화 없음") : string.Format(System.Globalization.CultureInfo.CurrentCulture, L.Text(p > 0 ? "직전 기간보다 {0}% 증가" : "직전 기간보다 {0}% 감소"), Math.Abs(p).ToString("0.#", System.Globalization.CultureInfo.CurrentCulture));
+                    double percent = summary.DifferencePercent.Value; difference = Math.Abs(percent) < 0.05 ? L.Text("관측 소모량 변화 없음") : string.Format(System.Globalization.CultureInfo.CurrentCulture, L.Text(percent > 0 ? "직전 기간보다 {0}% 증가" : "직전 기간보다 {0}% 감소"), Math.Abs(percent).ToString("0.#", System.Globalization.CultureInfo.CurrentCulture));
                 } else {
                     // Without a percentage the previous period's consumption was zero, so only the
                     // current period decides the message.
