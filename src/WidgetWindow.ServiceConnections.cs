@@ -15,7 +15,6 @@ using WpfComboBox = System.Windows.Controls.ComboBox;
 using WpfComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using WpfBrush = System.Windows.Media.Brush;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfRuntimeHelpers = System.Runtime.CompilerServices.RuntimeHelpers;
 using WinForms = System.Windows.Forms;
 using static UsageWidget.WidgetWindow;
 
